@@ -131,10 +131,7 @@ public sealed class ProductUpdateDownloadLink
 
     public bool Primary { get; set; }
 
-    /// <summary>
-    /// Null counts as enabled.
-    /// </summary>
-    public bool? Enabled { get; set; }
+    public bool Enabled { get; set; } = true;
 
     public string ExtractionCode { get; set; } = string.Empty;
 
@@ -153,10 +150,7 @@ public sealed class ProductUpdateHistoryItem
 
     public string Summary { get; set; } = string.Empty;
 
-    /// <summary>
-    /// Null counts as enabled.
-    /// </summary>
-    public bool? Enabled { get; set; }
+    public bool Enabled { get; set; } = true;
 
     public List<ProductUpdateHistorySection> Sections { get; set; } = new List<ProductUpdateHistorySection>();
 }

@@ -55,7 +55,7 @@ public sealed class UiComponentDefinition
 
     public string Chrome { get; set; } = string.Empty;
 
-    public int? Width { get; set; }
+    public double? Width { get; set; }
 
     public double? Flex { get; set; }
 
