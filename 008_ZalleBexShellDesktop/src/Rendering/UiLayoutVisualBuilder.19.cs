@@ -19,7 +19,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using HandyControl.Controls;
 using HandyControl.Data;
-using HandyControl.Tools.Extension;
 using ZalleBex.Contracts;
 using ZalleBex.Contracts.Commands;
 using ZalleBex.Contracts.Products;

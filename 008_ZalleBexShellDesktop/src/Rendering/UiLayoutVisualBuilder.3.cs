@@ -16,7 +16,6 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using HandyControl.Controls;
 using HandyControl.Data;
-using HandyControl.Tools.Extension;
 using ZalleBex.Contracts.Products;
 using ZalleBex.Shell.Desktop.Controls;
 using ZalleBex.Shell.Desktop.Search;

@@ -24,8 +24,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using HandyControl.Controls;
-using HandyControl.Themes;
-using NPinyin;
 using ZalleBex.Shell.Desktop.Components;
 using ZalleBex.Contracts.Products;
 using ZalleBex.HostClient;
@@ -73,7 +71,6 @@ using WpfTreeView = System.Windows.Controls.TreeView;
 using WpfUIElement = System.Windows.UIElement;
 using WpfVerticalAlignment = System.Windows.VerticalAlignment;
 using WpfCornerRadius = System.Windows.CornerRadius;
-using HandyScrollBar = HandyControl.Controls.ScrollBar;
 using TreeViewItem = System.Windows.Controls.TreeViewItem;
 
 namespace ZalleBex.Shell.Desktop.Rendering;

@@ -8,7 +8,6 @@
  * rows by those cached keys.
  */
 using HandyControl.Controls;
-using NPinyin;
 using ZalleBex.Contracts.Products;
 using ZalleBex.HostClient;
 using ZalleBex.HostClient.Stores;
@@ -38,7 +37,6 @@ using Brushes = System.Windows.Media.Brushes;
 using Clipboard = System.Windows.Clipboard;
 using Cursors = System.Windows.Input.Cursors;
 using Cursor = System.Windows.Input.Cursor;
-using GroupBox = HandyControl.Controls.GroupBox;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
 using Image = System.Windows.Controls.Image;
 using MessageBox = System.Windows.MessageBox;

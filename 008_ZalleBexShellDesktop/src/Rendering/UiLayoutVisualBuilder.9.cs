@@ -25,16 +25,12 @@ using WindowsApplication = System.Windows.Application;
 using WpfComboBox = System.Windows.Controls.ComboBox;
 using WpfListBox = System.Windows.Controls.ListBox;
 using WpfTextBox = System.Windows.Controls.TextBox;
-using HandyControlDialog = HandyControl.Controls.Dialog;
-using HandyControlToast = HandyControl.Controls.Toast;
-using HandyControlDialogBlurMode = HandyControl.Data.DialogBlurMode;
 using HandyControlSearchBar = HandyControl.Controls.SearchBar;
 using HandyControlNumericUpDown = HandyControl.Controls.NumericUpDown;
 using HandyControlTag = HandyControl.Controls.Tag;
 using HandyControlTitleElement = HandyControl.Controls.TitleElement;
 using HandyControlTitlePlacementType = HandyControl.Data.TitlePlacementType;
 using HandyControlInfoElement = HandyControl.Controls.InfoElement;
-using HandyControlNotifyIcon = HandyControl.Tools.NotifyIcon;
 
 namespace ZalleBex.Shell.Desktop.Rendering
 {

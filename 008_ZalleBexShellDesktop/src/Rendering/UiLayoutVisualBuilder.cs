@@ -9,7 +9,6 @@
  * state, restyles the old and new tiles, and rebuilds the inspector.
  */
 using HandyControl.Data;
-using HandyControl.Tools.Command;
 using ZalleBex.Contracts.Products;
 using System;
 using System.Collections.Generic;

@@ -24,7 +24,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Threading;
-using NPinyin;
 using ZalleBex.Contracts;
 using ZalleBex.Contracts.Products;
 using ZalleBex.HostClient;

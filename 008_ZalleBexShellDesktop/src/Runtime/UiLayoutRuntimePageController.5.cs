@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using NPinyin;
 using ZalleBex.Contracts.Host;
 using ZalleBex.Contracts.Products;
 using ZalleBex.Shell.Desktop.Rendering;
