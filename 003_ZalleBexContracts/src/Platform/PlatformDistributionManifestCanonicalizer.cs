@@ -14,6 +14,7 @@ using System.Linq;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
+using ZalleBex.Contracts.Packs;
 
 namespace ZalleBex.Contracts.Platform;
 
@@ -60,6 +61,11 @@ public static class PlatformDistributionManifestCanonicalizer
         return SerializePayloadCore(manifest);
     }
 
+    public static byte[] SerializePayload(ProductInstallManifestDocument manifest)
+    {
+        return SerializePayloadCore(manifest);
+    }
+
     public static string ComputePayloadSha256(ProductReleaseManifestDocument manifest)
     {
         return ComputeSha256Hex(SerializePayload(manifest));
@@ -71,6 +77,11 @@ public static class PlatformDistributionManifestCanonicalizer
     }
 
     public static string ComputePayloadSha256(PlatformProductInstallManifestDocument manifest)
+    {
+        return ComputeSha256Hex(SerializePayload(manifest));
+    }
+
+    public static string ComputePayloadSha256(ProductInstallManifestDocument manifest)
     {
         return ComputeSha256Hex(SerializePayload(manifest));
     }
