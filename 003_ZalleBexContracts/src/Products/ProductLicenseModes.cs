@@ -9,12 +9,10 @@ namespace ZalleBex.Contracts.Products
 {
     public static class ProductLicenseModes
     {
-        public const string Free = "free";
-
         public static string ResolveDefaultGate(ProductDefinition product)
         {
             var license = product?.Manifest?.License;
-            if (license == null || string.Equals(license.Mode, Free, StringComparison.OrdinalIgnoreCase))
+            if (license == null || string.Equals(license.Mode, "free", StringComparison.OrdinalIgnoreCase))
             {
                 return string.Empty;
             }
