@@ -19,7 +19,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using ZalleBex.Contracts.Packs;
-using ZalleBex.Contracts.Security;
 using ZalleBex.PlatformCore;
 using ZalleBex.Shell.Desktop.Startup;
 using ZalleBex.Shell.Desktop.Updates;

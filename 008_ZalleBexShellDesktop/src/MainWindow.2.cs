@@ -27,7 +27,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using Contracts = ZalleBex.Contracts.Products;
-using ShellServices = ZalleBex.Shell.Desktop.Services;
 using HandyControls = HandyControl.Controls;
 using Colors = System.Windows.Media.Colors;
 using Cursors = System.Windows.Input.Cursors;
@@ -45,11 +44,7 @@ using ListBox = System.Windows.Controls.ListBox;
 using Path = System.Windows.Shapes.Path;
 using TextBox = System.Windows.Controls.TextBox;
 using UserControl = System.Windows.Controls.UserControl;
-using ZalleBex.Contracts.Announcements;
-using ZalleBex.Contracts.Files;
 using ZalleBex.Contracts.Host;
-using ZalleBex.Contracts.Updates;
-using ZalleBex.Gui.Shared.Feedback;
 using ZalleBex.HostClient;
 using ZalleBex.PlatformCore;
 using ZalleBex.Shell.Desktop.Announcements;
@@ -62,14 +57,9 @@ using ZalleBex.Shell.Desktop.GameLibrary;
 using ZalleBex.Shell.Desktop.Licensing;
 using ZalleBex.Shell.Desktop.Platform;
 using ZalleBex.Shell.Desktop.Requests;
-using ZalleBex.Shell.Desktop.Reminders;
 using ZalleBex.Shell.Desktop.Runtime;
-using ZalleBex.Shell.Desktop.Settings;
-using ZalleBex.Shell.Desktop.Services;
-using ZalleBex.Shell.Desktop.Update;
 using ZalleBex.Shell.Desktop;
 using ZalleBex.Shell.Desktop.Updates;
-using ZalleBex.Gui.Shared.Controls;
 
 namespace ZalleBex.Shell.Desktop;
 
@@ -171,7 +161,7 @@ public                 partial class MainWindow : global::HandyControl.Controls.
     /// <summary>
     /// It configures the selected product.
     /// </summary>
-    public async Task ConfigureAsync(Contracts.ProductDefinition product)
+    public async Task ConfigureAsync(ZalleBex.Contracts.Products.ProductDefinition product)
     {
         // Previous services are disposed before any field is reassigned, so a reconfigure never
         // keeps the earlier product's services.

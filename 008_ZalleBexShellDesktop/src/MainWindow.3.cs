@@ -90,7 +90,7 @@ namespace ZalleBex.Shell.Desktop
                     }
                     if (refreshed.Success)
                     {
-                        HostInteractionService hostService = hostInteractionService;
+                        AppRuntime.DesktopHostInteractionService hostService = hostInteractionService;
                         if (hostService != null)
                         {
                             // Prewarming is another await, so the staleness check is repeated

@@ -22,21 +22,13 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Shell;
-using ZalleBex.Contracts.Admin;
-using ZalleBex.Contracts.Engine;
-using ZalleBex.Contracts.Environment;
-using ZalleBex.Contracts.Footprint;
 using ZalleBex.Contracts.Products;
 using ZalleBex.HostClient;
-using ZalleBex.PlatformCore.Admin;
-using ZalleBex.PlatformCore.Main;
 using ZalleBex.Shell.Desktop.AppRuntime;
 using ZalleBex.Shell.Desktop.Controls;
 using ZalleBex.Shell.Desktop.GameLibrary;
-using ZalleBex.Shell.Desktop.Gongfa;
 using ZalleBex.Shell.Desktop.Licensing;
 using ZalleBex.Shell.Desktop.Platform;
-using ZalleBex.Shell.Desktop.Qiecuo;
 using ZalleBex.Shell.Desktop.Requests;
 using ZalleBex.Shell.Desktop.Rendering;
 using ZalleBex.Shell.Desktop.Runtime;
@@ -284,7 +276,7 @@ public partial class MainWindow : HandyControl.Controls.Window
     {
         try
         {
-            ClosePlatformProductSession(clearToken: true);
+            ClosePlatformProductSession(forceLibrary: true);
             platformNotificationService?.ShowWarning("游戏连接已中断，请重启游戏后再使用。");
         }
         finally
@@ -303,7 +295,7 @@ public partial class MainWindow : HandyControl.Controls.Window
     private void RefreshPlatformAccountState()
     {
         // Always forces a fresh check rather than reusing cached account state.
-        RequestPlatformAccountStateCheck(forceRefresh: true);
+        RequestPlatformAccountStateCheck(forceNetworkRefresh: true);
     }
 
 

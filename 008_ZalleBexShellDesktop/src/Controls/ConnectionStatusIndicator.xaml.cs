@@ -339,13 +339,13 @@ public partial class ConnectionStatusIndicator : UserControl
             "连接失败" => "CircleX",
             _ => "Circle"
         };
-        var geometry = LucideIconGeometryRegistry.ResolveIcon(iconName);
+        var geometry = ShellNavigationIconRegistry.ResolveIcon(iconName);
         if (!ReferenceEquals(geometry, Geometry.Empty))
         {
             return geometry;
         }
 
-        return LucideIconGeometryRegistry.ResolveIcon("Circle");
+        return ShellNavigationIconRegistry.ResolveIcon("Circle");
     }
 
     /// <summary>
