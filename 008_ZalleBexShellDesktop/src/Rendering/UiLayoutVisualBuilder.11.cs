@@ -19,7 +19,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using Microsoft.Win32;
 using ZalleBex.Contracts.Products;
-using ZalleBex.Shell.Desktop.Hotkeys;
 using ZalleBex.Shell.Desktop.Runtime;
 
 namespace ZalleBex.Shell.Desktop.Rendering;

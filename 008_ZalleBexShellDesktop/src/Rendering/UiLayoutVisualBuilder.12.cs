@@ -17,23 +17,11 @@ using System.Windows.Input;
 using System.Windows.Media;
 using ZalleBex.Contracts.Products;
 using ZalleBex.Shell.Desktop.Runtime;
-using ZalleBex.Shell.Desktop.Workbench;
 
 namespace ZalleBex.Shell.Desktop.Rendering
 {
     internal sealed partial class UiLayoutVisualBuilder
     {
-        /// <summary>
-        /// Spacing constants are reused by value across unrelated elements, so changing one changes
-        /// several layouts, e.g. the 16-unit value below also pads every card and block and spaces
-        /// the form button.
-        /// </summary>
-        private const double CatalogOptionDrawerColumnGap = 14;
-        private const double CatalogTableColumnGap = 18;
-        private const double CategoryCheckAddTableMinimumTrailingSpace = 16;
-        private const double EquipmentEditorSectionTabHeight = 36;
-        private const double StaticCatalogComposerBrowserMinimumWidth = 540;
-        private const double EntityEditorPanelMinimumWidth = 560;
         /// <summary>
         /// The brushes are static, so every element built by any builder instance shares these same
         /// brush objects.

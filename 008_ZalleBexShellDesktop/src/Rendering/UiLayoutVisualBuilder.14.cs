@@ -21,6 +21,8 @@ using ZalleBex.Shell.Desktop.Search;
 
 namespace ZalleBex.Shell.Desktop.Rendering;
 
+using Binding = System.Windows.Data.Binding;
+
 internal sealed partial class UiLayoutVisualBuilder
 {
     /// <summary>

@@ -19,6 +19,8 @@ using ZalleBex.Contracts.Products;
 
 namespace ZalleBex.Shell.Desktop.Rendering;
 
+using Binding = System.Windows.Data.Binding;
+
 internal sealed partial class UiLayoutVisualBuilder
 {
     /// <summary>

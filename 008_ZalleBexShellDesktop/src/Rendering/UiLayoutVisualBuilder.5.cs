@@ -24,7 +24,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using HandyControl.Controls;
-using ZalleBex.Shell.Desktop.Components;
 using ZalleBex.Contracts.Products;
 using ZalleBex.HostClient;
 using WpfButton = System.Windows.Controls.Button;

@@ -10,9 +10,6 @@
 using HandyControl.Controls;
 using ZalleBex.Contracts.Products;
 using ZalleBex.HostClient;
-using ZalleBex.HostClient.Stores;
-using ZalleBex.Shell.Desktop.Interaction;
-using ZalleBex.Shell.Desktop.Presentation;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

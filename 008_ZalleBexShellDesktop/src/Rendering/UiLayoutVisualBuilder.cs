@@ -25,6 +25,8 @@ using System.Windows.Media;
 
 namespace ZalleBex.Shell.Desktop.Rendering;
 
+using Binding = System.Windows.Data.Binding;
+
 internal sealed partial class UiLayoutVisualBuilder
 {
     /// <summary>
