@@ -600,7 +600,7 @@ namespace ZalleBex.Shell.Desktop.Rendering
         private FrameworkElement BuildNode(
             UiComponentDefinition component,
             UiLayoutVisualBuilderOptions options,
-            bool isRoot)
+            bool isRoot = false)
         {
             var child = BuildInner(component, options);
             ApplyAutomationId(component, child);

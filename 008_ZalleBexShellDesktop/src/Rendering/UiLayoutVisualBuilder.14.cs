@@ -750,15 +750,15 @@ internal sealed partial class UiLayoutVisualBuilder
         });
 
         var presenter = new FrameworkElementFactory(typeof(ContentPresenter));
-        presenter.SetBinding(ContentPresenter.ContentProperty, new Binding(nameof(Control.Content))
+        presenter.SetBinding(ContentPresenter.ContentProperty, new Binding(nameof(ContentControl.Content))
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent)
         });
-        presenter.SetBinding(ContentPresenter.ContentTemplateProperty, new Binding(nameof(Control.ContentTemplate))
+        presenter.SetBinding(ContentPresenter.ContentTemplateProperty, new Binding(nameof(ContentControl.ContentTemplate))
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent)
         });
-        presenter.SetBinding(ContentPresenter.ContentTemplateSelectorProperty, new Binding(nameof(Control.ContentTemplateSelector))
+        presenter.SetBinding(ContentPresenter.ContentTemplateSelectorProperty, new Binding(nameof(ContentControl.ContentTemplateSelector))
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent)
         });
@@ -809,9 +809,9 @@ internal sealed partial class UiLayoutVisualBuilder
     {
         var label = ResolveDisplayText(component);
         return new SearchScrollListItemViewModel(
-            Definition: component,
-            Label: label,
-            SearchIndex: UiSearchTextMatcher.BuildSearchIndex(ResolveSearchableText(component)),
-            IsCompleted: (component?.Value ?? 0d) > 0d);
+            component: component,
+            displayText: label,
+            searchText: UiSearchTextMatcher.BuildSearchIndex(ResolveSearchableText(component)),
+            isSelected: (component?.Value ?? 0d) > 0d);
     }
 }

@@ -116,7 +116,7 @@ internal sealed partial class UiLayoutVisualBuilder
     /// content host separately, so callers can place them independently, and it picks the segmented
     /// or the tab style from AdditionalData.
     /// </summary>
-    private SectionSwitcherVisualParts? BuildSectionSwitcherParts(UiComponentDefinition? component, UiLayoutVisualBuilderOptions options, double contentTopMargin)
+    private SectionSwitcherVisualParts? BuildSectionSwitcherParts(UiComponentDefinition? component, UiLayoutVisualBuilderOptions options, double contentTopMargin = 0)
     {
         // Null children are removed before any index is computed, so header positions, selected
         // indexes and cache fallback keys all count only real sections.
@@ -469,14 +469,14 @@ internal sealed partial class UiLayoutVisualBuilder
         {
             // A non-container section is built with viewport-fill options so that it can take the
             // full height of the content host.
-            return BuildNode(section, CloneOptionsWithViewportFill(options), hideIfEmpty: false);
+            return BuildNode(section, CloneOptionsWithViewportFill(options), isRoot: false);
         }
         childDefinitions = (section.Children ?? new List<UiComponentDefinition>()).Where((UiComponentDefinition child) => child != null).ToList();
         // A lone child of a fill type skips the wrapping stack and scroll viewer, so it can size
         // itself to the viewport and handle its own scrolling.
         if (childDefinitions.Count == 1 && IsSectionSwitcherViewportFillChild(childDefinitions[0]))
         {
-            return BuildNode(childDefinitions[0], CloneOptionsWithViewportFill(options), hideIfEmpty: false);
+            return BuildNode(childDefinitions[0], CloneOptionsWithViewportFill(options), isRoot: false);
         }
         stack = new StackPanel
         {
@@ -490,7 +490,7 @@ internal sealed partial class UiLayoutVisualBuilder
             immediateCount = Math.Min(1, childDefinitions.Count);
             for (int immediateIndex = 0; immediateIndex < immediateCount; immediateIndex++)
             {
-                stack.Children.Add(BuildNode(childDefinitions[immediateIndex], options, hideIfEmpty: false));
+                stack.Children.Add(BuildNode(childDefinitions[immediateIndex], options, isRoot: false));
             }
             loadingHint = BuildDeferredContentHint();
             stack.Children.Add(loadingHint);
@@ -505,7 +505,7 @@ internal sealed partial class UiLayoutVisualBuilder
         {
             foreach (UiComponentDefinition child in childDefinitions)
             {
-                stack.Children.Add(BuildNode(child, options, hideIfEmpty: false));
+                stack.Children.Add(BuildNode(child, options, isRoot: false));
             }
             // The trailing margin is trimmed only once all children are present. The deferred path
             // does this after its final pass.
@@ -567,7 +567,7 @@ internal sealed partial class UiLayoutVisualBuilder
         int endIndex = Math.Min(startIndex + 1, children.Count);
         for (int i = startIndex; i < endIndex; i++)
         {
-            stack.Children.Add(BuildNode(children[i], options, hideIfEmpty: false));
+            stack.Children.Add(BuildNode(children[i], options, isRoot: false));
         }
         if (endIndex >= children.Count)
         {

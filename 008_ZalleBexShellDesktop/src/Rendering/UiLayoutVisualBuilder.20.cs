@@ -498,6 +498,9 @@ namespace ZalleBex.Shell.Desktop.Rendering
 
         public Action<UiComponentDefinition, UiCatalogSelectionController> OnCatalogSelectionControllerBuilt { get; set; }
 
+        // Receives a catalog list's serialized selection before a user change is applied.
+        public Action<UiComponentDefinition, string> OnControlStateChanged { get; set; }
+
         public Action<UiComponentDefinition> OnSearchScrollItemSelected { get; set; }
 
         public Action<string> OnCopyTextRequested { get; set; }
@@ -558,6 +561,11 @@ namespace ZalleBex.Shell.Desktop.Rendering
         // Renders page content eagerly, including stacked folded panels; formal MainWindow keeps the
         // default lazy path so fixed toolbars/sidebars populate on the first frame.
         public bool DisableDeferredRuntimeBuild { get; set; }
+
+        public void InvokeControlStateChanged(UiComponentDefinition component, string value)
+        {
+            OnControlStateChanged?.Invoke(component, value ?? string.Empty);
+        }
     }
 
     // Describes a renderer-side temporary lock for a card interaction.
@@ -579,12 +587,23 @@ namespace ZalleBex.Shell.Desktop.Rendering
         /// </summary>
         private readonly Func<IReadOnlyList<string>> getSelectedIds;
         private readonly Action clearSelection;
+        private readonly Func<IReadOnlyList<string>> getVisibleIds;
 
-        public UiCatalogSelectionController(Func<IReadOnlyList<string>> getSelectedIds, Action clearSelection)
+        /// <summary>
+        /// clearSelection is also the view refresh run after every change made through this
+        /// controller; getVisibleIds feeds SelectAllVisible and DeselectAllVisible.
+        /// </summary>
+        public UiCatalogSelectionController(Func<IReadOnlyList<string>> getSelectedIds, Action clearSelection, Func<IReadOnlyList<string>> getVisibleIds = null)
         {
             this.getSelectedIds = getSelectedIds;
             this.clearSelection = clearSelection;
+            this.getVisibleIds = getVisibleIds;
         }
+
+        /// <summary>
+        /// The ids chosen through Toggle, ToggleInternal and SelectSingleInternal, in choice order.
+        /// </summary>
+        public List<string> CurrentValues { get; } = new List<string>();
 
         /// <summary>
         /// Raised only through NotifySelectionChanged, which CategoryCheckAddRuntime calls after
@@ -600,8 +619,85 @@ namespace ZalleBex.Shell.Desktop.Rendering
 
         public void ClearSelection()
         {
+            CurrentValues.Clear();
             // A null delegate makes this a no-op.
             clearSelection?.Invoke();
+        }
+
+        public bool IsSelected(string id)
+        {
+            return !string.IsNullOrWhiteSpace(id) && CurrentValues.Contains(id, StringComparer.OrdinalIgnoreCase);
+        }
+
+        /// <summary>Adds or removes one id without refreshing the view.</summary>
+        public void ToggleInternal(string id)
+        {
+            SetSelected(id, !IsSelected(id));
+        }
+
+        /// <summary>Makes id the only selected value; false when it already was or is blank.</summary>
+        public bool SelectSingleInternal(string id)
+        {
+            if (string.IsNullOrWhiteSpace(id) || (CurrentValues.Count == 1 && IsSelected(id)))
+            {
+                return false;
+            }
+
+            CurrentValues.Clear();
+            CurrentValues.Add(id);
+            NotifySelectionChanged();
+            return true;
+        }
+
+        public void Toggle(string id, bool selected)
+        {
+            SetSelected(id, selected);
+            Refresh();
+        }
+
+        public void SelectAllVisible()
+        {
+            foreach (var id in getVisibleIds?.Invoke() ?? Array.Empty<string>())
+            {
+                SetSelected(id, true);
+            }
+
+            Refresh();
+        }
+
+        public void DeselectAllVisible()
+        {
+            foreach (var id in getVisibleIds?.Invoke() ?? Array.Empty<string>())
+            {
+                SetSelected(id, false);
+            }
+
+            Refresh();
+        }
+
+        /// <summary>Runs the view refresh so the list shows CurrentValues again.</summary>
+        public void Refresh()
+        {
+            clearSelection?.Invoke();
+        }
+
+        private void SetSelected(string id, bool selected)
+        {
+            if (string.IsNullOrWhiteSpace(id) || IsSelected(id) == selected)
+            {
+                return;
+            }
+
+            if (selected)
+            {
+                CurrentValues.Add(id);
+            }
+            else
+            {
+                CurrentValues.RemoveAll(value => string.Equals(value, id, StringComparison.OrdinalIgnoreCase));
+            }
+
+            NotifySelectionChanged();
         }
 
         public void NotifySelectionChanged()

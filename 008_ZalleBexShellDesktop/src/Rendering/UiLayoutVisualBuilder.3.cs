@@ -48,7 +48,7 @@ namespace ZalleBex.Shell.Desktop.Rendering
             // footer builder with padding 8. Both share childOptions, so all of their children
             // land in builtElements.
             var topToolbarView = topToolbar == null ? null : BuildInner(topToolbar, childOptions);
-            var footerToolbarView = footerToolbar == null ? null : BuildCategoryCheckAddFooterToolbar(footerToolbar, childOptions, padding: 8);
+            var footerToolbarView = footerToolbar == null ? null : BuildCategoryCheckAddFooterToolbar(footerToolbar, childOptions, selectionLeadingInset: 8);
             if (topToolbarView != null)
             {
                 ApplyCategoryCheckAddTopToolbarChrome(topToolbarView);
@@ -269,9 +269,9 @@ namespace ZalleBex.Shell.Desktop.Rendering
                     }
 
                     var container = FindVisualAncestor<ListBoxItem>(source);
-                    // Only rows whose content is a CategoryCheckAddItemListEntry marked selectable
+                    // Only rows whose content is a CategoryCheckAddItemDefinition marked selectable
                     // react; other rows fall through to the ListBox's default behaviour.
-                    if (container?.Content is not CategoryCheckAddItemListEntry entry || !entry.IsSelectable)
+                    if (container?.Content is not CategoryCheckAddItemDefinition entry || !entry.IsSelectable)
                     {
                         return;
                     }
@@ -324,7 +324,7 @@ namespace ZalleBex.Shell.Desktop.Rendering
                     return;
                 }
 
-                if (itemList.SelectedItem is not CategoryCheckAddItemListEntry entry || !entry.IsSelectable)
+                if (itemList.SelectedItem is not CategoryCheckAddItemDefinition entry || !entry.IsSelectable)
                 {
                     return;
                 }

@@ -182,7 +182,7 @@ internal sealed partial class UiLayoutVisualBuilder
         // After AddCheckAddAllCategory, the first entry of this list becomes the initially
         // selected category, both as selectedCategoryId and as index 0 of the category list.
         List<CategoryCheckAddCategoryDefinition> categories =
-            AddCheckAddAllCategory(ResolveCategoryCheckAddCategories(component), component);
+            AddCheckAddAllCategory(ResolveCategoryCheckAddCategories(component), component).ToList();
         bool singleSelection = IsCategoryCheckAddSingleSelection(component);
         // Single-selection mode forces a limit of one. Otherwise the limit comes from the
         // component and may be null.
@@ -394,7 +394,7 @@ internal sealed partial class UiLayoutVisualBuilder
         itemList.SelectionChanged += (sender, eventArgs) => HandleTableRowSelectionChanged(eventArgs);
         // The empty hint uses the component's empty-table message and starts collapsed. It shares
         // a grid cell with the item list.
-        TextBlock itemEmptyHint = BuildEmptyHint(ResolveCategoryCheckAddTableEmptyMessage(component));
+        FrameworkElement itemEmptyHint = BuildEmptyHint(ResolveCategoryCheckAddTableEmptyMessage(component));
         itemEmptyHint.Visibility = Visibility.Collapsed;
         // This is filled through the header builder's out parameter and must not be called before
         // that builder returns.

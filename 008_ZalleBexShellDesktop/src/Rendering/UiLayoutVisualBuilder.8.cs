@@ -566,7 +566,7 @@ internal sealed partial class UiLayoutVisualBuilder
                 grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             }
 
-            var node = BuildNode(fields[index], options, applyActionLineDomainLayout: false);
+            var node = BuildNode(fields[index], options, isRoot: false);
             node.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
             node.VerticalAlignment = System.Windows.VerticalAlignment.Center;
             // Each column leaves 18 on its inner side, making a 36-unit gutter between the columns
@@ -605,7 +605,7 @@ internal sealed partial class UiLayoutVisualBuilder
             for (var index = 0; index < fields.Count; index++)
             {
                 var column = index % 2;
-                var label = ResolveActionLineDisplayLabel(fields[index], applyActionLineDomainLayout: false);
+                var label = ResolveActionLineDisplayLabel(fields[index], useToggleSwitch: false);
                 widths[column] = Math.Max(
                     widths[column],
                     Math.Min(140, EstimateCharacterEditorLabelWidth(label)));

@@ -629,7 +629,7 @@ namespace ZalleBex.Shell.Desktop.Rendering
 
             foreach (var childDefinition in component?.Children ?? new List<UiComponentDefinition>())
             {
-                children.Children.Add(BuildNode(childDefinition, options, wrapInContainer: false));
+                children.Children.Add(BuildNode(childDefinition, options, isRoot: false));
             }
 
             if (children.Children.Count == 0)

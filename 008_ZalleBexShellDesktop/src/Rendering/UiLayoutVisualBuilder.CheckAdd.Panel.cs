@@ -445,15 +445,16 @@ internal sealed partial class UiLayoutVisualBuilder
                 };
             }
 
-            // The first delegate is evaluated on every call, so select-all and deselect-all always
+            // The third delegate is evaluated on every call, so select-all and deselect-all always
             // act on the current filter result with header rows left out; the second delegate
             // keeps the checkboxes in step after the selection changes.
             selectionController = new UiCatalogSelectionController(
+                () => selectionController?.CurrentValues ?? new List<string>(),
+                () => SyncFilteredCheckboxState(),
                 () => currentFilteredItems
                     .Where(item => !item.IsGroupHeader)
                     .Select(item => item.Id)
-                    .ToList(),
-                () => SyncFilteredCheckboxState());
+                    .ToList());
             // The host receives the controller before the first refresh, so it can read or set the
             // selection from the start.
             options?.OnCatalogSelectionControllerBuilt?.Invoke(component, selectionController);
