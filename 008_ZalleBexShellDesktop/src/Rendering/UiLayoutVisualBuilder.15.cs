@@ -206,6 +206,7 @@ internal sealed partial class UiLayoutVisualBuilder
                         sectionContentCache[cacheKey] = builtContent;
                     }
                     contentHost.Content = builtContent;
+                    options?.OnSectionSwitcherSelectionChanged?.Invoke(component, section);
                 }
             };
             headerHost.Items.Add(btn);
@@ -213,6 +214,25 @@ internal sealed partial class UiLayoutVisualBuilder
         suppressCheckedChange = false;
         PlaySectionSwitcherContentTransition(false);
         return new SectionSwitcherVisualParts(headerHost, contentHost);
+
+        // Shows the checked header's section, built once and cached like the Checked handler
+        // does; with animate the content fades in.
+        void PlaySectionSwitcherContentTransition(bool animate)
+        {
+            int checkedIndex = headerHost.Items.OfType<RadioButton>().ToList().FindIndex(header => header.IsChecked == true);
+            int index = checkedIndex >= 0 ? checkedIndex : Math.Max(0, Math.Min(selectedIndex, sections.Count - 1));
+            string cacheKey = ResolveSectionSwitcherContentCacheKey(sections[index], index);
+            if (!sectionContentCache.TryGetValue(cacheKey, out FrameworkElement? content))
+            {
+                content = BuildSectionSwitcherContent(sections[index], options);
+                sectionContentCache[cacheKey] = content;
+            }
+            contentHost.Content = content;
+            if (animate)
+            {
+                contentHost.BeginAnimation(UIElement.OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(0.0, 1.0, TimeSpan.FromMilliseconds(160)));
+            }
+        }
     }
 
     /// <summary>
@@ -317,6 +337,7 @@ internal sealed partial class UiLayoutVisualBuilder
                     }
                     contentHost.Content = builtContent;
                     MoveIndicator(sectionIndex, true);
+                    options?.OnSectionSwitcherSelectionChanged?.Invoke(component, section);
                 }
             };
             Grid.SetColumn(tab, sectionIndex);
@@ -340,6 +361,36 @@ internal sealed partial class UiLayoutVisualBuilder
             Child = tabStrip
         };
         return new SectionSwitcherVisualParts(headerHost, contentHost);
+
+        // Slides the indicator under tab index (or jumps there without animate). The first call
+        // also puts the selected section's content into the empty host.
+        void MoveIndicator(int index, bool animate)
+        {
+            double target = index * tabWidth;
+            if (animate)
+            {
+                indicatorTransform.BeginAnimation(TranslateTransform.XProperty, new System.Windows.Media.Animation.DoubleAnimation(target, TimeSpan.FromMilliseconds(180))
+                {
+                    EasingFunction = new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut }
+                });
+            }
+            else
+            {
+                indicatorTransform.BeginAnimation(TranslateTransform.XProperty, null);
+                indicatorTransform.X = target;
+            }
+
+            if (contentHost.Content is null && index >= 0 && index < sections.Count)
+            {
+                string cacheKey = ResolveSectionSwitcherContentCacheKey(sections[index], index);
+                if (!sectionContentCache.TryGetValue(cacheKey, out FrameworkElement? content))
+                {
+                    content = BuildSectionSwitcherContent(sections[index], options);
+                    sectionContentCache[cacheKey] = content;
+                }
+                contentHost.Content = content;
+            }
+        }
     }
 
     /// <summary>

@@ -523,6 +523,56 @@ internal sealed partial class UiLayoutVisualBuilder
         // or register it.
         options?.OnElementBuilt?.Invoke(component, contentLayout);
         return contentLayout;
+
+        // Shows the active category's rows that match the query, in the header's sort order.
+        // Without keepSelection, or when the selected row is gone, the ID strip is reset.
+        void RefreshCatalogTable(bool keepSelection)
+        {
+            var category = categories.FirstOrDefault(candidate => string.Equals(candidate.Id, selectedCategoryId, StringComparison.OrdinalIgnoreCase))
+                ?? categories.FirstOrDefault();
+            var rows = (category?.Rows ?? Array.Empty<CatalogTableRowDefinition>())
+                .Where(row => UiSearchTextMatcher.Matches(row.SearchText, searchQuery));
+            if (string.Equals(columnState.SortColumn, "name", StringComparison.OrdinalIgnoreCase))
+            {
+                rows = columnState.SortAscending
+                    ? rows.OrderBy(row => row.Name, StringComparer.CurrentCultureIgnoreCase)
+                    : rows.OrderByDescending(row => row.Name, StringComparer.CurrentCultureIgnoreCase);
+            }
+            else if (string.Equals(columnState.SortColumn, "id", StringComparison.OrdinalIgnoreCase))
+            {
+                rows = columnState.SortAscending
+                    ? rows.OrderBy(row => row.CopyValue, StringComparer.OrdinalIgnoreCase)
+                    : rows.OrderByDescending(row => row.CopyValue, StringComparer.OrdinalIgnoreCase);
+            }
+
+            currentRows = rows.ToList();
+            rowList.ItemsSource = currentRows.Select(row => new CatalogTableRowListItem(row)).ToList();
+            rowList.Visibility = currentRows.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
+            emptyHint.Visibility = currentRows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+            if (!keepSelection || selectedRow is null || !currentRows.Contains(selectedRow))
+            {
+                selectedRow = null;
+                selectedIdText.Text = "未选择";
+                copyButton.IsEnabled = false;
+            }
+        }
+
+        // Hands the selected row's ID to the page's copy hook, or to the clipboard without one.
+        void CopySelectedCatalogTableId()
+        {
+            if (string.IsNullOrWhiteSpace(selectedRow?.CopyValue))
+            {
+                return;
+            }
+
+            if (options?.OnCopyTextRequested is { } copyText)
+            {
+                copyText(selectedRow.CopyValue);
+                return;
+            }
+
+            Clipboard.SetText(selectedRow.CopyValue);
+        }
     }
 
     /// <summary>

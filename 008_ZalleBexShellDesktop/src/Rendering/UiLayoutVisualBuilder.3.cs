@@ -236,7 +236,7 @@ namespace ZalleBex.Shell.Desktop.Rendering
                     return;
                 }
 
-                if (checkBox.Tag is not string itemKey || string.IsNullOrWhiteSpace(itemKey))
+                if ((checkBox.Tag as CategoryCheckAddItemDefinition)?.Id is not string itemKey || string.IsNullOrWhiteSpace(itemKey))
                 {
                     return;
                 }
@@ -447,6 +447,103 @@ namespace ZalleBex.Shell.Desktop.Rendering
             // runs.
             options?.OnCatalogSelectionControllerBuilt?.Invoke(component, selectionController);
             EnsureCategoryCheckAddAllCategorySelected();
+
+            // Shows the selected category's rows that match the query, copies the controller's
+            // selection onto the rows, and updates the count and the select-all state.
+            void RefreshCategoryCheckAddItems()
+            {
+                var selectedCategory = categories.FirstOrDefault(category => string.Equals(category.Id, selectedCategoryId, StringComparison.OrdinalIgnoreCase))
+                    ?? categories.FirstOrDefault();
+                suppressItemCheckedChange = true;
+                suppressItemSelectionChanged = true;
+                try
+                {
+                    foreach (var item in categories.SelectMany(category => category.Items))
+                    {
+                        item.SetIsSelected(selectionController?.IsSelected(item.Id) == true, true);
+                    }
+
+                    currentFilteredItems = FilterCategoryCheckAddItems(selectedCategory?.Items, searchQuery, true);
+                    itemList.ItemsSource = currentFilteredItems;
+                    itemList.SelectedItem = null;
+                }
+                finally
+                {
+                    suppressItemCheckedChange = false;
+                    suppressItemSelectionChanged = false;
+                }
+
+                itemList.Visibility = currentFilteredItems.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
+                // The empty hint shares the list's grid cell; it is found there because the row
+                // handlers above run this before the hint's own declaration.
+                if ((itemList.Parent as Panel)?.Children.OfType<FrameworkElement>().FirstOrDefault(child => !ReferenceEquals(child, itemList)) is { } emptyHint)
+                {
+                    emptyHint.Visibility = currentFilteredItems.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+                }
+
+                var selectedItems = categories.SelectMany(category => category.Items).Where(item => item.IsSelectable && item.IsSelected).ToList();
+                if (countTextBlock != null)
+                {
+                    countTextBlock.Text = singleSelection
+                        ? FormatSingleSelectionText(selectedItems.FirstOrDefault())
+                        : FormatCountText(countTextTemplate, selectionController?.CurrentValues.Count ?? 0);
+                }
+
+                var selectAllState = ResolveSelectAllState(currentFilteredItems.Where(item => item.IsSelectable).ToList());
+                suppressSelectAllChange = true;
+                try
+                {
+                    if (selectAllControl is System.Windows.Controls.CheckBox selectAllBox)
+                    {
+                        selectAllBox.IsChecked = selectAllState;
+                    }
+                    else if (selectAllControl is System.Windows.Controls.Primitives.ToggleButton selectAllToggle)
+                    {
+                        selectAllToggle.IsChecked = selectAllState ?? false;
+                    }
+                }
+                finally
+                {
+                    suppressSelectAllChange = false;
+                }
+            }
+
+            // Select-all and clear-all act on the visible selectable rows only.
+            void SetSelectableItemsSelected(bool selected)
+            {
+                if (selectionController == null)
+                {
+                    return;
+                }
+
+                options?.InvokeControlStateChanged(component, SerializeCurrentValue());
+                foreach (var item in currentFilteredItems.Where(item => item.IsSelectable && selectionController.IsSelected(item.Id) != selected))
+                {
+                    selectionController.ToggleInternal(item.Id);
+                }
+
+                RefreshCategoryCheckAddItems();
+            }
+
+            // The selected ids in choice order, joined with commas.
+            string SerializeCurrentValue()
+            {
+                return string.Join(",", selectionController?.CurrentValues ?? new List<string>());
+            }
+
+            // Starts on the first (combined) category and shows its rows.
+            void EnsureCategoryCheckAddAllCategorySelected()
+            {
+                if (categories.Count > 0 && !string.Equals(selectedCategoryId, categories[0].Id, StringComparison.OrdinalIgnoreCase))
+                {
+                    suppressCategorySelectionChanged = true;
+                    selectedCategoryId = categories[0].Id;
+                    categoryList.SelectedIndex = 0;
+                    suppressCategorySelectionChanged = false;
+                }
+
+                RefreshCategoryCheckAddItems();
+            }
 
             // ---------- 外层布局：分类列表在左，项目列表在右 ----------
             var splitGrid = new Grid

@@ -313,6 +313,8 @@ namespace ZalleBex.Shell.Desktop.Rendering
                         Mode = System.Windows.Data.BindingMode.TwoWay,
                         UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.PropertyChanged
                     });
+                // The item rides on Tag, so the check handlers know which row was ticked.
+                selectableCheckBox.SetBinding(WpfFrameworkElement.TagProperty, new System.Windows.Data.Binding());
                 selectableCheckBox.SetBinding(
                     System.Windows.Automation.AutomationProperties.AutomationIdProperty,
                     new System.Windows.Data.Binding(nameof(CategoryCheckAddItemDefinition.Id)));
