@@ -513,6 +513,230 @@ internal sealed partial class UiLayoutVisualBuilder
 
         options?.OnElementBuilt?.Invoke(component, split);
         return split;
+
+        // Shows the selected category's rows that match the query, in the current sort order.
+        // The header's primary metadata column sorts the rows by their metadata values.
+        void RefreshTableItems()
+        {
+            CategoryCheckAddCategoryDefinition? category = categories.FirstOrDefault(candidate => string.Equals(candidate.Id, selectedCategoryId, StringComparison.OrdinalIgnoreCase))
+                ?? categories.FirstOrDefault();
+            string rowSortColumn = string.Equals(sortColumn, "metadataPrimary", StringComparison.OrdinalIgnoreCase) ? "metadata" : sortColumn;
+            ResetListBoxScrollToTop(itemList);
+            currentFilteredItems = ApplyCategoryCheckAddTableSort(
+                FilterCategoryCheckAddItems(category?.Items, searchQuery, string.IsNullOrWhiteSpace(sortColumn)),
+                rowSortColumn,
+                sortAscending);
+            itemList.ItemsSource = currentFilteredItems;
+            itemList.Visibility = currentFilteredItems.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
+            itemEmptyHint.Visibility = currentFilteredItems.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+            UpdateSelectionCountAndSelectAll();
+        }
+
+        // Applies one user choice: single selection replaces the choice, and a full selection
+        // refuses one more item with a warning and puts the check mark back.
+        void SelectTableItem(CategoryCheckAddItemDefinition item, bool selected)
+        {
+            if (selectionController is null || item is null || !item.IsSelectable)
+            {
+                return;
+            }
+
+            if (selected && singleSelection)
+            {
+                selectionController.SelectSingleInternal(item.Id);
+                selectionController.Refresh();
+                return;
+            }
+
+            if (selected && maxSelection.HasValue && !selectionController.IsSelected(item.Id)
+                && selectionController.CurrentValues.Count >= maxSelection.Value)
+            {
+                options?.OnWarningNotificationRequested?.Invoke($"最多选择 {maxSelection.Value} 项。");
+                selectionController.Refresh();
+                return;
+            }
+
+            selectionController.Toggle(item.Id, selected);
+        }
+
+        void HandleTableRowCheckChanged(object sender)
+        {
+            if (!suppressItemCheckedChange && sender is System.Windows.Controls.CheckBox { DataContext: CategoryCheckAddItemDefinition item } rowCheckBox)
+            {
+                SelectTableItem(item, rowCheckBox.IsChecked == true);
+            }
+        }
+
+        // A click on a row outside its check box ticks or unticks it; in single selection it
+        // selects the row.
+        void HandleTableRowMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            if (e.OriginalSource is not DependencyObject source
+                || FindVisualAncestor<System.Windows.Controls.CheckBox>(source) is not null
+                || FindVisualAncestor<System.Windows.Controls.ListBoxItem>(source)?.DataContext is not CategoryCheckAddItemDefinition item
+                || !item.IsSelectable)
+            {
+                return;
+            }
+
+            SelectTableItem(item, singleSelection || !item.IsSelected);
+            e.Handled = true;
+        }
+
+        // The list's own row highlight is dropped; the check marks carry the selection.
+        void HandleTableRowSelectionChanged(SelectionChangedEventArgs e)
+        {
+            if (suppressItemSelectionChanged || itemList.SelectedItem is null)
+            {
+                return;
+            }
+
+            suppressItemSelectionChanged = true;
+            itemList.SelectedItem = null;
+            suppressItemSelectionChanged = false;
+        }
+
+        void HandleCategoryChanged()
+        {
+            if (suppressCategorySelectionChanged || categoryList.SelectedItem is not CategoryCheckAddCategoryListItem category)
+            {
+                return;
+            }
+
+            selectedCategoryId = category.Id;
+            RefreshTableItems();
+        }
+
+        void DisposeSearchDebounceTimer()
+        {
+            searchDebounceTimer?.Stop();
+            searchDebounceTimer = null;
+            pendingSearchQuery = string.Empty;
+        }
+
+        void ApplySearchImmediately(string query)
+        {
+            DisposeSearchDebounceTimer();
+            searchQuery = NormalizeSearchText(query);
+            RefreshTableItems();
+        }
+
+        // Ticks or unticks the visible rows; ticking stops at the selection limit.
+        void HandleSelectAllChanged(bool selected)
+        {
+            if (suppressSelectAllChange || selectionController is null || singleSelection)
+            {
+                return;
+            }
+
+            foreach (CategoryCheckAddItemDefinition item in currentFilteredItems.Where(item => item.IsSelectable && selectionController.IsSelected(item.Id) != selected))
+            {
+                if (selected && maxSelection.HasValue && selectionController.CurrentValues.Count >= maxSelection.Value)
+                {
+                    options?.OnWarningNotificationRequested?.Invoke($"最多选择 {maxSelection.Value} 项。");
+                    break;
+                }
+
+                selectionController.ToggleInternal(item.Id);
+            }
+
+            selectionController.Refresh();
+        }
+
+        IReadOnlyList<string> ResolveAggregateSelectedItemIds()
+        {
+            return selectionController?.CurrentValues.ToList() ?? new List<string>();
+        }
+
+        // Copies the controller's selection onto the rows of every category, then updates the
+        // count text and the select-all state of the visible rows.
+        void UpdateSelectionCountAndSelectAll()
+        {
+            suppressItemCheckedChange = true;
+            try
+            {
+                foreach (CategoryCheckAddItemDefinition item in categories.SelectMany(category => category.Items))
+                {
+                    item.SetIsSelected(selectionController?.IsSelected(item.Id) == true, true);
+                }
+            }
+            finally
+            {
+                suppressItemCheckedChange = false;
+            }
+
+            if (countTextBlock is not null)
+            {
+                countTextBlock.Text = singleSelection
+                    ? FormatSingleSelectionText(uniqueSelectableItems.FirstOrDefault(item => item.IsSelected))
+                    : FormatCountText(countTextTemplate, selectionController?.CurrentValues.Count ?? 0);
+            }
+
+            bool? selectAllState = ResolveSelectAllState(currentFilteredItems.Where(item => item.IsSelectable).ToList());
+            suppressSelectAllChange = true;
+            try
+            {
+                if (selectAllControl is System.Windows.Controls.CheckBox selectAllBox)
+                {
+                    selectAllBox.IsChecked = selectAllState;
+                }
+                else if (selectAllControl is System.Windows.Controls.Primitives.ToggleButton selectAllToggle)
+                {
+                    selectAllToggle.IsChecked = selectAllState ?? false;
+                }
+            }
+            finally
+            {
+                suppressSelectAllChange = false;
+            }
+        }
+
+        // The leading header cell: back to catalog order, and with toggleSelection the visible
+        // rows flip between all ticked and none.
+        void ClearAllSort(bool toggleSelection)
+        {
+            sortColumn = string.Empty;
+            sortAscending = true;
+            refreshSortIndicators?.Invoke(sortColumn, sortAscending);
+            RefreshTableItems();
+            if (toggleSelection)
+            {
+                HandleSelectAllChanged(ResolveSelectAllState(currentFilteredItems.Where(item => item.IsSelectable).ToList()) != true);
+            }
+        }
+
+        // Clicking the sorted column flips the direction; another column sorts ascending. The
+        // further keys name the same column in the catalog's source data and do not change the
+        // order. Hidden columns are not sortable.
+        void ToggleSortByColumn(string column, params string[] sourceKeys)
+        {
+            if ((string.Equals(column, "quality", StringComparison.OrdinalIgnoreCase) && !tableColumns.ShowQualityColumn)
+                || (string.Equals(column, "metadataPrimary", StringComparison.OrdinalIgnoreCase) && !tableColumns.ShowMetadataColumn))
+            {
+                return;
+            }
+
+            if (string.Equals(sortColumn, column, StringComparison.OrdinalIgnoreCase))
+            {
+                sortAscending = !sortAscending;
+            }
+            else
+            {
+                sortColumn = column ?? string.Empty;
+                sortAscending = true;
+            }
+
+            refreshSortIndicators?.Invoke(sortColumn, sortAscending);
+            RefreshTableItems();
+        }
+
+        void InitializeCategoryListToCurrentCategory()
+        {
+            suppressCategorySelectionChanged = true;
+            categoryList.SelectedIndex = categoryItems.FindIndex(item => string.Equals(item.Id, selectedCategoryId, StringComparison.OrdinalIgnoreCase));
+            suppressCategorySelectionChanged = false;
+            RefreshTableItems();
+        }
     }
     /// <summary>
     /// Stacks a centered heading, a 1-pixel divider and the category list in three rows. Only the

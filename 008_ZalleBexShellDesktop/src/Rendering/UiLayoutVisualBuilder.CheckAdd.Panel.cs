@@ -463,6 +463,66 @@ internal sealed partial class UiLayoutVisualBuilder
             // depend on the controller.
             RefreshItemList();
 
+            // Shows the active group's rows (every row without the group split) that match the
+            // query, then brings the check marks, count and select-all up to date.
+            void RefreshItemList()
+            {
+                var activeItems = useGroupSplit
+                    ? categories.FirstOrDefault(category => string.Equals(category.Id, selectedCategoryId, StringComparison.OrdinalIgnoreCase))?.Items
+                    : items;
+                currentFilteredItems = FilterCategoryCheckAddItems(activeItems, searchQuery, true);
+                ResetListBoxScrollToTop(itemList);
+                itemList.ItemsSource = useCompactItemRows
+                    ? BuildCategoryCheckAddItemRows(currentFilteredItems)
+                    : currentFilteredItems;
+                itemList.Visibility = currentFilteredItems.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
+                itemEmptyHint.Visibility = currentFilteredItems.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+                SyncFilteredCheckboxState();
+            }
+
+            // Copies the controller's selection onto every row and refreshes the count and the
+            // select-all state of the visible rows.
+            void SyncFilteredCheckboxState()
+            {
+                suppressItemCheckedChange = true;
+                try
+                {
+                    foreach (var item in categories.SelectMany(category => category.Items).Concat(items))
+                    {
+                        item.SetIsSelected(selectionController?.IsSelected(item.Id) == true, true);
+                    }
+                }
+                finally
+                {
+                    suppressItemCheckedChange = false;
+                }
+
+                if (countTextBlock is not null)
+                {
+                    countTextBlock.Text = singleSelection
+                        ? FormatSingleSelectionText(items.FirstOrDefault(item => item.IsSelectable && item.IsSelected))
+                        : FormatCountText(countTextTemplate, selectionController?.CurrentValues.Count ?? 0);
+                }
+
+                var selectAllState = ResolveSelectAllState(currentFilteredItems.Where(item => item.IsSelectable).ToList());
+                suppressSelectAllChange = true;
+                try
+                {
+                    if (selectAllControl is CheckBox selectAllBox)
+                    {
+                        selectAllBox.IsChecked = selectAllState;
+                    }
+                    else if (selectAllControl is ToggleButton selectAllToggle)
+                    {
+                        selectAllToggle.IsChecked = selectAllState ?? false;
+                    }
+                }
+                finally
+                {
+                    suppressSelectAllChange = false;
+                }
+            }
+
             var contentGrid = new Grid
             {
                 HorizontalAlignment = HorizontalAlignment.Stretch,
