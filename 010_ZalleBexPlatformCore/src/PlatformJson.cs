@@ -1,0 +1,19 @@
+using System.Text.Encodings.Web;
+using System.Text.Json;
+
+namespace ZalleBex.PlatformCore;
+
+/// <summary>
+/// JSON settings shared by the platform's manifests, state files and command results: camelCase
+/// names, case-insensitive reads, readable non-ASCII text.
+/// </summary>
+public static class PlatformJson
+{
+    public static readonly JsonSerializerOptions Options = new JsonSerializerOptions
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        PropertyNameCaseInsensitive = true,
+        Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+        WriteIndented = true
+    };
+}
