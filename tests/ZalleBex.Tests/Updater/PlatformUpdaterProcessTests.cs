@@ -1,0 +1,53 @@
+using System.Diagnostics;
+using System.IO;
+using System.Text.Json;
+using Xunit;
+using ZalleBex.Tests.PlatformCore;
+
+namespace ZalleBex.Tests.Updater;
+
+public sealed class PlatformUpdaterProcessTests
+{
+    /// <summary>
+    /// Runs the built updater the way the README starts it: dotnet PlatformUpdater.dll.
+    /// </summary>
+    private static (int ExitCode, JsonElement Result, JsonElement State) RunUpdater(string installRoot, string bundle, string resultPath)
+    {
+        var updater = Path.Combine(Path.GetDirectoryName(typeof(PlatformUpdaterProcessTests).Assembly.Location)!, "PlatformUpdater.dll");
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardError = true, RedirectStandardOutput = true };
+        foreach (var argument in new[] { updater, "--install-root", installRoot, "--bundle", bundle, "--no-shell-integration", "--no-launch", "--json-output", resultPath })
+        {
+            start.ArgumentList.Add(argument);
+        }
+
+        using var process = Process.Start(start)!;
+        process.StandardOutput.ReadToEnd();
+        process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        var statePath = Path.Combine(installRoot, "user-data", "platform", "platform-update-state.json");
+        return (process.ExitCode,
+            JsonDocument.Parse(File.ReadAllBytes(resultPath)).RootElement,
+            JsonDocument.Parse(File.ReadAllBytes(statePath)).RootElement);
+    }
+
+    [Fact]
+    public void InstallsABundleAndRecordsAFailedOne()
+    {
+        using var releases = new PlatformTestReleases();
+        var root = releases.InstallRoot;
+        var badBundle = Path.Combine(releases.Root, "bad.zip");
+        File.WriteAllText(badBundle, "not a bundle");
+
+        var failed = RunUpdater(root, badBundle, Path.Combine(releases.Root, "failed.json"));
+        Assert.Equal(1, failed.ExitCode);
+        Assert.False(failed.Result.GetProperty("success").GetBoolean());
+        Assert.Equal("InvalidDataException", failed.State.GetProperty("lastFailureCode").GetString());
+
+        var installed = RunUpdater(root, releases.Bundle("host v1", 1), Path.Combine(releases.Root, "installed.json"));
+        Assert.Equal(0, installed.ExitCode);
+        Assert.True(installed.Result.GetProperty("ok").GetBoolean());
+        Assert.Equal(1, installed.Result.GetProperty("releaseSequence").GetInt64());
+        Assert.Equal(string.Empty, installed.State.GetProperty("lastFailureCode").GetString());
+        Assert.True(File.Exists(Path.Combine(root, "platform.current.json")));
+    }
+}
