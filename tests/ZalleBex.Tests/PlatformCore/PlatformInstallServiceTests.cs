@@ -141,4 +141,16 @@ public sealed class PlatformInstallServiceTests
         Assert.Equal(new[] { "platform" }, result.ReusedComponents);
         Assert.Equal(2, Service.ReadCurrentState(root).ReleaseSequence);
     }
+
+    [Fact]
+    public void InstallsABundleCarriedAtTheEndOfAnExecutable()
+    {
+        using var releases = new PlatformTestReleases();
+        var stub = Path.Combine(releases.Root, "installer.exe");
+        File.WriteAllBytes(stub, new byte[] { 0x4d, 0x5a, 1, 2, 3 });
+        var installer = Path.Combine(releases.Root, "installer-with-bundle.exe");
+        ReleaseSigner.BuildBundle(releases.Source("host v1"), installer, "1.1.0", PlatformTestReleases.Release(1), installerStub: stub);
+
+        Assert.Equal(1, Install(releases.InstallRoot, installer, "install").ReleaseSequence);
+    }
 }
