@@ -80,7 +80,8 @@ public sealed class PlatformCommandLine
         var explicitRoot = commandLine?.Get("install-root", string.Empty) ?? string.Empty;
         if (!string.IsNullOrWhiteSpace(explicitRoot))
         {
-            return PlatformInstallLayout.NormalizeInstallRoot(explicitRoot);
+            // A relative root on the command line is taken from the working directory.
+            return PlatformInstallLayout.NormalizeInstallRoot(Path.GetFullPath(Environment.ExpandEnvironmentVariables(explicitRoot.Trim())));
         }
 
         if (!string.IsNullOrWhiteSpace(baseDirectory) && PlatformInstallLayout.IsManagedInstallRoot(baseDirectory))

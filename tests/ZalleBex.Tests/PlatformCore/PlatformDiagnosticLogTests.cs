@@ -6,6 +6,11 @@ using ZalleBex.PlatformCore;
 
 namespace ZalleBex.Tests.PlatformCore;
 
+/// <summary>
+/// The log is process-wide, so this runs apart from tests that may initialize it elsewhere.
+/// </summary>
+[CollectionDefinition(nameof(PlatformDiagnosticLogTests), DisableParallelization = true)]
+[Collection(nameof(PlatformDiagnosticLogTests))]
 public sealed class PlatformDiagnosticLogTests
 {
     [Fact]
