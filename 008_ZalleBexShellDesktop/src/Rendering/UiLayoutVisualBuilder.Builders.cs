@@ -104,7 +104,7 @@ namespace ZalleBex.Shell.Desktop.Rendering
 
         private static IReadOnlyList<CatalogOptionDrawerItem> ResolveCatalogOptionDrawerItems(UiComponentDefinition component)
         {
-            return (component?.Options ?? Array.Empty<UiComponentOptionDefinition>())
+            return (component?.Options ?? new List<UiComponentOptionDefinition>())
                 .Where(option => option is not null)
                 .Select(option => new CatalogOptionDrawerItem
                 {
