@@ -619,9 +619,14 @@ namespace ZalleBex.Shell.Desktop.Rendering
 
         public void ClearSelection()
         {
+            var hadSelection = CurrentValues.Count > 0;
             CurrentValues.Clear();
             // A null delegate makes this a no-op.
             clearSelection?.Invoke();
+            if (hadSelection)
+            {
+                NotifySelectionChanged();
+            }
         }
 
         public bool IsSelected(string id)
