@@ -511,6 +511,28 @@ public partial class MainWindow : HandyControl.Controls.Window
         Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(() => _ = RunIdleRuntimePagePrewarmAsync(cancellationToken)));
     }
 
+    /// <summary>
+    /// Publishes the host's first status, then starts the automatic attach and warm-up cycle,
+    /// unless the product was replaced in the meantime.
+    /// </summary>
+    private async void BeginHostInitialization(DesktopHostInteractionService interactionService)
+    {
+        try
+        {
+            await interactionService.InitializeAsync().ConfigureAwait(true);
+        }
+        catch (Exception exception)
+        {
+            DesktopTraceWriter.Write(nameof(MainWindow), "Host initialization failed: " + exception.Message);
+        }
+
+        if (ReferenceEquals(interactionService, hostInteractionService))
+        {
+            automaticInitializationCoordinator?.Dispose();
+            automaticInitializationCoordinator = new DesktopAutomaticInitializationCoordinator(interactionService);
+        }
+    }
+
     private void ApplyPageHeaderRefreshAvailability(bool available)
     {
         PageHeaderRefreshButton.Visibility = available ? Visibility.Visible : Visibility.Collapsed;

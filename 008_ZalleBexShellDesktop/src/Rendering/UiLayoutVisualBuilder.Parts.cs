@@ -45,7 +45,7 @@ namespace ZalleBex.Shell.Desktop.Rendering
         {
             var icon = new Path
             {
-                Data = ZalleBex.Shell.Desktop.Controls.LucideIconGeometryRegistry.ResolveIcon(iconKey),
+                Data = ShellNavigationIconRegistry.ResolveIcon(iconKey),
                 Stretch = Stretch.Uniform,
                 Width = 14,
                 Height = 14,
