@@ -384,7 +384,7 @@ namespace ZalleBex.Shell.Desktop.Platform
         /// </summary>
         public Task<PlatformAccountApiResult<IReadOnlyList<string>>> GetFavoritesAsync(string accessToken)
         {
-            return SendAsync(
+            return SendAsync<IReadOnlyList<string>>(
                 HttpMethod.Get,
                 "/account/v1/favorites",
                 null,

@@ -579,8 +579,8 @@ namespace ZalleBex.Shell.Desktop.Platform
                 Publish();
                 // session! is non-null because EnsureAccessSessionAsync just returned true while
                 // the gate was held. The device id and fingerprint from the runtime context go
-                // with the claim; no licence gates or expiry are sent.
-                var result = await accountApiClient.ClaimAsync(session!.AccessToken, "product-license-code", code, licenseGates: null, grantExpiresAtUtc: null, deviceId: runtimeContext.DeviceId, fingerprint: runtimeContext.Fingerprint)
+                // with the claim; no product or variant scope is sent.
+                var result = await accountApiClient.ClaimAsync(session!.AccessToken, "product-license-code", code, productId: null, variantId: null, deviceId: runtimeContext.DeviceId, fingerprint: runtimeContext.Fingerprint)
                     .ConfigureAwait(false);
                 // Only a plain not-found failure triggers the second attempt. An invalid session
                 // or any other error code is reported from the first call.
@@ -589,7 +589,7 @@ namespace ZalleBex.Shell.Desktop.Platform
                     && string.Equals(result.ErrorCode, "account.claim_not_found", StringComparison.OrdinalIgnoreCase);
                 if (productCodeNotFound)
                 {
-                    result = await accountApiClient.ClaimAsync(session!.AccessToken, "universal-license-code", code, licenseGates: null, grantExpiresAtUtc: null, deviceId: runtimeContext.DeviceId, fingerprint: runtimeContext.Fingerprint)
+                    result = await accountApiClient.ClaimAsync(session!.AccessToken, "universal-license-code", code, productId: null, variantId: null, deviceId: runtimeContext.DeviceId, fingerprint: runtimeContext.Fingerprint)
                         .ConfigureAwait(false);
                 }
 
