@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -56,7 +57,9 @@ public sealed class PlatformServicesStandIn : IDisposable
         process.OutputDataReceived += (sender, e) => { if (e.Data != null) output.Enqueue(e.Data); };
         process.BeginOutputReadLine();
         WaitFor(line => line.Contains("listening on", StringComparison.Ordinal));
-        Certificate = X509Certificate2.CreateFromPemFile(Path.Combine(Root, "data", "dev-cert.pem"));
+        string pem = File.ReadAllText(Path.Combine(Root, "data", "dev-cert.pem"));
+        PemFields fields = PemEncoding.Find(pem);
+        Certificate = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(pem[fields.Base64Data]));
     }
 
     public string Root { get; }
