@@ -57,6 +57,11 @@ public sealed class PlatformServicesStandIn : IDisposable
         process.OutputDataReceived += (sender, e) => { if (e.Data != null) output.Enqueue(e.Data); };
         process.BeginOutputReadLine();
         WaitFor(line => line.Contains("listening on", StringComparison.Ordinal));
+        using (HttpClient probe = new HttpClient())
+        {
+            // The stand-in prints its addresses just before it starts listening.
+            WaitUntil(() => probe.GetAsync(HttpBase + "/public/catalog.latest.json").ContinueWith(task => task.IsCompletedSuccessfully).Result);
+        }
         string pem = File.ReadAllText(Path.Combine(Root, "data", "dev-cert.pem"));
         PemFields fields = PemEncoding.Find(pem);
         Certificate = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(pem[fields.Base64Data]));
@@ -115,20 +120,24 @@ public sealed class PlatformServicesStandIn : IDisposable
 
     private string WaitFor(Func<string, bool> match)
     {
+        string line = null;
+        WaitUntil(() => (line = output.FirstOrDefault(match)) != null);
+        return line;
+    }
+
+    private void WaitUntil(Func<bool> condition)
+    {
         DateTime deadline = DateTime.UtcNow.AddSeconds(60);
-        while (DateTime.UtcNow < deadline)
+        while (!condition())
         {
-            string line = output.FirstOrDefault(match);
-            if (line != null)
+            Assert.False(process.HasExited, "The platform services stand-in exited.");
+            if (DateTime.UtcNow > deadline)
             {
-                return line;
+                throw new TimeoutException("The platform services stand-in did not answer in time.");
             }
 
-            Assert.False(process.HasExited, "The platform services stand-in exited.");
             Thread.Sleep(50);
         }
-
-        throw new TimeoutException("The platform services stand-in did not answer in time.");
     }
 
     private static int FreePort()

@@ -92,8 +92,8 @@ public sealed class PlatformUpdateTests
         {
             Publish(releases, "host v1", 1);
             await coordinator.CheckAndPrepareAsync(true);
-            Assert.Equal(PlatformUpdateStage.UpToDate, coordinator.Current.Stage);
             Assert.Equal("当前已是最新版本", coordinator.Current.Message);
+            Assert.Equal(PlatformUpdateStage.UpToDate, coordinator.Current.Stage);
             Assert.Null(coordinator.Current.PreparedUpdate);
             Assert.True(coordinator.CanOpenProducts);
 
