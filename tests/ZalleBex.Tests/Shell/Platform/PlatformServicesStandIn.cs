@@ -54,17 +54,26 @@ public sealed class PlatformServicesStandIn : IDisposable
         }
 
         process = Process.Start(start)!;
-        process.OutputDataReceived += (sender, e) => { if (e.Data != null) output.Enqueue(e.Data); };
-        process.BeginOutputReadLine();
-        WaitFor(line => line.Contains("listening on", StringComparison.Ordinal));
-        using (HttpClient probe = new HttpClient())
+        try
         {
-            // The stand-in prints its addresses just before it starts listening.
-            WaitUntil(() => probe.GetAsync(HttpBase + "/public/catalog.latest.json").ContinueWith(task => task.IsCompletedSuccessfully).Result);
+            process.OutputDataReceived += (sender, e) => { if (e.Data != null) output.Enqueue(e.Data); };
+            process.BeginOutputReadLine();
+            WaitFor(line => line.Contains("listening on", StringComparison.Ordinal));
+            using (HttpClient probe = new HttpClient())
+            {
+                // The stand-in prints its addresses just before it starts listening.
+                WaitUntil(() => probe.GetAsync(HttpBase + "/public/catalog.latest.json").ContinueWith(task => task.IsCompletedSuccessfully).Result);
+            }
+
+            string pem = File.ReadAllText(Path.Combine(Root, "data", "dev-cert.pem"));
+            PemFields fields = PemEncoding.Find(pem);
+            Certificate = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(pem[fields.Base64Data]));
         }
-        string pem = File.ReadAllText(Path.Combine(Root, "data", "dev-cert.pem"));
-        PemFields fields = PemEncoding.Find(pem);
-        Certificate = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(pem[fields.Base64Data]));
+        catch
+        {
+            Dispose();
+            throw;
+        }
     }
 
     public string Root { get; }
