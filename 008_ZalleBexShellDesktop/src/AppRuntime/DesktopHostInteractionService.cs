@@ -109,7 +109,7 @@ internal sealed class DesktopHostInteractionService : IDisposable
         this.statusStore = statusStore ?? throw new ArgumentNullException(nameof(statusStore));
         // When no mode is passed, it is resolved once here and drives whether raw exception text
         // reaches users in warm-up failures.
-        this.diagnosticsMode = diagnosticsMode ?? DesktopRuntimeDiagnosticsMode.Resolve();
+        this.diagnosticsMode = diagnosticsMode ?? DesktopRuntimeDiagnosticsMode.Resolve(this.runtimeContext.Product);
         this.gate = new SemaphoreSlim(1, 1);
         this.lifetimeCancellation = new CancellationTokenSource();
         this.hasAttached = false;

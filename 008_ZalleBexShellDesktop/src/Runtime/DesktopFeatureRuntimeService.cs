@@ -1746,7 +1746,7 @@ internal sealed class DesktopFeatureRuntimeService : IDisposable
     /// The transport error code takes precedence over the dispatch error code; empty means neither
     /// is set.
     /// </summary>
-    private static string ResolveHostErrorCode(HostResponseDto? response)
+    internal static string ResolveHostErrorCode(HostResponseDto? response)
     {
         var responseErrorCode = response?.Error?.Code ?? string.Empty;
         if (!string.IsNullOrWhiteSpace(responseErrorCode))

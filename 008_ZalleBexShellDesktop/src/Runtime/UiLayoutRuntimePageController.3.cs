@@ -29,8 +29,6 @@ using ZalleBex.Contracts.Products;
 using ZalleBex.HostClient;
 using ZalleBex.PlatformCore;
 using ZalleBex.Shell.Desktop.Binding;
-using ZalleBex.Shell.Desktop.Feature;
-using ZalleBex.Shell.Desktop.Modules;
 using Button = System.Windows.Controls.Button;
 using ComboBox = System.Windows.Controls.ComboBox;
 using ComboBoxItem = System.Windows.Controls.ComboBoxItem;

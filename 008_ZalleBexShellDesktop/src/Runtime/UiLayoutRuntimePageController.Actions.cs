@@ -81,7 +81,7 @@ internal sealed partial class UiLayoutRuntimePageController
                 {
                     if (!runtimeService.CanExecuteFeatureNow(
                             effectiveFeatureId,
-                            showBlockedPrompt: true))
+                            notifyUser: true))
                     {
                         return;
                     }
@@ -279,7 +279,7 @@ internal sealed partial class UiLayoutRuntimePageController
 
         if (!runtimeService.CanExecuteFeatureNow(
                 effectiveFeatureId,
-                showBlockedPrompt: true))
+                notifyUser: true))
         {
             return false;
         }

@@ -189,8 +189,7 @@ internal sealed partial class UiLayoutRuntimePageController
 
         var group = await runtimeService.LoadDynamicCatalogGroupAsync(
                 catalogId,
-                bypassDynamicCatalogCache,
-                allowRuntimeActionRetry: false)
+                bypassDynamicCatalogCache)
             .ConfigureAwait(true);
         cancellationToken.ThrowIfCancellationRequested();
         // A null group from the host counts as a failed load, and preview records are used only
