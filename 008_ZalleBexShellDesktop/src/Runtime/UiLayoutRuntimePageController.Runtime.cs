@@ -977,7 +977,7 @@ internal sealed partial class UiLayoutRuntimePageController
 
     private string ResolveCatalogOptionDrawerDisplayText(UiComponentDefinition component, string value)
     {
-        var option = (component?.Options ?? Array.Empty<UiComponentOptionDefinition>())
+        var option = (component?.Options ?? new List<UiComponentOptionDefinition>())
             .FirstOrDefault(candidate => string.Equals(candidate?.Id, value, StringComparison.OrdinalIgnoreCase));
         return FirstNonEmpty(option?.Text, value, component?.Placeholder, "请选择");
     }
