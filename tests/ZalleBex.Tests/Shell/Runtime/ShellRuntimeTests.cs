@@ -130,7 +130,8 @@ public sealed class ShellRuntimeTests
 
         HostDynamicCatalogGroupDto group = await runtime.Features.LoadDynamicCatalogGroupAsync("inventory");
         HostDynamicCatalogItemDto item = await runtime.Features.ResolveDynamicCatalogItemAsync("inventory", "potion", string.Empty, string.Empty);
-        runtime.Product.StopGame();
+        // From here on every host request fails, so only cached answers come back.
+        runtime.Context.Client.Dispose();
         HostDynamicCatalogGroupDto cachedGroup = await runtime.Features.LoadDynamicCatalogGroupAsync("inventory");
         HostDynamicCatalogItemDto cachedItem = await runtime.Features.ResolveDynamicCatalogItemAsync("inventory", "potion", string.Empty, string.Empty);
         runtime.Features.InvalidateDynamicCatalogCache("inventory");
@@ -140,7 +141,7 @@ public sealed class ShellRuntimeTests
         Assert.Equal(new[] { "sword", "potion" }, cachedGroup.Items.Select(entry => entry.Key));
         Assert.Equal("inventory.count", Assert.Single(cachedItem.EditorRows).FeatureId);
         Assert.Null(runtime.Features.GetCachedDynamicCatalogGroup("inventory"));
-        Assert.Null(await runtime.Features.LoadDynamicCatalogGroupAsync("inventory"));
+        await Assert.ThrowsAsync<ObjectDisposedException>(() => runtime.Features.LoadDynamicCatalogGroupAsync("inventory"));
     }
 
     /// <summary>
