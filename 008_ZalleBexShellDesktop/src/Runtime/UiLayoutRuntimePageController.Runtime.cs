@@ -181,7 +181,10 @@ internal sealed partial class UiLayoutRuntimePageController
         }
 
         ResetBuilderState(buildScope);
-        SynchronizeWorkspaceAuthoredLayout(buildScope, workspaceEditorRenderMode);
+        // A whole-page build regenerates both workspace panes.
+        SynchronizeWorkspaceAuthoredLayout(
+            buildScope == UiLayoutRuntimeBuildScope.AllComponents ? UiLayoutRuntimeBuildScope.Full : buildScope,
+            workspaceEditorRenderMode);
     }
 
     /// <summary>
