@@ -148,6 +148,8 @@ internal sealed partial class UiLayoutRuntimePageController
         options.OnSectionSwitcherSelectionChanged = HandleSectionSwitcherSelectionChanged;
         options.ResolveSelectOptions = component => bindingCatalog.ResolveSelectOptions(component, ResolveEffectiveFeatureId(component));
         options.OnWindowRightDrawerRequested = request => WindowRightDrawerRequested?.Invoke(request);
+        options.ResolveEquipmentEditorState = ResolveEquipmentEditorState;
+        options.OnEquipmentAffixCommandAsync = ExecuteEquipmentAffixCommandAsync;
         options.OnLockedInteraction = message => notificationService?.ShowWarning(message);
         options.OnWarningNotificationRequested = message => notificationService?.ShowWarning(message);
         return options;
@@ -1292,6 +1294,166 @@ internal sealed partial class UiLayoutRuntimePageController
         }
 
         return true;
+    }
+
+    /// <summary>
+    /// The selected equipment's affix groups with their saved rows, and for each group the options
+    /// of the option catalog that fit the item's slot and the group's categories.
+    /// </summary>
+    private EquipmentEditorState ResolveEquipmentEditorState(UiComponentDefinition? component)
+    {
+        var catalogId = ResolveWorkspaceCatalogId();
+        var dynamicCatalog = string.IsNullOrWhiteSpace(catalogId) ? null : bindingCatalog.FindDynamicCatalog(catalogId);
+        workspaceStatesByCatalogId.TryGetValue(catalogId, out var state);
+        var record = state?.SelectedResolvedRecord ?? state?.SelectedSummaryRecord;
+        if (dynamicCatalog is null || record is null)
+        {
+            return new EquipmentEditorState { CatalogId = catalogId, StatusMessage = $"请选择左侧{ResolveWorkspaceEntityLabel(dynamicCatalog)}" };
+        }
+
+        var slotOptions = FilterEquipmentOptionCatalogForSlot(LoadEquipmentOptionCatalog(dynamicCatalog), record);
+        return new EquipmentEditorState
+        {
+            CatalogId = catalogId,
+            SelectionKey = FirstNonEmpty(record.LocatorToken, record.IdentityKey, record.Key),
+            EntityName = FormatWorkspaceSelectedTitle(record, record.Name),
+            StatusMessage = state!.SelectionStatusMessage,
+            AffixGroups = ResolveEquipmentAffixGroupDefinitions(dynamicCatalog, record.TypeKey)
+                .Select(group => new EquipmentEditorAffixGroupState
+                {
+                    Key = group.Key,
+                    Label = group.Label,
+                    AddLimit = group.AddLimit,
+                    Rows = ParseAffixRows(ReadRecordInput(record, group.JsonInputId))
+                        .Select(row => new EquipmentEditorAffixRowState { OptionId = row.OptionId, DisplayName = row.DisplayName, Value = row.FixedValue * row.Scale })
+                        .ToList(),
+                    LoadOptions = () => slotOptions
+                        .Where(item => group.AllowedCategoryGroups.Count == 0 || group.AllowedCategoryGroups.Contains(item.CategoryGroup, StringComparer.OrdinalIgnoreCase))
+                        .Select(item => new CatalogOptionDrawerItem
+                        {
+                            Value = item.OptionId,
+                            Text = item.Name,
+                            Category = item.Category,
+                            CategoryKey = item.CategoryKey,
+                            Description = item.EffectText,
+                            Detail = item.Detail,
+                            SearchText = item.SearchText
+                        })
+                        .ToList()
+                })
+                .ToList()
+        };
+    }
+
+    /// <summary>
+    /// Adds, changes or deletes one affix row of the selected equipment and applies the group's
+    /// rows through the feature whose editor row holds the group's JSON input. On success the
+    /// record keeps the new rows and the workbench is redrawn from them.
+    /// </summary>
+    private async Task<EquipmentAffixCommandResult> ExecuteEquipmentAffixCommandAsync(EquipmentAffixCommandRequest request)
+    {
+        var catalogId = FirstNonEmpty(request?.CatalogId, ResolveWorkspaceCatalogId());
+        var dynamicCatalog = bindingCatalog.FindDynamicCatalog(catalogId);
+        workspaceStatesByCatalogId.TryGetValue(catalogId, out var state);
+        var record = state?.SelectedResolvedRecord ?? state?.SelectedSummaryRecord;
+        var group = record is null || dynamicCatalog is null
+            ? null
+            : ResolveEquipmentAffixGroupDefinitions(dynamicCatalog, record.TypeKey)
+                .FirstOrDefault(candidate => string.Equals(candidate.Key, request?.GroupKey, StringComparison.OrdinalIgnoreCase));
+        if (request is null || group is null)
+        {
+            return new EquipmentAffixCommandResult { Message = "对象已失效，请重新读取并选择。" };
+        }
+
+        var rows = ParseAffixRows(ReadRecordInput(record!, group.JsonInputId)).ToList();
+        var option = LoadEquipmentOptionCatalog(dynamicCatalog!)
+            .FirstOrDefault(item => string.Equals(item.OptionId, request.OptionId, StringComparison.OrdinalIgnoreCase));
+        var hasRow = request.RowIndex >= 0 && request.RowIndex < rows.Count;
+        switch ((request.Command ?? string.Empty).Trim().ToLowerInvariant())
+        {
+            case "add":
+                if (group.AddLimit.HasValue && rows.Count >= group.AddLimit.Value)
+                {
+                    return new EquipmentAffixCommandResult { Message = $"{group.Label}最多 {group.AddLimit.Value.ToString(CultureInfo.InvariantCulture)} 条。" };
+                }
+
+                rows.Add(CreateEquipmentAffixRow(option, request.OptionId, request.Value, null));
+                break;
+            case "update" when hasRow:
+                rows[request.RowIndex] = CreateEquipmentAffixRow(option, FirstNonEmpty(request.OptionId, rows[request.RowIndex].OptionId), request.Value, rows[request.RowIndex]);
+                break;
+            case "delete" when hasRow:
+                rows.RemoveAt(request.RowIndex);
+                break;
+            default:
+                return new EquipmentAffixCommandResult { Message = "无效的词条操作。" };
+        }
+
+        var featureId = FirstNonEmpty(
+            record!.EditorRows?.FirstOrDefault(row => row?.Fields?.Any(field => string.Equals(field?.InputId, group.JsonInputId, StringComparison.OrdinalIgnoreCase)) == true)?.FeatureId,
+            dynamicCatalog!.EditorRows?.FirstOrDefault(row => row?.Fields?.Any(field => string.Equals(field?.InputId, group.JsonInputId, StringComparison.OrdinalIgnoreCase)) == true)?.FeatureId);
+        var inputs = new HostArgumentMap
+        {
+            [group.JsonInputId] = JsonSerializer.Serialize(rows.Select(row => new Dictionary<string, object>
+            {
+                ["optionIndex"] = row.OptionIndex,
+                ["optionObject"] = row.OptionObject,
+                ["optionId"] = row.OptionId,
+                ["displayName"] = row.DisplayName,
+                ["fixedValue"] = row.FixedValue,
+                ["scale"] = row.Scale,
+                ["bonusType"] = row.BonusType,
+                ["precision"] = row.Precision
+            }))
+        };
+        ApplyDerivedWorkspaceInputs(inputs);
+        if (!runtimeService.CanExecuteFeatureNow(featureId, notifyUser: true))
+        {
+            return new EquipmentAffixCommandResult();
+        }
+
+        var response = await runtimeService.ExecuteApplyAsync(featureId, inputs, PrepareWorkspaceSelectedRecordForExecution(featureId, record)).ConfigureAwait(true);
+        if (!WasExecutionSuccessful(response))
+        {
+            if (IsSelectedRecordStaleResponse(response))
+            {
+                await RefreshCurrentWorkspaceSelectionAsync().ConfigureAwait(true);
+            }
+
+            return new EquipmentAffixCommandResult { Message = runtimeService.ResolveExecutionFailureMessage(featureId, response) };
+        }
+
+        var registration = WorkspaceActionScopeRegistration.FromRecord(catalogId, record);
+        state!.UpdateRecordInputValues(registration.ItemKey, registration.IdentityKey, registration.LocatorToken, inputs);
+        runtimeService.UpdateDynamicCatalogItemCache(catalogId, registration.ItemKey, registration.LocatorToken, registration.IdentityKey, inputs);
+        return new EquipmentAffixCommandResult { Success = true, State = ResolveEquipmentEditorState(null) };
+    }
+
+    /// <summary>
+    /// The row keeps the option's scale and precision, so the value entered in display units is
+    /// stored as the raw value.
+    /// </summary>
+    private static EquipmentAffixRow CreateEquipmentAffixRow(EquipmentOptionCatalogItem? option, string optionId, double value, EquipmentAffixRow? previous)
+    {
+        var scale = option?.Scale ?? previous?.Scale ?? 1;
+        return new EquipmentAffixRow
+        {
+            OptionIndex = previous?.OptionIndex ?? 0,
+            OptionObject = previous?.OptionObject ?? string.Empty,
+            OptionId = optionId ?? string.Empty,
+            DisplayName = FirstNonEmpty(option?.Name, previous?.DisplayName, optionId),
+            FixedValue = value / (scale == 0 ? 1 : scale),
+            Scale = scale,
+            BonusType = option?.BonusType ?? previous?.BonusType ?? 0,
+            Precision = option?.Precision ?? previous?.Precision ?? 0
+        };
+    }
+
+    private static string ReadRecordInput(HostDynamicCatalogItemDto record, string inputId)
+    {
+        return !string.IsNullOrWhiteSpace(inputId) && record?.InputValues is not null && record.InputValues.TryGetValue(inputId, out var value)
+            ? UiComponentBindingCatalog.FormatBindingValue(value)
+            : string.Empty;
     }
 
     private static string FirstNonEmpty(params string?[] values)
