@@ -137,12 +137,12 @@ public                 partial class MainWindow : global::HandyControl.Controls.
                 licenseManager.Current);
         }
 
-        // Universal claims pass no claim id, so issuance is not tied to this claim; product claims
-        // pass their own id.
+        // Universal claims pass no licence id, so issuance is not tied to this claim; product
+        // claims pass the licence the code was bound to.
         PlatformOperationResult applyResult =
             await platformDataCoordinator.IssueAccountProductTicketAsync(
                 licenseManager,
-                claimResult.Value.IsUniversal ? null : claim.ClaimId).ConfigureAwait(true);
+                claimResult.Value.IsUniversal ? null : claim.SourceLicenseId).ConfigureAwait(true);
         // By now the code is already bound to the account, so the message points the user to
         // rechecking entitlements rather than re-entering the code.
         if (!applyResult.Success)
@@ -245,7 +245,7 @@ public                 partial class MainWindow : global::HandyControl.Controls.
                 PlatformOperationResult authorizationResult =
                     await platformDataCoordinator.IssueAccountProductTicketAsync(
                         this.licenseManager,
-                        claimId: null).ConfigureAwait(true);
+                        preferredLicenseId: null).ConfigureAwait(true);
                 if (authorizationResult.Success)
                 {
                     this.appliedLicenseSnapshot = this.licenseManager.Current;
@@ -272,14 +272,10 @@ public                 partial class MainWindow : global::HandyControl.Controls.
             this.updateHasUnread = this.updateService.AutomaticCheckEnabled && this.updateService.HasUnseenLastUpdate();
             this.announcementService = new DesktopAnnouncementService(
                 this.currentProduct,
-                "announcements",
-                includeBuiltInFallback: true,
-                notifyForNewNotices: true);
+                "announcements");
             this.activationGuideService = new DesktopAnnouncementService(
                 this.currentProduct,
-                "activation-guide",
-                includeBuiltInFallback: true,
-                notifyForNewNotices: true);
+                "activation-guide");
             this.activatedSupportService = new DesktopActivatedSupportService(this.currentProduct);
             this.contactService = new DesktopContactService(this.currentProduct);
             this.donationService = new DesktopDonationService(this.currentProduct);

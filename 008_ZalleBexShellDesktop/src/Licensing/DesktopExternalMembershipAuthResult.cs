@@ -29,6 +29,6 @@ namespace ZalleBex.Shell.Desktop.Licensing
         /// <summary>
         /// Failures never carry a server time, so ServerTimeUtc is set only on success.
         /// </summary>
-        public static DesktopExternalMembershipAuthResult Failed(string message, string codeOrStatus, bool shouldClearAuthorization) { return new DesktopExternalMembershipAuthResult(false, false, null, message, codeOrStatus, shouldClearAuthorization, null); }
+        public static DesktopExternalMembershipAuthResult Failed(string message, string codeOrStatus = "", bool shouldClearAuthorization = false) { return new DesktopExternalMembershipAuthResult(false, false, null, message, codeOrStatus, shouldClearAuthorization, null); }
     }
 }

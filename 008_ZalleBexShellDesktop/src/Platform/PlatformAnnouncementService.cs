@@ -88,12 +88,10 @@ internal sealed class PlatformAnnouncementService
     {
         try
         {
-            // showPrompts is false because these loads only feed the merged list.
             var service = new DesktopAnnouncementService(
                 source.Product,
                 "announcements",
-                source.IncludeGlobalAnnouncements,
-                showPrompts: false);
+                source.IncludeGlobalAnnouncements);
 
             var result = await service.LoadAsync().ConfigureAwait(false);
             if (!result.Success)

@@ -36,7 +36,7 @@ internal sealed class DesktopUpdateService
     /// </summary>
     private readonly DesktopUpdateSettingsStore settingsStore;
     /// <summary>
-    /// Used with forceRefresh on every check, so a manual or automatic check always asks for fresh
+    /// Asked on every check (it always revalidates), so a manual or automatic check always asks for fresh
     /// remote text rather than accepting an earlier copy as is.
     /// </summary>
     private readonly DesktopRemoteTextCache textCache;
@@ -257,7 +257,7 @@ internal sealed class DesktopUpdateService
 
         // The URL is normalized first, so a configured value without a scheme is fetched over
         // https.
-        var result = await textCache.GetStringAsync(NormalizeUrl(manifestUrl), allowNetwork: true, forceRefresh: true)
+        var result = await textCache.GetStringAsync(NormalizeUrl(manifestUrl))
             .ConfigureAwait(false);
         // When the download fails, the built-in description is used only if it actually carries
         // release data; otherwise the check fails instead of silently reporting that the product
