@@ -11,8 +11,8 @@ using System.Threading.Tasks;
 using ZalleBex.Shell.Desktop.Announcements;
 using ZalleBex.Shell.Desktop.Contact;
 using ZalleBex.Shell.Desktop.Donation;
-using ZalleBex.Shell.Desktop.GameLibrary;
 using ZalleBex.Shell.Desktop.Licensing;
+using ZalleBex.Shell.Desktop.Platform;
 
 namespace ZalleBex.Shell.Desktop.AppRuntime
 {
@@ -23,7 +23,7 @@ namespace ZalleBex.Shell.Desktop.AppRuntime
         private readonly DesktopActivatedSupportService activatedSupportService;
         private readonly DesktopContactService contactService;
         private readonly DesktopDonationService donationService;
-        private readonly Func<Task<IReadOnlyList<PublicCatalogLink>>> loadPurchaseLinks;
+        private readonly Func<Task<PlatformPurchaseLinks>> loadPurchaseLinks;
         private readonly Dictionary<string, Task> loads = new Dictionary<string, Task>(StringComparer.Ordinal);
         private readonly object syncRoot = new object();
 
@@ -33,7 +33,7 @@ namespace ZalleBex.Shell.Desktop.AppRuntime
             DesktopActivatedSupportService activatedSupportService,
             DesktopContactService contactService,
             DesktopDonationService donationService,
-            Func<Task<IReadOnlyList<PublicCatalogLink>>> loadPurchaseLinks)
+            Func<Task<PlatformPurchaseLinks>> loadPurchaseLinks)
         {
             this.announcementService = announcementService ?? throw new ArgumentNullException(nameof(announcementService));
             this.activationGuideService = activationGuideService ?? throw new ArgumentNullException(nameof(activationGuideService));
@@ -67,10 +67,10 @@ namespace ZalleBex.Shell.Desktop.AppRuntime
 
         public Task<DesktopDonationResult> GetDonationAsync(bool refresh = false) => Get("donation", donationService.LoadAsync, refresh);
 
-        public Task<IReadOnlyList<PublicCatalogLink>> GetPurchaseLinksAsync(bool refresh = false)
+        public Task<PlatformPurchaseLinks> GetPurchaseLinksAsync(bool refresh = false)
         {
             return loadPurchaseLinks == null
-                ? Task.FromResult<IReadOnlyList<PublicCatalogLink>>(Array.Empty<PublicCatalogLink>())
+                ? Task.FromResult(PlatformPurchaseLinks.Empty)
                 : Get("purchase-links", loadPurchaseLinks, refresh);
         }
 

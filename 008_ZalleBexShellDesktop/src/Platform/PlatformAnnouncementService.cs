@@ -88,10 +88,12 @@ internal sealed class PlatformAnnouncementService
     {
         try
         {
+            // showPrompts is false because these loads only feed the merged list.
             var service = new DesktopAnnouncementService(
                 source.Product,
                 "announcements",
-                source.IncludeGlobalAnnouncements);
+                source.IncludeGlobalAnnouncements,
+                showPrompts: false);
 
             var result = await service.LoadAsync().ConfigureAwait(false);
             if (!result.Success)
