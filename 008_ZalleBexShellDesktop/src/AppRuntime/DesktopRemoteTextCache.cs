@@ -234,7 +234,7 @@ namespace ZalleBex.Shell.Desktop.AppRuntime
             try
             {
                 RemoteTextMetadata metadata = JsonSerializer.Deserialize<RemoteTextMetadata>(
-                    File.ReadAllText(metadataPath));
+                    File.ReadAllText(metadataPath), new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase });
                 // A null result, or a stored record for a different URL such as one sharing the
                 // same 16-character key, is ignored in favour of the fallback.
                 if (!string.Equals(metadata?.Url, normalizedUrl, StringComparison.OrdinalIgnoreCase))
