@@ -21,6 +21,8 @@ using ZalleBex.Contracts.Products;
 
 namespace ZalleBex.Shell.Desktop.Rendering;
 
+using Binding = System.Windows.Data.Binding;
+
 internal sealed partial class UiLayoutVisualBuilder
 {
     /// <summary>
@@ -114,7 +116,7 @@ internal sealed partial class UiLayoutVisualBuilder
     /// content host separately, so callers can place them independently, and it picks the segmented
     /// or the tab style from AdditionalData.
     /// </summary>
-    private SectionSwitcherVisualParts? BuildSectionSwitcherParts(UiComponentDefinition? component, UiLayoutVisualBuilderOptions options, double contentTopMargin)
+    private SectionSwitcherVisualParts? BuildSectionSwitcherParts(UiComponentDefinition? component, UiLayoutVisualBuilderOptions options, double contentTopMargin = 0)
     {
         // Null children are removed before any index is computed, so header positions, selected
         // indexes and cache fallback keys all count only real sections.
@@ -204,6 +206,7 @@ internal sealed partial class UiLayoutVisualBuilder
                         sectionContentCache[cacheKey] = builtContent;
                     }
                     contentHost.Content = builtContent;
+                    options?.OnSectionSwitcherSelectionChanged?.Invoke(component, section);
                 }
             };
             headerHost.Items.Add(btn);
@@ -211,6 +214,25 @@ internal sealed partial class UiLayoutVisualBuilder
         suppressCheckedChange = false;
         PlaySectionSwitcherContentTransition(false);
         return new SectionSwitcherVisualParts(headerHost, contentHost);
+
+        // Shows the checked header's section, built once and cached like the Checked handler
+        // does; with animate the content fades in.
+        void PlaySectionSwitcherContentTransition(bool animate)
+        {
+            int checkedIndex = headerHost.Items.OfType<RadioButton>().ToList().FindIndex(header => header.IsChecked == true);
+            int index = checkedIndex >= 0 ? checkedIndex : Math.Max(0, Math.Min(selectedIndex, sections.Count - 1));
+            string cacheKey = ResolveSectionSwitcherContentCacheKey(sections[index], index);
+            if (!sectionContentCache.TryGetValue(cacheKey, out FrameworkElement? content))
+            {
+                content = BuildSectionSwitcherContent(sections[index], options);
+                sectionContentCache[cacheKey] = content;
+            }
+            contentHost.Content = content;
+            if (animate)
+            {
+                contentHost.BeginAnimation(UIElement.OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(0.0, 1.0, TimeSpan.FromMilliseconds(160)));
+            }
+        }
     }
 
     /// <summary>
@@ -315,6 +337,7 @@ internal sealed partial class UiLayoutVisualBuilder
                     }
                     contentHost.Content = builtContent;
                     MoveIndicator(sectionIndex, true);
+                    options?.OnSectionSwitcherSelectionChanged?.Invoke(component, section);
                 }
             };
             Grid.SetColumn(tab, sectionIndex);
@@ -338,6 +361,36 @@ internal sealed partial class UiLayoutVisualBuilder
             Child = tabStrip
         };
         return new SectionSwitcherVisualParts(headerHost, contentHost);
+
+        // Slides the indicator under tab index (or jumps there without animate). The first call
+        // also puts the selected section's content into the empty host.
+        void MoveIndicator(int index, bool animate)
+        {
+            double target = index * tabWidth;
+            if (animate)
+            {
+                indicatorTransform.BeginAnimation(TranslateTransform.XProperty, new System.Windows.Media.Animation.DoubleAnimation(target, TimeSpan.FromMilliseconds(180))
+                {
+                    EasingFunction = new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut }
+                });
+            }
+            else
+            {
+                indicatorTransform.BeginAnimation(TranslateTransform.XProperty, null);
+                indicatorTransform.X = target;
+            }
+
+            if (contentHost.Content is null && index >= 0 && index < sections.Count)
+            {
+                string cacheKey = ResolveSectionSwitcherContentCacheKey(sections[index], index);
+                if (!sectionContentCache.TryGetValue(cacheKey, out FrameworkElement? content))
+                {
+                    content = BuildSectionSwitcherContent(sections[index], options);
+                    sectionContentCache[cacheKey] = content;
+                }
+                contentHost.Content = content;
+            }
+        }
     }
 
     /// <summary>
@@ -467,14 +520,14 @@ internal sealed partial class UiLayoutVisualBuilder
         {
             // A non-container section is built with viewport-fill options so that it can take the
             // full height of the content host.
-            return BuildNode(section, CloneOptionsWithViewportFill(options), hideIfEmpty: false);
+            return BuildNode(section, CloneOptionsWithViewportFill(options), isRoot: false);
         }
         childDefinitions = (section.Children ?? new List<UiComponentDefinition>()).Where((UiComponentDefinition child) => child != null).ToList();
         // A lone child of a fill type skips the wrapping stack and scroll viewer, so it can size
         // itself to the viewport and handle its own scrolling.
         if (childDefinitions.Count == 1 && IsSectionSwitcherViewportFillChild(childDefinitions[0]))
         {
-            return BuildNode(childDefinitions[0], CloneOptionsWithViewportFill(options), hideIfEmpty: false);
+            return BuildNode(childDefinitions[0], CloneOptionsWithViewportFill(options), isRoot: false);
         }
         stack = new StackPanel
         {
@@ -488,7 +541,7 @@ internal sealed partial class UiLayoutVisualBuilder
             immediateCount = Math.Min(1, childDefinitions.Count);
             for (int immediateIndex = 0; immediateIndex < immediateCount; immediateIndex++)
             {
-                stack.Children.Add(BuildNode(childDefinitions[immediateIndex], options, hideIfEmpty: false));
+                stack.Children.Add(BuildNode(childDefinitions[immediateIndex], options, isRoot: false));
             }
             loadingHint = BuildDeferredContentHint();
             stack.Children.Add(loadingHint);
@@ -503,7 +556,7 @@ internal sealed partial class UiLayoutVisualBuilder
         {
             foreach (UiComponentDefinition child in childDefinitions)
             {
-                stack.Children.Add(BuildNode(child, options, hideIfEmpty: false));
+                stack.Children.Add(BuildNode(child, options, isRoot: false));
             }
             // The trailing margin is trimmed only once all children are present. The deferred path
             // does this after its final pass.
@@ -565,7 +618,7 @@ internal sealed partial class UiLayoutVisualBuilder
         int endIndex = Math.Min(startIndex + 1, children.Count);
         for (int i = startIndex; i < endIndex; i++)
         {
-            stack.Children.Add(BuildNode(children[i], options, hideIfEmpty: false));
+            stack.Children.Add(BuildNode(children[i], options, isRoot: false));
         }
         if (endIndex >= children.Count)
         {

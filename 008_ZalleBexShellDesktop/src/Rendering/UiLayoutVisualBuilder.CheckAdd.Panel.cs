@@ -23,9 +23,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using HandyControl.Data;
-using ZalleBex.Contracts.Probe;
 using ZalleBex.Contracts.Products;
-using ZalleBex.Contracts.Shell;
 using ZalleBex.HostClient;
 using ZalleBex.PlatformCore;
 using ZalleBex.Shell.Desktop.Localization;
@@ -447,15 +445,16 @@ internal sealed partial class UiLayoutVisualBuilder
                 };
             }
 
-            // The first delegate is evaluated on every call, so select-all and deselect-all always
+            // The third delegate is evaluated on every call, so select-all and deselect-all always
             // act on the current filter result with header rows left out; the second delegate
             // keeps the checkboxes in step after the selection changes.
             selectionController = new UiCatalogSelectionController(
+                () => selectionController?.CurrentValues ?? new List<string>(),
+                () => SyncFilteredCheckboxState(),
                 () => currentFilteredItems
                     .Where(item => !item.IsGroupHeader)
                     .Select(item => item.Id)
-                    .ToList(),
-                () => SyncFilteredCheckboxState());
+                    .ToList());
             // The host receives the controller before the first refresh, so it can read or set the
             // selection from the start.
             options?.OnCatalogSelectionControllerBuilt?.Invoke(component, selectionController);
@@ -463,6 +462,66 @@ internal sealed partial class UiLayoutVisualBuilder
             // The first population happens only now, because the row bindings and select-all both
             // depend on the controller.
             RefreshItemList();
+
+            // Shows the active group's rows (every row without the group split) that match the
+            // query, then brings the check marks, count and select-all up to date.
+            void RefreshItemList()
+            {
+                var activeItems = useGroupSplit
+                    ? categories.FirstOrDefault(category => string.Equals(category.Id, selectedCategoryId, StringComparison.OrdinalIgnoreCase))?.Items
+                    : items;
+                currentFilteredItems = FilterCategoryCheckAddItems(activeItems, searchQuery, true);
+                ResetListBoxScrollToTop(itemList);
+                itemList.ItemsSource = useCompactItemRows
+                    ? BuildCategoryCheckAddItemRows(currentFilteredItems)
+                    : currentFilteredItems;
+                itemList.Visibility = currentFilteredItems.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
+                itemEmptyHint.Visibility = currentFilteredItems.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+                SyncFilteredCheckboxState();
+            }
+
+            // Copies the controller's selection onto every row and refreshes the count and the
+            // select-all state of the visible rows.
+            void SyncFilteredCheckboxState()
+            {
+                suppressItemCheckedChange = true;
+                try
+                {
+                    foreach (var item in categories.SelectMany(category => category.Items).Concat(items))
+                    {
+                        item.SetIsSelected(selectionController?.IsSelected(item.Id) == true, true);
+                    }
+                }
+                finally
+                {
+                    suppressItemCheckedChange = false;
+                }
+
+                if (countTextBlock is not null)
+                {
+                    countTextBlock.Text = singleSelection
+                        ? FormatSingleSelectionText(items.FirstOrDefault(item => item.IsSelectable && item.IsSelected))
+                        : FormatCountText(countTextTemplate, selectionController?.CurrentValues.Count ?? 0);
+                }
+
+                var selectAllState = ResolveSelectAllState(currentFilteredItems.Where(item => item.IsSelectable).ToList());
+                suppressSelectAllChange = true;
+                try
+                {
+                    if (selectAllControl is CheckBox selectAllBox)
+                    {
+                        selectAllBox.IsChecked = selectAllState;
+                    }
+                    else if (selectAllControl is ToggleButton selectAllToggle)
+                    {
+                        selectAllToggle.IsChecked = selectAllState ?? false;
+                    }
+                }
+                finally
+                {
+                    suppressSelectAllChange = false;
+                }
+            }
 
             var contentGrid = new Grid
             {
