@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using ZalleBex.Contracts.Host;
-using ZalleBex.Contracts.Licensing;
 using ZalleBex.Contracts.Products;
 
 namespace ZalleBex.Native.HostCore

@@ -9,7 +9,6 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using ZalleBex.Contracts.Host;
-using ZalleBex.Contracts.Licensing;
 
 namespace ZalleBex.Native.HostCore
 {
@@ -235,7 +234,7 @@ namespace ZalleBex.Native.HostCore
                    string.Equals(GetString(runtimePass, "execPackHash"), buildEvidence.ExecPackHash.Trim(), StringComparison.Ordinal);
         }
 
-        private static CngKey ImportP256PublicKey(string pem)
+        internal static CngKey ImportP256PublicKey(string pem)
         {
             byte[] der = DecodePem(pem, "PUBLIC KEY");
             DerReader outer = new DerReader(der);
@@ -330,7 +329,7 @@ namespace ZalleBex.Native.HostCore
                 : Array.Empty<string>();
         }
 
-        private static string HashDevice(string deviceId, string fingerprint)
+        internal static string HashDevice(string deviceId, string fingerprint)
         {
             string seed = (deviceId ?? string.Empty).Trim() + "::" + (fingerprint ?? string.Empty).Trim();
             using (SHA256 sha256 = SHA256.Create())

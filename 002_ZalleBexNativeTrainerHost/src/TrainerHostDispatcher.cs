@@ -1,0 +1,257 @@
+/*
+ * Serves one request of the pipe at a time. Feature requests are routed by feature id to the
+ * handler of the route's action: the request is built by HostActionExecutionDtoFactory, carries the
+ * client's licence context, and runs under a HostActionDispatchContext that validates the signed
+ * ticket itself; claimed gates from the client are passed only as the context's ignored gates.
+ * Every answer holds plain DTOs, serialized by the pipe server.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Threading;
+using ZalleBex.Contracts.Host;
+using ZalleBex.Contracts.Packs;
+using ZalleBex.Native.HostCore;
+
+namespace ZalleBex.Native.TrainerHost
+{
+    internal sealed class TrainerHostDispatcher
+    {
+        private const string AppName = "TrainerHost";
+        private const string ModuleId = "trainer-host";
+        /// <summary>
+        /// The production licence signing key is not part of this repository: with no trusted key,
+        /// every signed ticket fails validation and only ungated features run.
+        /// </summary>
+        private const string LicenseSigningKeyId = "";
+        private const string LicensePublicKeyPem = "";
+
+        private readonly TrainerHostRuntimeServices services;
+        private readonly Dictionary<string, IHostActionHandler> handlersByActionId = new Dictionary<string, IHostActionHandler>(StringComparer.OrdinalIgnoreCase);
+        private readonly MonotonicRuntimeLeaseTracker runtimePassLeaseTracker = new MonotonicRuntimeLeaseTracker();
+        private readonly MonotonicRuntimeLeaseTracker executionKeyEnvelopeLeaseTracker = new MonotonicRuntimeLeaseTracker();
+        private readonly HostRuntimeBuildEvidenceDto buildEvidence;
+        private byte[] authorizationProofKey = HostExecutionAuthorizationProof.CreateKey();
+
+        public TrainerHostDispatcher(TrainerHostRuntimeServices services)
+        {
+            this.services = services ?? throw new ArgumentNullException(nameof(services));
+            ExecPackDocument pack = services.ExecPack;
+            using (SHA256 sha256 = SHA256.Create())
+            {
+                buildEvidence = new HostRuntimeBuildEvidenceDto
+                {
+                    BuildId = pack.ProductBuildVersion ?? pack.ProductVersion ?? string.Empty,
+                    ExecPackHash = BitConverter.ToString(sha256.ComputeHash(File.ReadAllBytes(services.LoadResult.PackPath))).Replace("-", string.Empty).ToLowerInvariant()
+                };
+            }
+
+            foreach (ExecPackFeatureRoute route in services.RouteProjection.FeatureRoutes.Where(route => !string.IsNullOrWhiteSpace(route.ActionId)))
+            {
+                if (handlersByActionId.ContainsKey(route.ActionId))
+                {
+                    continue;
+                }
+
+                HostActionHandlerDescriptorDto descriptor = HostActionDispatchDtoFactory.CreateDescriptor(
+                    new HostActionRegistryEntryDto
+                    {
+                        ActionId = route.ActionId,
+                        FeatureId = route.FeatureId,
+                        TriggerMode = route.TriggerMode,
+                        RequiresAttach = route.RequiresAttach,
+                        SideEffectLevel = route.SideEffectLevel,
+                        LicenseGate = route.LicenseGate,
+                        InputIds = route.InputIds.ToList()
+                    },
+                    pack.RuntimeFamily,
+                    ModuleId,
+                    route.ActionId,
+                    new[] { "set-input-values", IsToggle(route.TriggerMode) ? "toggle" : "apply" });
+                IHostActionHandler handler = route.HasStableActionRoute
+                    ? new PlannedHostActionHandler(descriptor, (request, context) => new HostActionDispatchPlanDto(), string.Empty)
+                    : (IHostActionHandler)new PreviewOnlyHostActionHandler(descriptor, string.Empty);
+                handlersByActionId[route.ActionId] = new LicensedHostActionHandler(handler);
+            }
+        }
+
+        public HostResponseDto Handle(HostRequestDto request, CancellationToken cancellationToken)
+        {
+            Dictionary<string, object> arguments = request?.Arguments ?? new Dictionary<string, object>();
+            switch (request?.Method ?? string.Empty)
+            {
+                case "app.getInfo":
+                    return Ok(
+                        "appName", AppName,
+                        "handlerRegistry", handlersByActionId.Values.Select(handler => handler.Descriptor).ToList());
+                case "runtime.attach":
+                    RuntimeSessionSnapshot attached = services.SessionManager.Attach(GetString(arguments, "processName"));
+                    return Ok("attached", attached.IsAttached, "connectionState", TrainerHostConnectionStateMapper.ToDto(services, attached));
+                case "runtime.connectionState":
+                    return Ok("connectionState", TrainerHostConnectionStateMapper.ToDto(services, services.SessionManager.GetSnapshot()));
+                case "features.list":
+                    return ListFeatures(arguments);
+                case "features.setInputValues":
+                    return Dispatch("set-input-values", arguments, null, cancellationToken);
+                case "features.apply":
+                    return Dispatch("apply", arguments, null, cancellationToken);
+                case "features.toggle":
+                    return Dispatch("toggle", arguments, Get<bool?>(arguments, "enabled") ?? false, cancellationToken);
+                case "catalogs.resolveItem":
+                    return ResolveCatalogItem(arguments);
+                case "host.prewarm":
+                    return Prewarm(cancellationToken);
+                case "host.invalidateLicense":
+                    authorizationProofKey = HostExecutionAuthorizationProof.CreateKey();
+                    return Ok("invalidated", true);
+                default:
+                    return Fail(HostActionDispatchErrorCodes.InvalidRequest, "未知的 Host 方法: " + request?.Method);
+            }
+        }
+
+        private HostResponseDto Dispatch(string requestKind, Dictionary<string, object> arguments, bool? enabled, CancellationToken cancellationToken)
+        {
+            string featureId = GetString(arguments, "featureId");
+            if (!services.RouteProjection.FeatureRoutesById.TryGetValue(featureId, out ExecPackFeatureRoute route)
+                || !handlersByActionId.TryGetValue(route.ActionId ?? string.Empty, out IHostActionHandler handler))
+            {
+                return Fail(HostActionDispatchErrorCodes.HandlerMissing, "未找到功能的 Host 处理器: " + featureId);
+            }
+
+            HostActionExecutionRequestDto request = HostActionExecutionDtoFactory.Create(
+                requestKind,
+                route,
+                GetInputValues(arguments),
+                enabled,
+                Get<HostDynamicCatalogItemDto>(arguments, "selectedRecord"));
+            HostLicenseContextDto licenseContext = Get<HostLicenseContextDto>(arguments, "licenseContext");
+            request.LicenseContext = licenseContext;
+            RuntimeSessionSnapshot snapshot = services.SessionManager.GetSnapshot();
+            HostActionDispatchContext context = CreateContext(licenseContext, snapshot, Get<List<string>>(arguments, "grantedLicenseGates"));
+            context.IssueExecutionAuthorizationProof(request, handler.Descriptor);
+            HostActionDispatchResultDto result = handler.Handle(request, context, cancellationToken);
+            return Ok(
+                "dispatchResult", result,
+                "connectionState", TrainerHostConnectionStateMapper.ToDto(services, services.SessionManager.GetSnapshot()),
+                "routeReady", request.RouteReady);
+        }
+
+        private HostActionDispatchContext CreateContext(HostLicenseContextDto licenseContext, RuntimeSessionSnapshot snapshot, IEnumerable<string> claimedGates)
+        {
+            ExecPackDocument pack = services.ExecPack;
+            return new HostActionDispatchContext(
+                pack.ProductId,
+                pack.VariantId,
+                pack.ProductBuildVersion ?? pack.ProductVersion,
+                pack.RuntimeFamily,
+                snapshot.AttachedProcessName,
+                Array.Empty<string>(),
+                LicenseSigningKeyId,
+                LicensePublicKeyPem,
+                pack.RuntimePassSigningKeyId,
+                false,
+                buildEvidence,
+                claimedGates,
+                licenseContext,
+                attachedProcessId: snapshot.AttachedProcessId,
+                attachedProcessStartedAtUtc: snapshot.AttachedProcessStartedAtUtc,
+                targetProcessName: pack.TargetProcess,
+                authorizationProofKey: authorizationProofKey,
+                runtimePassLeaseTracker: runtimePassLeaseTracker,
+                executionKeyEnvelopeLeaseTracker: executionKeyEnvelopeLeaseTracker);
+        }
+
+        private HostResponseDto ListFeatures(Dictionary<string, object> arguments)
+        {
+            HostResponseDto response = Ok("features", handlersByActionId.Values.Select(handler => handler.Descriptor).ToList());
+            string catalogId = GetString(arguments, "dynamicCatalogGroupId");
+            if (!string.IsNullOrWhiteSpace(catalogId))
+            {
+                if (!services.RouteProjection.DynamicCatalogRoutesById.TryGetValue(catalogId, out ExecPackDynamicCatalogRoute catalogRoute))
+                {
+                    return Fail(HostActionDispatchErrorCodes.SelectedRecordCatalogMissing, "未找到动态目录: " + catalogId);
+                }
+
+                response.Result["catalogGroup"] = new HostDynamicCatalogGroupDto
+                {
+                    CatalogId = catalogRoute.CatalogId,
+                    Label = catalogRoute.CatalogId,
+                    Editor = catalogRoute.Editor
+                };
+            }
+
+            return response;
+        }
+
+        private HostResponseDto ResolveCatalogItem(Dictionary<string, object> arguments)
+        {
+            return Fail(HostActionDispatchErrorCodes.SelectedRecordNotFound, "未找到动态目录条目: " + GetString(arguments, "itemKey"));
+        }
+
+        private HostResponseDto Prewarm(CancellationToken cancellationToken)
+        {
+            return Ok("completed", true, "warmupSummary", new HostInitializationWarmupSummaryDto { State = "completed", Message = "后台预热完成。", RetryRecommended = false });
+        }
+
+        private static bool IsToggle(string triggerMode)
+        {
+            return string.Equals(triggerMode, "toggle", StringComparison.OrdinalIgnoreCase);
+        }
+
+        private static HostResponseDto Ok(params object[] keysAndValues)
+        {
+            HostResponseDto response = new HostResponseDto { Success = true, Result = new Dictionary<string, object>() };
+            for (int index = 0; index + 1 < keysAndValues.Length; index += 2)
+            {
+                response.Result[(string)keysAndValues[index]] = keysAndValues[index + 1];
+            }
+
+            return response;
+        }
+
+        private static HostResponseDto Fail(string code, string message)
+        {
+            return new HostResponseDto { Success = false, Error = new HostErrorDto { Code = code, Message = message } };
+        }
+
+        private static string GetString(Dictionary<string, object> arguments, string key)
+        {
+            return Get<string>(arguments, key) ?? string.Empty;
+        }
+
+        private static T Get<T>(Dictionary<string, object> arguments, string key)
+        {
+            if (!arguments.TryGetValue(key, out object value) || value == null)
+            {
+                return default(T);
+            }
+
+            return value is JsonElement element
+                ? element.ValueKind == JsonValueKind.Null ? default(T) : element.Deserialize<T>()
+                : (T)value;
+        }
+
+        /// <summary>
+        /// JSON scalars become plain values (string, bool, long or double) so the runtime codecs can
+        /// convert them; objects and arrays stay JsonElement.
+        /// </summary>
+        private static Dictionary<string, object> GetInputValues(Dictionary<string, object> arguments)
+        {
+            Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            foreach (KeyValuePair<string, JsonElement> pair in Get<Dictionary<string, JsonElement>>(arguments, "inputValues") ?? new Dictionary<string, JsonElement>())
+            {
+                JsonElement value = pair.Value;
+                values[pair.Key] = value.ValueKind == JsonValueKind.String ? value.GetString()
+                    : value.ValueKind == JsonValueKind.True || value.ValueKind == JsonValueKind.False ? value.GetBoolean()
+                    : value.ValueKind == JsonValueKind.Number ? (value.TryGetInt64(out long whole) ? whole : (object)value.GetDouble())
+                    : value.ValueKind == JsonValueKind.Null ? null
+                    : (object)value.Clone();
+            }
+
+            return values;
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Threading;
+
+namespace ZalleBex.Native.RuntimeCore
+{
+    /// <summary>
+    /// Reads the metadata values a warm-up plan probes; a failed read throws.
+    /// </summary>
+    public interface IManagedMetadataWarmupReader
+    {
+        int ReadInt32Value(string query, CancellationToken cancellationToken);
+
+        ulong ReadUInt64Value(string query, CancellationToken cancellationToken);
+    }
+}
