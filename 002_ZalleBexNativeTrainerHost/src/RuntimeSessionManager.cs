@@ -1,12 +1,15 @@
 /*
  * Owns the attach state of the one target process this host serves. Detection and attach look the
- * target up by process name (a trailing ".exe" is ignored); a snapshot re-checks that the attached
- * process (same id and start time) is still running and drops the attach when it is gone.
+ * target up by process name (a trailing ".exe" is ignored); attach then opens a runtime session on
+ * it through the product's runtime kit, and a failure there (kit missing, adapter not loaded) is
+ * kept as the validation message. A snapshot re-checks that the attached process (same id and start
+ * time) is still running and drops the attach when it is gone.
  */
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using ZalleBex.Native.RuntimeCore;
 
 namespace ZalleBex.Native.TrainerHost
 {
@@ -14,14 +17,21 @@ namespace ZalleBex.Native.TrainerHost
     {
         private readonly object syncRoot = new object();
         private readonly string targetProcessName;
+        private readonly Func<IProductRuntimeSession> sessionFactory;
         private RuntimeResolvedProcess attachedProcess;
         private DateTime? attachedAtUtc;
         private string validationMessage = string.Empty;
 
-        public RuntimeSessionManager(string targetProcessName)
+        public RuntimeSessionManager(string targetProcessName, Func<IProductRuntimeSession> sessionFactory)
         {
             this.targetProcessName = targetProcessName ?? string.Empty;
+            this.sessionFactory = sessionFactory;
         }
+
+        /// <summary>
+        /// The runtime session on the attached process; null while not attached.
+        /// </summary>
+        public IProductRuntimeSession Session { get; private set; }
 
         public bool TryDetectTargetProcess(out RuntimeResolvedProcess process)
         {
@@ -35,9 +45,21 @@ namespace ZalleBex.Native.TrainerHost
             RuntimeResolvedProcess process = FindProcess(name);
             lock (syncRoot)
             {
-                attachedProcess = process;
-                attachedAtUtc = process == null ? (DateTime?)null : DateTime.UtcNow;
-                validationMessage = process == null ? "未找到目标进程: " + name : "已附加到目标进程。";
+                Detach(process == null ? "未找到目标进程: " + name : "已附加到目标进程。");
+                if (process != null)
+                {
+                    try
+                    {
+                        Session = sessionFactory();
+                        Session.Attach(process.ProcessId);
+                        attachedProcess = process;
+                        attachedAtUtc = DateTime.UtcNow;
+                    }
+                    catch (Exception ex)
+                    {
+                        Detach("附加目标进程失败: " + ex.Message);
+                    }
+                }
             }
 
             return GetSnapshot();
@@ -49,9 +71,7 @@ namespace ZalleBex.Native.TrainerHost
             {
                 if (attachedProcess != null && !IsRunning(attachedProcess))
                 {
-                    attachedProcess = null;
-                    attachedAtUtc = null;
-                    validationMessage = "目标进程已退出。";
+                    Detach("目标进程已退出。");
                 }
 
                 return new RuntimeSessionSnapshot
@@ -68,6 +88,15 @@ namespace ZalleBex.Native.TrainerHost
                     ValidationMessage = validationMessage
                 };
             }
+        }
+
+        private void Detach(string message)
+        {
+            Session?.Dispose();
+            Session = null;
+            attachedProcess = null;
+            attachedAtUtc = null;
+            validationMessage = message;
         }
 
         private static RuntimeResolvedProcess FindProcess(string processName)

@@ -3,7 +3,6 @@
  * error.
  */
 using ZalleBex.Contracts.Host;
-using ZalleBex.Contracts.Memory;
 using ZalleBex.Contracts.Packs;
 
 namespace ZalleBex.Native.TrainerHost

@@ -156,6 +156,7 @@ namespace ZalleBex.Native.TrainerHost
                 buildEvidence,
                 claimedGates,
                 licenseContext,
+                (request, cancellationToken) => FindCatalogItem(request.SelectedRecord.CatalogId, request.SelectedRecord.Key, request.SelectedRecord.IdentityKey),
                 attachedProcessId: snapshot.AttachedProcessId,
                 attachedProcessStartedAtUtc: snapshot.AttachedProcessStartedAtUtc,
                 targetProcessName: pack.TargetProcess,
@@ -175,11 +176,23 @@ namespace ZalleBex.Native.TrainerHost
                     return Fail(HostActionDispatchErrorCodes.SelectedRecordCatalogMissing, "未找到动态目录: " + catalogId);
                 }
 
+                List<HostDynamicCatalogItemDto> items;
+                try
+                {
+                    items = TrainerHostCatalogProvider.LoadItems(services.SessionManager.Session, catalogRoute, false);
+                }
+                catch (Exception ex)
+                {
+                    return Fail(ex is HostSelectedRecordResolveException resolveException ? resolveException.ErrorCode : HostActionDispatchErrorCodes.RuntimeOperationFailed, ex.Message);
+                }
+
                 response.Result["catalogGroup"] = new HostDynamicCatalogGroupDto
                 {
                     CatalogId = catalogRoute.CatalogId,
                     Label = catalogRoute.CatalogId,
-                    Editor = catalogRoute.Editor
+                    Editor = catalogRoute.Editor,
+                    Count = items.Count,
+                    Items = items
                 };
             }
 
@@ -188,7 +201,27 @@ namespace ZalleBex.Native.TrainerHost
 
         private HostResponseDto ResolveCatalogItem(Dictionary<string, object> arguments)
         {
-            return Fail(HostActionDispatchErrorCodes.SelectedRecordNotFound, "未找到动态目录条目: " + GetString(arguments, "itemKey"));
+            try
+            {
+                HostDynamicCatalogItemDto item = FindCatalogItem(GetString(arguments, "catalogId"), GetString(arguments, "itemKey"), GetString(arguments, "identityKey"));
+                return item == null
+                    ? Fail(HostActionDispatchErrorCodes.SelectedRecordNotFound, "未找到动态目录条目: " + GetString(arguments, "itemKey"))
+                    : Ok("item", item);
+            }
+            catch (Exception ex)
+            {
+                return Fail(ex is HostSelectedRecordResolveException resolveException ? resolveException.ErrorCode : HostActionDispatchErrorCodes.RuntimeOperationFailed, ex.Message);
+            }
+        }
+
+        private HostDynamicCatalogItemDto FindCatalogItem(string catalogId, string itemKey, string identityKey)
+        {
+            if (!services.RouteProjection.DynamicCatalogRoutesById.TryGetValue(catalogId ?? string.Empty, out ExecPackDynamicCatalogRoute catalogRoute))
+            {
+                throw new HostSelectedRecordResolveException(HostActionDispatchErrorCodes.SelectedRecordCatalogMissing, "未找到动态目录: " + catalogId);
+            }
+
+            return TrainerHostCatalogProvider.FindItem(services.SessionManager.Session, catalogRoute, itemKey, identityKey);
         }
 
         private HostResponseDto Prewarm(CancellationToken cancellationToken)

@@ -20,7 +20,7 @@ namespace ZalleBex.Native.TrainerHost
                 ExecPack?.ProductBuildVersion ?? ExecPack?.ProductVersion,
                 ExecPack?.RuntimeFamily,
                 ExecPack?.TargetProcess);
-            SessionManager = new RuntimeSessionManager(RuntimeContextDescriptor.TargetProcess);
+            SessionManager = new RuntimeSessionManager(RuntimeContextDescriptor.TargetProcess, () => TrainerHostRuntimeKitLoader.CreateSession(this));
         }
 
         public PackLoadResult<ExecPackDocument> LoadResult { get; }

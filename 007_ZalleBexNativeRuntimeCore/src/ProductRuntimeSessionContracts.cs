@@ -4,6 +4,7 @@
  * from the kit's bundle; the session reaches the attached game process.
  */
 using System;
+using System.Collections.Generic;
 
 namespace ZalleBex.Native.RuntimeCore
 {
@@ -12,9 +13,26 @@ namespace ZalleBex.Native.RuntimeCore
         IProductRuntimeSession Create(ProductRuntimeContextDescriptor runtimeContext, ProductRuntimeBundleDescriptor runtimeBundle, ProductRuntimeTraceContext traceContext);
     }
 
+    /// <summary>
+    /// Queries address values in the attached process; valueType names one of the types that
+    /// ProductCeSymbolValueCodec knows. Failures throw.
+    /// </summary>
     public interface IProductRuntimeSession : IDisposable
     {
         void Attach(int processId);
+
+        object ReadValue(string query, string valueType);
+
+        void WriteValue(string query, string valueType, object value);
+
+        void SetFreeze(string query, string valueType, object value, bool enabled);
+
+        object Invoke(string query, IReadOnlyList<object> arguments);
+
+        /// <summary>
+        /// The records a list query yields, each a set of named values (for dynamic catalogs).
+        /// </summary>
+        IReadOnlyList<IReadOnlyDictionary<string, object>> ReadRecords(string query);
     }
 
     /// <summary>
@@ -39,18 +57,20 @@ namespace ZalleBex.Native.RuntimeCore
     }
 
     /// <summary>
-    /// An installed runtime kit: its folder and manifest.
+    /// An installed runtime kit: its folder, its manifest and the CE core it found (empty if none).
     /// </summary>
     public sealed class ProductRuntimeBundleDescriptor
     {
-        public ProductRuntimeBundleDescriptor(string rootDirectory, string manifestPath)
+        public ProductRuntimeBundleDescriptor(string rootDirectory, string manifestPath, string ceRuntimePath)
         {
             RootDirectory = rootDirectory ?? string.Empty;
             ManifestPath = manifestPath ?? string.Empty;
+            CeRuntimePath = ceRuntimePath ?? string.Empty;
         }
 
         public string RootDirectory { get; }
         public string ManifestPath { get; }
+        public string CeRuntimePath { get; }
     }
 
     /// <summary>

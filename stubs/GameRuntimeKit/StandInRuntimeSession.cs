@@ -1,0 +1,166 @@
+/*
+ * Stand-in for a product's runtime kit and the game process it reaches (the real kit is the native
+ * TrainerRuntime.dll with the CE core, which reads and writes game memory). Each attached process
+ * gets its own copy of the values in game-state.json beside this assembly: "values" maps a query to
+ * its value, "records" maps a list query to catalog records. Values are stored as the bytes
+ * ProductCeSymbolValueCodec gives for the valueType, frozen values win over writes, and each
+ * invoke adds one to the "<query>#calls" counter.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using ZalleBex.Native.RuntimeCore;
+
+namespace ZalleBex.Stubs.GameRuntimeKit
+{
+    public sealed class StandInRuntimeSessionFactory : IProductRuntimeSessionFactory
+    {
+        public IProductRuntimeSession Create(ProductRuntimeContextDescriptor runtimeContext, ProductRuntimeBundleDescriptor runtimeBundle, ProductRuntimeTraceContext traceContext)
+        {
+            return new StandInRuntimeSession(Path.Combine(runtimeBundle.RootDirectory, "game-state.json"));
+        }
+    }
+
+    public sealed class StandInRuntimeSession : IProductRuntimeSession
+    {
+        private static readonly Dictionary<int, ProcessState> StatesByProcessId = new Dictionary<int, ProcessState>();
+        private readonly string statePath;
+        private ProcessState state;
+
+        public StandInRuntimeSession(string statePath)
+        {
+            this.statePath = statePath;
+        }
+
+        public void Attach(int processId)
+        {
+            lock (StatesByProcessId)
+            {
+                if (!StatesByProcessId.TryGetValue(processId, out state))
+                {
+                    state = new ProcessState(statePath);
+                    StatesByProcessId[processId] = state;
+                }
+            }
+        }
+
+        public object ReadValue(string query, string valueType)
+        {
+            lock (Attached)
+            {
+                byte[] bytes;
+                if (!state.Frozen.TryGetValue(query, out bytes) && !state.Memory.TryGetValue(query, out bytes))
+                {
+                    if (!state.Seed.TryGetValue(query, out JsonElement seed))
+                    {
+                        throw new InvalidOperationException("runtime_symbol_not_found: " + query);
+                    }
+
+                    bytes = ProductCeSymbolValueCodec.Encode(valueType, ToPlain(seed));
+                    state.Memory[query] = bytes;
+                }
+
+                return ProductCeSymbolValueCodec.Decode(valueType, bytes);
+            }
+        }
+
+        public void WriteValue(string query, string valueType, object value)
+        {
+            lock (Attached)
+            {
+                ReadValue(query, valueType);
+                state.Memory[query] = ProductCeSymbolValueCodec.Encode(valueType, value);
+            }
+        }
+
+        public void SetFreeze(string query, string valueType, object value, bool enabled)
+        {
+            lock (Attached)
+            {
+                ReadValue(query, valueType);
+                if (enabled)
+                {
+                    state.Frozen[query] = ProductCeSymbolValueCodec.Encode(valueType, value);
+                }
+                else
+                {
+                    state.Frozen.Remove(query);
+                }
+            }
+        }
+
+        public object Invoke(string query, IReadOnlyList<object> arguments)
+        {
+            lock (Attached)
+            {
+                string counter = query + "#calls";
+                long calls = state.Memory.TryGetValue(counter, out byte[] bytes) ? BitConverter.ToInt64(bytes, 0) + 1 : 1;
+                state.Memory[counter] = BitConverter.GetBytes(calls);
+                return calls;
+            }
+        }
+
+        public IReadOnlyList<IReadOnlyDictionary<string, object>> ReadRecords(string query)
+        {
+            lock (Attached)
+            {
+                if (!state.Records.TryGetValue(query, out JsonElement records) || records.ValueKind != JsonValueKind.Array)
+                {
+                    throw new InvalidOperationException("runtime_symbol_not_found: " + query);
+                }
+
+                return records.EnumerateArray()
+                    .Select(record => (IReadOnlyDictionary<string, object>)record.EnumerateObject().ToDictionary(property => property.Name, property => ToPlain(property.Value)))
+                    .ToList();
+            }
+        }
+
+        public void Dispose()
+        {
+        }
+
+        private ProcessState Attached => state ?? throw new InvalidOperationException("runtime_attach_failed: 尚未附加到进程。");
+
+        private static object ToPlain(JsonElement value)
+        {
+            switch (value.ValueKind)
+            {
+                case JsonValueKind.String:
+                    return value.GetString();
+                case JsonValueKind.True:
+                case JsonValueKind.False:
+                    return value.GetBoolean();
+                case JsonValueKind.Number:
+                    return value.TryGetInt64(out long whole) ? whole : (object)value.GetDouble();
+                default:
+                    return null;
+            }
+        }
+
+        private sealed class ProcessState
+        {
+            public ProcessState(string statePath)
+            {
+                using (JsonDocument document = JsonDocument.Parse(File.ReadAllText(statePath)))
+                {
+                    Seed = Read(document.RootElement, "values");
+                    Records = Read(document.RootElement, "records");
+                }
+            }
+
+            public Dictionary<string, JsonElement> Seed { get; }
+            public Dictionary<string, JsonElement> Records { get; }
+            public Dictionary<string, byte[]> Memory { get; } = new Dictionary<string, byte[]>();
+            public Dictionary<string, byte[]> Frozen { get; } = new Dictionary<string, byte[]>();
+
+            private static Dictionary<string, JsonElement> Read(JsonElement root, string name)
+            {
+                return root.TryGetProperty(name, out JsonElement section) && section.ValueKind == JsonValueKind.Object
+                    ? section.EnumerateObject().ToDictionary(property => property.Name, property => property.Value.Clone())
+                    : new Dictionary<string, JsonElement>();
+            }
+        }
+    }
+}
