@@ -1,0 +1,155 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+using ZalleBex.Contracts.Host;
+using ZalleBex.HostClient;
+
+namespace ZalleBex.Tests.TrainerHost;
+
+/// <summary>
+/// The Shell's client against TrainerHost.exe under Mono, with the stand-in runtime kit and a
+/// stand-in game process.
+/// </summary>
+public sealed class TrainerHostPipelineTests
+{
+    private static readonly CancellationToken None = CancellationToken.None;
+
+    [Fact]
+    public async Task AppInfoReturnsTheAppNameAndHandlerRegistry()
+    {
+        using TrainerHostTestProduct product = new();
+        using TrainerHostSessionClient client = product.CreateClient();
+
+        HostResponseDto response = await client.GetAppInfoAsync(None);
+
+        Assert.True(response.Success, response.Error?.Message);
+        Assert.Equal("TrainerHost", response.Result["appName"]);
+        Assert.Contains(client.RegistrySnapshot.HandlerRegistry, descriptor => descriptor.FeatureId == "inventory.count");
+    }
+
+    [Fact]
+    public async Task ConnectionStateFollowsTheTargetProcess()
+    {
+        using TrainerHostTestProduct product = new();
+        using TrainerHostSessionClient client = product.CreateClient();
+
+        Assert.Equal("disconnected", (await client.GetConnectionStateAsync(None)).Status);
+        product.StartGame();
+        Assert.Equal("detected", (await client.GetConnectionStateAsync(None)).Status);
+        HostResponseDto attach = await client.AttachAsync(product.TargetProcess + ".exe", None);
+        Assert.True(attach.Success, attach.Error?.Message);
+        Assert.True(Assert.IsType<HostConnectionStateDto>(attach.Result["connectionState"]).IsAttached);
+        Assert.Equal("attached", (await client.GetConnectionStateAsync(None)).Status);
+        product.StopGame();
+        HostConnectionStateDto gone = await client.GetConnectionStateAsync(None);
+        Assert.Equal("disconnected", gone.Status);
+        Assert.False(gone.IsAttached);
+    }
+
+    [Fact]
+    public async Task FeaturesListReturnsTheDynamicCatalogGroupAndItemsResolve()
+    {
+        using TrainerHostTestProduct product = new();
+        using TrainerHostSessionClient client = product.CreateClient();
+        product.StartGame();
+        await client.AttachAsync(product.TargetProcess, None);
+
+        HostResponseDto list = await client.SendAsync(Request("features.list", new() { ["dynamicCatalogGroupId"] = "inventory" }), None);
+        HostResponseDto item = await client.ResolveCatalogItemAsync("inventory", "potion", None);
+
+        Assert.True(list.Success, list.Error?.Message);
+        HostDynamicCatalogGroupDto group = ((JsonElement)list.Result["catalogGroup"]).Deserialize<HostDynamicCatalogGroupDto>();
+        Assert.Equal(new[] { "sword", "potion" }, group.Items.Select(entry => entry.Key));
+        HostDynamicCatalogItemDto resolved = ((JsonElement)item.Result["item"]).Deserialize<HostDynamicCatalogItemDto>();
+        Assert.True(resolved.DetailLoaded);
+        Assert.Equal("inventory.count", Assert.Single(resolved.EditorRows).FeatureId);
+        Assert.Equal("5", resolved.EditorRows[0].InputValues["count"].ToString());
+    }
+
+    [Fact]
+    public async Task FreeFeaturesStageApplyAndToggleThroughTheirHandlers()
+    {
+        using TrainerHostTestProduct product = new();
+        using TrainerHostSessionClient client = product.CreateClient();
+        product.StartGame();
+        await client.AttachAsync(product.TargetProcess, None);
+
+        HostActionDispatchResultDto staged = Dispatch(await client.SetInputValuesAsync("player.gold", new HostArgumentMap { ["gold"] = 500 }, None));
+        HostActionDispatchResultDto applied = Dispatch(await client.ApplyFeatureAsync("player.gold", new HostArgumentMap { ["gold"] = 500 }, None));
+        HostActionDispatchResultDto toggled = Dispatch(await client.ToggleFeatureAsync("player.hp", true, new HostArgumentMap(), None));
+
+        Assert.Equal("staged", staged.Status);
+        Assert.True(applied.Handled);
+        Assert.Equal("player.gold.apply", applied.HandlerId);
+        Assert.Equal(string.Empty, applied.ErrorCode);
+        Assert.Equal("toggle", toggled.RequestKind);
+        Assert.True(toggled.DesiredEnabled);
+    }
+
+    [Fact]
+    public async Task GatedFeatureWithoutLicenceIsRefused()
+    {
+        using TrainerHostTestProduct product = new();
+        using TrainerHostSessionClient client = product.CreateClient(() => new HostLicenseContextDto
+        {
+            ProductId = "sample-game",
+            VariantId = "standard",
+            LicenseStatus = "active",
+            GrantedLicenseGates = { "all" },
+            TicketSignatureValid = true,
+            SignedTicketJson = "{\"productId\":\"sample-game\",\"grantedLicenseGates\":[\"all\"],\"signature\":\"AAAA\"}"
+        });
+        product.StartGame();
+        await client.AttachAsync(product.TargetProcess, None);
+
+        HostActionDispatchResultDto result = Dispatch(await client.ApplyFeatureAsync("player.speed", new HostArgumentMap { ["speed"] = 2 }, None));
+
+        Assert.False(result.Executed);
+        Assert.Equal(HostActionDispatchErrorCodes.LicenseSignatureInvalid, result.ErrorCode);
+        Assert.True(HostActionDispatchErrorCodes.IsLicenseError(result.ErrorCode));
+    }
+
+    [Fact]
+    public async Task PrewarmReturnsASummaryAndLicenceInvalidationIsAnswered()
+    {
+        using TrainerHostTestProduct product = new();
+        using TrainerHostSessionClient client = product.CreateClient();
+        product.StartGame();
+        await client.AttachAsync(product.TargetProcess, None);
+
+        HostResponseDto prewarm = await client.SendAsync(Request("host.prewarm", new()), None);
+        HostResponseDto invalidate = await client.SendAsync(Request("host.invalidateLicense", new()), None);
+
+        Assert.True(prewarm.Success, prewarm.Error?.Message);
+        HostInitializationWarmupSummaryDto summary = ((JsonElement)prewarm.Result["warmupSummary"]).Deserialize<HostInitializationWarmupSummaryDto>();
+        Assert.Contains(summary.State, new[] { "completed", "partial" });
+        Assert.True(invalidate.Success);
+    }
+
+    [Fact]
+    public async Task DisposingTheClientEndsTheHost()
+    {
+        using TrainerHostTestProduct product = new();
+        TrainerHostSessionClient client = product.CreateClient();
+        await client.GetAppInfoAsync(None);
+        Assert.Single(product.HostProcessIds());
+
+        client.Dispose();
+
+        Assert.Empty(product.HostProcessIds());
+    }
+
+    private static HostRequestDto Request(string method, Dictionary<string, object> arguments)
+    {
+        return new HostRequestDto { RequestId = method, Method = method, Arguments = arguments };
+    }
+
+    private static HostActionDispatchResultDto Dispatch(HostResponseDto response)
+    {
+        Assert.True(response.Success, response.Error?.Message);
+        return Assert.IsType<HostActionDispatchResultDto>(response.Result["dispatchResult"]);
+    }
+}
