@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
@@ -182,6 +183,337 @@ namespace ZalleBex.HostClient
                 .TrimEnd('=')
                 .Replace('+', '-')
                 .Replace('/', '_');
+        }
+    }
+
+    /// <summary>
+    /// The Shell's client of TrainerHost.exe. The first request starts the host, passing it a fresh pipe
+    /// name, the session token file and the exec pack, waits for its pipe, and handshakes by sending the
+    /// token as the first line and reading "ok" back. Requests and responses are then single lines of
+    /// System.Text.Json text (default options), one request at a time. The resolver's licence context
+    /// is injected into every feature request. When the host exits or the pipe breaks, the call returns
+    /// a failed response carrying the exit code and stderr; the next call starts a new host. Dispose
+    /// closes the pipe, ends the host and deletes the token file.
+    /// </summary>
+    public sealed class TrainerHostSessionClient : ITrainerHostClient
+    {
+        private static readonly TimeSpan StartTimeout = TimeSpan.FromSeconds(20);
+        private readonly HostClientOptions options;
+        private readonly SemaphoreSlim gate = new SemaphoreSlim(1, 1);
+        private readonly StringBuilder standardError = new StringBuilder();
+        private Process hostProcess;
+        private NamedPipeClientStream pipe;
+        private StreamReader reader;
+        private StreamWriter writer;
+        private string tokenPath = string.Empty;
+        private bool disposed;
+
+        public TrainerHostSessionClient(HostClientOptions options)
+        {
+            this.options = options ?? throw new ArgumentNullException(nameof(options));
+        }
+
+        internal TrainerHostSessionRegistrySnapshot RegistrySnapshot { get; private set; }
+
+        public async Task<HostResponseDto> GetAppInfoAsync(CancellationToken cancellationToken)
+        {
+            HostResponseDto response = await SendAsync(CreateRequest(HostClientMethodNames.AppGetInfo, new Dictionary<string, object>()), cancellationToken).ConfigureAwait(false);
+            if (response.Success)
+            {
+                RegistrySnapshot = new TrainerHostSessionRegistrySnapshot(
+                    ReadResult<string>(response, "appName"),
+                    ReadResult<List<HostActionHandlerDescriptorDto>>(response, "handlerRegistry"));
+                response.Result["appName"] = RegistrySnapshot.AppName;
+                response.Result["handlerRegistry"] = RegistrySnapshot.HandlerRegistry;
+            }
+
+            return response;
+        }
+
+        public Task<HostResponseDto> AttachAsync(string processName, CancellationToken cancellationToken)
+        {
+            return SendTypedAsync(HostClientMethodNames.RuntimeAttach, new Dictionary<string, object> { ["processName"] = processName ?? string.Empty }, cancellationToken);
+        }
+
+        public async Task<HostConnectionStateDto> GetConnectionStateAsync(CancellationToken cancellationToken)
+        {
+            HostResponseDto response = await SendTypedAsync(HostClientMethodNames.RuntimeConnectionState, new Dictionary<string, object>(), cancellationToken).ConfigureAwait(false);
+            return ReadResult<HostConnectionStateDto>(response, "connectionState")
+                ?? new HostConnectionStateDto
+                {
+                    Status = "disconnected",
+                    TargetProcessName = options.TargetProcess,
+                    ValidationMessage = response.Error?.Message ?? string.Empty
+                };
+        }
+
+        public Task<HostResponseDto> ListFeaturesAsync(CancellationToken cancellationToken)
+        {
+            return SendAsync(CreateRequest(HostClientMethodNames.FeaturesList, new Dictionary<string, object>()), cancellationToken);
+        }
+
+        public Task<HostResponseDto> SetInputValuesAsync(string featureId, HostArgumentMap inputValues, CancellationToken cancellationToken)
+        {
+            return SendTypedAsync(HostClientMethodNames.FeaturesSetInputValues, CreateFeatureArguments(featureId, inputValues, null), cancellationToken);
+        }
+
+        public Task<HostResponseDto> ApplyFeatureAsync(string featureId, HostArgumentMap inputValues, CancellationToken cancellationToken, HostDynamicCatalogItemDto selectedRecord = null)
+        {
+            return SendTypedAsync(HostClientMethodNames.FeaturesApply, CreateFeatureArguments(featureId, inputValues, selectedRecord), cancellationToken);
+        }
+
+        public Task<HostResponseDto> ToggleFeatureAsync(string featureId, bool enabled, HostArgumentMap inputValues, CancellationToken cancellationToken, HostDynamicCatalogItemDto selectedRecord = null)
+        {
+            Dictionary<string, object> arguments = CreateFeatureArguments(featureId, inputValues, selectedRecord);
+            arguments["enabled"] = enabled;
+            return SendTypedAsync(HostClientMethodNames.FeaturesToggle, arguments, cancellationToken);
+        }
+
+        public Task<HostResponseDto> ResolveCatalogItemAsync(string catalogId, string itemKey, CancellationToken cancellationToken)
+        {
+            return SendAsync(
+                CreateRequest(HostClientMethodNames.CatalogsResolveItem, new Dictionary<string, object> { ["catalogId"] = catalogId ?? string.Empty, ["itemKey"] = itemKey ?? string.Empty }),
+                cancellationToken);
+        }
+
+        public async Task<HostResponseDto> SendAsync(HostRequestDto request, CancellationToken cancellationToken)
+        {
+            if (request == null)
+            {
+                throw new ArgumentNullException(nameof(request));
+            }
+
+            request.Arguments ??= new Dictionary<string, object>();
+            if (!request.Arguments.ContainsKey("licenseContext") || request.Arguments["licenseContext"] == null)
+            {
+                request.Arguments["licenseContext"] = HostClientLicenseContextResolver.ResolveContext(options);
+            }
+
+            request.Arguments["grantedLicenseGates"] = HostClientLicenseContextResolver.ResolveGrantedGates(options);
+            string line = JsonSerializer.Serialize(request);
+            await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+            try
+            {
+                if (disposed)
+                {
+                    throw new ObjectDisposedException(nameof(TrainerHostSessionClient));
+                }
+
+                try
+                {
+                    await EnsureConnectedAsync(cancellationToken).ConfigureAwait(false);
+                    // Once sent, a request is always read to its end so that the next response lines up.
+                    await writer.WriteLineAsync(line).ConfigureAwait(false);
+                    string responseLine = await reader.ReadLineAsync().ConfigureAwait(false);
+                    if (responseLine == null)
+                    {
+                        throw new IOException("TrainerHost 关闭了管道。");
+                    }
+
+                    return JsonSerializer.Deserialize<HostResponseDto>(responseLine) ?? throw new IOException("TrainerHost 返回了空响应。");
+                }
+                catch (Exception ex) when (ex is IOException || ex is TimeoutException || ex is InvalidOperationException || ex is System.ComponentModel.Win32Exception)
+                {
+                    string message = DescribeFailure(ex.Message);
+                    CloseHost();
+                    return new HostResponseDto
+                    {
+                        Success = false,
+                        Error = new HostErrorDto { Code = "host_unavailable", Message = message }
+                    };
+                }
+            }
+            finally
+            {
+                gate.Release();
+            }
+        }
+
+        public void Dispose()
+        {
+            gate.Wait();
+            try
+            {
+                disposed = true;
+                CloseHost();
+            }
+            finally
+            {
+                gate.Release();
+            }
+        }
+
+        private async Task<HostResponseDto> SendTypedAsync(string method, Dictionary<string, object> arguments, CancellationToken cancellationToken)
+        {
+            HostResponseDto response = await SendAsync(CreateRequest(method, arguments), cancellationToken).ConfigureAwait(false);
+            if (response.Result != null)
+            {
+                TrainerHostSessionDispatchResult typed = new TrainerHostSessionDispatchResult(
+                    ReadResult<HostActionDispatchResultDto>(response, "dispatchResult"),
+                    ReadResult<HostConnectionStateDto>(response, "connectionState"));
+                if (typed.DispatchResult != null)
+                {
+                    response.Result["dispatchResult"] = typed.DispatchResult;
+                }
+
+                if (typed.ConnectionState != null)
+                {
+                    response.Result["connectionState"] = typed.ConnectionState;
+                }
+            }
+
+            return response;
+        }
+
+        private static HostRequestDto CreateRequest(string method, Dictionary<string, object> arguments)
+        {
+            return new HostRequestDto { RequestId = method, Method = method, Arguments = arguments };
+        }
+
+        private static Dictionary<string, object> CreateFeatureArguments(string featureId, HostArgumentMap inputValues, HostDynamicCatalogItemDto selectedRecord)
+        {
+            return new Dictionary<string, object>
+            {
+                ["featureId"] = featureId ?? string.Empty,
+                ["inputValues"] = inputValues ?? new HostArgumentMap(),
+                ["selectedRecord"] = selectedRecord
+            };
+        }
+
+        private static T ReadResult<T>(HostResponseDto response, string key)
+        {
+            if (response?.Result == null || !response.Result.TryGetValue(key, out object value) || value == null)
+            {
+                return default;
+            }
+
+            return value is JsonElement element ? element.Deserialize<T>() : value is T typed ? typed : default;
+        }
+
+        private async Task EnsureConnectedAsync(CancellationToken cancellationToken)
+        {
+            if (pipe != null && pipe.IsConnected)
+            {
+                return;
+            }
+
+            CloseHost();
+            if (!File.Exists(options.TrainerHostExecutablePath))
+            {
+                throw new IOException("未找到 TrainerHost.exe: " + options.TrainerHostExecutablePath);
+            }
+
+            string pipeName = "ZalleBex.TrainerHost." + Guid.NewGuid().ToString("N");
+            tokenPath = TrainerHostSessionTokenFile.Create(AppContext.BaseDirectory, out string token);
+            string hostArguments = "--pipe " + pipeName + " --session-token-file " + Quote(tokenPath) + " --exec-pack " + Quote(options.ExecPackPath);
+            // TrainerHost.exe is a .NET Framework program; off Windows it runs under Mono.
+            bool windows = RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
+            ProcessStartInfo startInfo = new ProcessStartInfo
+            {
+                FileName = windows ? options.TrainerHostExecutablePath : "mono",
+                Arguments = windows ? hostArguments : Quote(options.TrainerHostExecutablePath) + " " + hostArguments,
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                RedirectStandardError = true
+            };
+            lock (standardError)
+            {
+                standardError.Clear();
+            }
+
+            hostProcess = Process.Start(startInfo);
+            hostProcess.ErrorDataReceived += (_, e) =>
+            {
+                if (e.Data != null)
+                {
+                    lock (standardError)
+                    {
+                        standardError.AppendLine(e.Data);
+                    }
+                }
+            };
+            hostProcess.BeginErrorReadLine();
+
+            pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+            Stopwatch elapsed = Stopwatch.StartNew();
+            while (!pipe.IsConnected)
+            {
+                if (hostProcess.HasExited)
+                {
+                    throw new IOException("TrainerHost 启动后退出。");
+                }
+
+                if (elapsed.Elapsed > StartTimeout)
+                {
+                    throw new TimeoutException("等待 TrainerHost 管道超时。");
+                }
+
+                try
+                {
+                    await pipe.ConnectAsync(200, cancellationToken).ConfigureAwait(false);
+                }
+                catch (TimeoutException)
+                {
+                }
+            }
+
+            reader = new StreamReader(pipe, new UTF8Encoding(false));
+            writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
+            await writer.WriteLineAsync(token).ConfigureAwait(false);
+            if (!string.Equals(await reader.ReadLineAsync().ConfigureAwait(false), "ok", StringComparison.Ordinal))
+            {
+                throw new IOException("TrainerHost 握手失败。");
+            }
+        }
+
+        private string DescribeFailure(string message)
+        {
+            string exitCode = string.Empty;
+            if (hostProcess != null && hostProcess.WaitForExit(2000))
+            {
+                hostProcess.WaitForExit();
+                exitCode = " exitCode=" + hostProcess.ExitCode;
+            }
+
+            lock (standardError)
+            {
+                return message + exitCode + (standardError.Length > 0 ? " stderr=" + standardError.ToString().Trim() : string.Empty);
+            }
+        }
+
+        private void CloseHost()
+        {
+            writer?.Dispose();
+            reader?.Dispose();
+            pipe?.Dispose();
+            writer = null;
+            reader = null;
+            pipe = null;
+            if (hostProcess != null)
+            {
+                try
+                {
+                    if (!hostProcess.WaitForExit(3000))
+                    {
+                        hostProcess.Kill();
+                        hostProcess.WaitForExit(3000);
+                    }
+                }
+                catch (InvalidOperationException)
+                {
+                }
+
+                hostProcess.Dispose();
+                hostProcess = null;
+            }
+
+            TrainerHostSessionTokenFile.Cleanup(tokenPath);
+            tokenPath = string.Empty;
+        }
+
+        private static string Quote(string value)
+        {
+            return "\"" + (value ?? string.Empty) + "\"";
         }
     }
 }
