@@ -21,7 +21,6 @@ namespace ZalleBex.Native.TrainerHost
     internal sealed class TrainerHostDispatcher
     {
         private const string AppName = "TrainerHost";
-        private const string ModuleId = "trainer-host";
         /// <summary>
         /// The production licence signing key is not part of this repository: with no trusted key,
         /// every signed ticket fails validation and only ungated features run.
@@ -34,6 +33,7 @@ namespace ZalleBex.Native.TrainerHost
         private readonly MonotonicRuntimeLeaseTracker runtimePassLeaseTracker = new MonotonicRuntimeLeaseTracker();
         private readonly MonotonicRuntimeLeaseTracker executionKeyEnvelopeLeaseTracker = new MonotonicRuntimeLeaseTracker();
         private readonly HostRuntimeBuildEvidenceDto buildEvidence;
+        private readonly TrainerHostRuntimeCommandModule module;
         private byte[] authorizationProofKey = HostExecutionAuthorizationProof.CreateKey();
 
         public TrainerHostDispatcher(TrainerHostRuntimeServices services)
@@ -49,32 +49,35 @@ namespace ZalleBex.Native.TrainerHost
                 };
             }
 
-            foreach (ExecPackFeatureRoute route in services.RouteProjection.FeatureRoutes.Where(route => !string.IsNullOrWhiteSpace(route.ActionId)))
-            {
-                if (handlersByActionId.ContainsKey(route.ActionId))
+            List<HostActionRegistryEntryDto> entries = services.RouteProjection.FeatureRoutes
+                .Where(route => route.HasStableActionRoute)
+                .GroupBy(route => route.ActionId, StringComparer.OrdinalIgnoreCase)
+                .Select(group => group.First())
+                .Select(route => new HostActionRegistryEntryDto
                 {
-                    continue;
+                    ActionId = route.ActionId,
+                    FeatureId = route.FeatureId,
+                    TriggerMode = route.TriggerMode,
+                    RequiresAttach = route.RequiresAttach,
+                    SideEffectLevel = route.SideEffectLevel,
+                    LicenseGate = route.LicenseGate,
+                    InputIds = route.InputIds.ToList()
+                })
+                .ToList();
+            module = new TrainerHostRuntimeCommandModule(services);
+            HostActionRegistryDto registry = new HostActionRegistryDto
+            {
+                Entries = entries,
+                Summary = new HostActionRegistrySummaryDto
+                {
+                    EntryCount = entries.Count,
+                    RequiresAttachCount = entries.Count(entry => entry.RequiresAttach),
+                    LicenseGatedCount = entries.Count(entry => !string.IsNullOrWhiteSpace(entry.LicenseGate))
                 }
-
-                HostActionHandlerDescriptorDto descriptor = HostActionDispatchDtoFactory.CreateDescriptor(
-                    new HostActionRegistryEntryDto
-                    {
-                        ActionId = route.ActionId,
-                        FeatureId = route.FeatureId,
-                        TriggerMode = route.TriggerMode,
-                        RequiresAttach = route.RequiresAttach,
-                        SideEffectLevel = route.SideEffectLevel,
-                        LicenseGate = route.LicenseGate,
-                        InputIds = route.InputIds.ToList()
-                    },
-                    pack.RuntimeFamily,
-                    ModuleId,
-                    route.ActionId,
-                    new[] { "set-input-values", IsToggle(route.TriggerMode) ? "toggle" : "apply" });
-                IHostActionHandler handler = route.HasStableActionRoute
-                    ? new PlannedHostActionHandler(descriptor, (request, context) => new HostActionDispatchPlanDto(), string.Empty)
-                    : (IHostActionHandler)new PreviewOnlyHostActionHandler(descriptor, string.Empty);
-                handlersByActionId[route.ActionId] = new LicensedHostActionHandler(handler);
+            };
+            foreach (IHostActionHandler handler in module.CreateHandlers(registry))
+            {
+                handlersByActionId[handler.Descriptor.ActionId] = handler;
             }
         }
 
@@ -103,9 +106,10 @@ namespace ZalleBex.Native.TrainerHost
                 case "catalogs.resolveItem":
                     return ResolveCatalogItem(arguments);
                 case "host.prewarm":
-                    return Prewarm(cancellationToken);
+                    return Prewarm(arguments, cancellationToken);
                 case "host.invalidateLicense":
                     authorizationProofKey = HostExecutionAuthorizationProof.CreateKey();
+                    module.InvalidateLicense();
                     return Ok("invalidated", true);
                 default:
                     return Fail(HostActionDispatchErrorCodes.InvalidRequest, "未知的 Host 方法: " + request?.Method);
@@ -224,14 +228,16 @@ namespace ZalleBex.Native.TrainerHost
             return TrainerHostCatalogProvider.FindItem(services.SessionManager.Session, catalogRoute, itemKey, identityKey);
         }
 
-        private HostResponseDto Prewarm(CancellationToken cancellationToken)
+        private HostResponseDto Prewarm(Dictionary<string, object> arguments, CancellationToken cancellationToken)
         {
-            return Ok("completed", true, "warmupSummary", new HostInitializationWarmupSummaryDto { State = "completed", Message = "后台预热完成。", RetryRecommended = false });
-        }
-
-        private static bool IsToggle(string triggerMode)
-        {
-            return string.Equals(triggerMode, "toggle", StringComparison.OrdinalIgnoreCase);
+            HostInitializationWarmupResult result = module.Warmup(
+                CreateContext(Get<HostLicenseContextDto>(arguments, "licenseContext"), services.SessionManager.GetSnapshot(), Get<List<string>>(arguments, "grantedLicenseGates")),
+                cancellationToken);
+            return Ok(
+                "completed", !string.Equals(result.State, "failed", StringComparison.OrdinalIgnoreCase),
+                "message", result.Message,
+                "warmupSummary", new HostInitializationWarmupSummaryDto { State = result.State, Message = result.Message, RetryRecommended = result.RetryRecommended },
+                "featureResults", result.FeatureResults);
         }
 
         private static HostResponseDto Ok(params object[] keysAndValues)
