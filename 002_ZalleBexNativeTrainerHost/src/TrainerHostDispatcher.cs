@@ -92,7 +92,14 @@ namespace ZalleBex.Native.TrainerHost
                         "handlerRegistry", handlersByActionId.Values.Select(handler => handler.Descriptor).ToList());
                 case "runtime.attach":
                     RuntimeSessionSnapshot attached = services.SessionManager.Attach(GetString(arguments, "processName"));
-                    return Ok("attached", attached.IsAttached, "connectionState", TrainerHostConnectionStateMapper.ToDto(services, attached));
+                    HostResponseDto attachResponse = Ok("attached", attached.IsAttached, "connectionState", TrainerHostConnectionStateMapper.ToDto(services, attached));
+                    if (!attached.IsAttached)
+                    {
+                        attachResponse.Success = false;
+                        attachResponse.Error = new HostErrorDto { Code = HostActionDispatchErrorCodes.RuntimeAttachFailed, Message = attached.ValidationMessage };
+                    }
+
+                    return attachResponse;
                 case "runtime.connectionState":
                     return Ok("connectionState", TrainerHostConnectionStateMapper.ToDto(services, services.SessionManager.GetSnapshot()));
                 case "features.list":

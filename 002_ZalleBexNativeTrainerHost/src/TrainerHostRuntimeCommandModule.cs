@@ -14,7 +14,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using ZalleBex.Contracts.Host;
 using ZalleBex.Contracts.Packs;
@@ -74,7 +76,8 @@ namespace ZalleBex.Native.TrainerHost
         }
 
         /// <summary>
-        /// Probes the typed read queries each free action depends on through the runtime session.
+        /// Probes, through the runtime session, the integer reads each opened action depends on
+        /// (those that need no state or selected record).
         /// </summary>
         public HostInitializationWarmupResult Warmup(HostActionDispatchContext context, CancellationToken cancellationToken)
         {
@@ -91,7 +94,7 @@ namespace ZalleBex.Native.TrainerHost
                     action.ActionId,
                     action.FeatureId,
                     Flatten(executionsByActionId[action.ActionId].RuntimeCommands)
-                        .Where(command => Normalize(command.Op) == "readvalue" && IsWarmupValueType(command.ValueType))
+                        .Where(command => Normalize(command.Op) == "readvalue" && IsWarmupValueType(command.ValueType) && !command.Query.Contains("${"))
                         .Select(command => new ManagedMetadataWarmupQuery(command.Id, command.Query, command.ValueType))
                         .ToList()))
                 .ToList();
@@ -169,7 +172,7 @@ namespace ZalleBex.Native.TrainerHost
                 return Failed(new CommandFailure(HostActionDispatchErrorCodes.AttachRequired, "未检测到正在运行的游戏。", "environment", string.Empty), null);
             }
 
-            CommandRun run = new CommandRun(session, request, context, selectedRecord, RuntimeCommandValidator.ResolveLimits(execution.RuntimeCommandLimits), cancellationToken);
+            CommandRun run = new CommandRun(session, state, request, context, selectedRecord, RuntimeCommandValidator.ResolveLimits(execution.RuntimeCommandLimits), cancellationToken);
             lock (executionLock)
             {
                 try
@@ -222,7 +225,7 @@ namespace ZalleBex.Native.TrainerHost
 
                     if (RuntimeCommandValidator.HasRollbackSnapshot(command) && state.TryGetValue(RuntimeCommandValidator.ResolveRollbackStateKey(command), out object before))
                     {
-                        Call(() => run.Session.WriteValue(RuntimeCommandValidator.ResolveRollbackRestoreQuery(command), RuntimeCommandValidator.ResolveRollbackValueType(command), before));
+                        run.Write(RuntimeCommandValidator.ResolveRollbackRestoreQuery(command), RuntimeCommandValidator.ResolveRollbackValueType(command), before);
                     }
 
                     throw;
@@ -238,7 +241,7 @@ namespace ZalleBex.Native.TrainerHost
                 case "readvalue":
                 case "resolvetarget":
                 case "snapshot":
-                    value = Call(() => run.Session.ReadValue(command.Query, command.ValueType));
+                    value = run.Read(command.Query, command.ValueType);
                     if (!string.IsNullOrWhiteSpace(command.SaveAs))
                     {
                         state[command.SaveAs] = value;
@@ -253,31 +256,31 @@ namespace ZalleBex.Native.TrainerHost
                             return;
                         }
 
-                        Call(() => run.Session.WriteValue(RuntimeCommandValidator.ResolveRollbackRestoreQuery(command), RuntimeCommandValidator.ResolveRollbackValueType(command), value));
+                        run.Write(RuntimeCommandValidator.ResolveRollbackRestoreQuery(command), RuntimeCommandValidator.ResolveRollbackValueType(command), value);
                         break;
                     }
 
                     if (RuntimeCommandValidator.HasRollbackSnapshot(command))
                     {
-                        state[RuntimeCommandValidator.ResolveRollbackStateKey(command)] = Call(() => run.Session.ReadValue(RuntimeCommandValidator.ResolveRollbackSnapshotQuery(command), RuntimeCommandValidator.ResolveRollbackValueType(command)));
+                        state[RuntimeCommandValidator.ResolveRollbackStateKey(command)] = run.Read(RuntimeCommandValidator.ResolveRollbackSnapshotQuery(command), RuntimeCommandValidator.ResolveRollbackValueType(command));
                     }
 
                     value = Transform(ResolveValue(command.Value, run), command.ValueTransform, command.ValueType, run);
-                    Call(() => run.Session.WriteValue(command.Query, command.ValueType, value));
+                    run.Write(command.Query, command.ValueType, value);
                     break;
                 case "restore":
                     value = ResolveValue(command.Value, run);
-                    Call(() => run.Session.WriteValue(command.Query, command.ValueType, value));
+                    run.Write(command.Query, command.ValueType, value);
                     break;
                 case "setfreeze":
                     string neutralKey = command.FreezeKey + ".neutral";
                     if (run.Disabling)
                     {
                         value = null;
-                        Call(() => run.Session.SetFreeze(command.Query, command.ValueType, null, false));
+                        run.Freeze(command.Query, command.ValueType, null, false);
                         if (string.Equals(command.OnDisable, "writeNeutral", StringComparison.OrdinalIgnoreCase) && state.TryGetValue(neutralKey, out value))
                         {
-                            Call(() => run.Session.WriteValue(command.Query, command.ValueType, value));
+                            run.Write(command.Query, command.ValueType, value);
                         }
 
                         state.Remove(neutralKey);
@@ -286,14 +289,14 @@ namespace ZalleBex.Native.TrainerHost
 
                     if (!state.ContainsKey(neutralKey))
                     {
-                        state[neutralKey] = Call(() => run.Session.ReadValue(command.Query, command.ValueType));
+                        state[neutralKey] = run.Read(command.Query, command.ValueType);
                     }
 
                     value = Transform(ResolveValue(command.Value, run), command.ValueTransform, command.ValueType, run);
-                    Call(() => run.Session.SetFreeze(command.Query, command.ValueType, value, true));
+                    run.Freeze(command.Query, command.ValueType, value, true);
                     break;
                 case "assert":
-                    value = Call(() => run.Session.ReadValue(command.Actual.Query, FirstNonEmpty(command.Actual.ValueType, command.ValueType)));
+                    value = run.Read(command.Actual.Query, FirstNonEmpty(command.Actual.ValueType, command.ValueType));
                     object expected = ResolveExpectation(command.Expect, run);
                     if (!ValuesEqual(value, expected))
                     {
@@ -305,7 +308,7 @@ namespace ZalleBex.Native.TrainerHost
                     List<object> arguments = command.Arguments
                         .Select(argument => Transform(ResolveValue(argument.Value, run), argument.ValueTransform, argument.ValueType, run))
                         .ToList();
-                    value = Call(() => run.Session.Invoke(command.Query, arguments));
+                    value = run.Invoke(command.Query, arguments);
                     if (!string.IsNullOrWhiteSpace(command.SaveAs))
                     {
                         state[command.SaveAs] = value;
@@ -372,7 +375,7 @@ namespace ZalleBex.Native.TrainerHost
                     case "objectexists":
                         bool exists = string.IsNullOrWhiteSpace(guard.Query)
                             ? state.TryGetValue(guard.StateKey, out object saved) && saved != null
-                            : TryRead(guard.Query, "uint64", run, out object target) && Convert.ToUInt64(target, CultureInfo.InvariantCulture) != 0;
+                            : run.TryRead(guard.Query, "uint64", out object target) && Convert.ToUInt64(target, CultureInfo.InvariantCulture) != 0;
                         if (!exists)
                         {
                             throw new CommandFailure(HostActionDispatchErrorCodes.RuntimeTargetUnavailable, command.Id + " 目标对象当前不存在。", "game-state", "change-game-state");
@@ -381,7 +384,7 @@ namespace ZalleBex.Native.TrainerHost
                         break;
                     case "range":
                         double actual = Convert.ToDouble(
-                            guard.Actual != null ? Call(() => run.Session.ReadValue(guard.Actual.Query, guard.Actual.ValueType)) : state.TryGetValue(guard.StateKey, out object stateValue) ? stateValue : null,
+                            guard.Actual != null ? run.Read(guard.Actual.Query, guard.Actual.ValueType) : state.TryGetValue(guard.StateKey, out object stateValue) ? stateValue : null,
                             CultureInfo.InvariantCulture);
                         if ((guard.Min != null && actual < Convert.ToDouble(ResolveValue(guard.Min, run), CultureInfo.InvariantCulture))
                             || (guard.Max != null && actual > Convert.ToDouble(ResolveValue(guard.Max, run), CultureInfo.InvariantCulture)))
@@ -405,11 +408,9 @@ namespace ZalleBex.Native.TrainerHost
                         ? saved
                         : throw new CommandFailure(HostActionDispatchErrorCodes.RuntimeOperationFailed, "state 缺少 " + value.StateKey, "runtime", "retry");
                 case "selectedrecord":
-                    HostDynamicCatalogItemDto record = run.SelectedRecord
-                        ?? throw new CommandFailure(HostActionDispatchErrorCodes.SelectedRecordIdentityMissing, "执行需要选中的目录条目。", "input", string.Empty);
-                    return record.InputValues.TryGetValue(value.SelectedRecordField, out object field)
-                        ? field
-                        : typeof(HostDynamicCatalogItemDto).GetProperty(value.SelectedRecordField, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.IgnoreCase)?.GetValue(record);
+                    return SelectedRecordValue(
+                        run.SelectedRecord ?? throw new CommandFailure(HostActionDispatchErrorCodes.SelectedRecordIdentityMissing, "执行需要选中的目录条目。", "input", string.Empty),
+                        value.SelectedRecordField);
                 case "enabled":
                     return run.Request.Enabled ?? true;
                 default:
@@ -441,7 +442,7 @@ namespace ZalleBex.Native.TrainerHost
                 object multiplier = string.IsNullOrWhiteSpace(transform.InputId)
                     ? value
                     : run.Request.Inputs.FirstOrDefault(input => string.Equals(input.InputId, transform.InputId, StringComparison.OrdinalIgnoreCase))?.Value;
-                number = Convert.ToDouble(Call(() => run.Session.ReadValue(transform.BaselineReadQuery, valueType)), CultureInfo.InvariantCulture)
+                number = Convert.ToDouble(run.Read(transform.BaselineReadQuery, valueType), CultureInfo.InvariantCulture)
                     * Convert.ToDouble(multiplier, CultureInfo.InvariantCulture);
             }
             else
@@ -453,47 +454,27 @@ namespace ZalleBex.Native.TrainerHost
             return Math.Min(number, transform.Max ?? double.MaxValue);
         }
 
+        /// <summary>
+        /// An input value of the record, or else one of its own fields (key, identityKey, ...).
+        /// </summary>
+        private static object SelectedRecordValue(HostDynamicCatalogItemDto record, string field)
+        {
+            if (record == null)
+            {
+                return null;
+            }
+
+            return record.InputValues.TryGetValue(field, out object value)
+                ? value
+                : typeof(HostDynamicCatalogItemDto).GetProperty(field, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase)?.GetValue(record);
+        }
+
         private static HostActionMaintenanceDto ResolveMaintenance(IEnumerable<RuntimeCommandDefinition> commands)
         {
             RuntimeCommandDefinition command = Flatten(commands).FirstOrDefault(candidate => !string.IsNullOrWhiteSpace(candidate.ValueTransform?.BaselineIdentityQuery));
             return command == null
                 ? null
                 : new HostActionMaintenanceDto { IdentityQuery = command.ValueTransform.BaselineIdentityQuery, IdentityValueType = command.ValueType };
-        }
-
-        private static bool TryRead(string query, string valueType, CommandRun run, out object value)
-        {
-            try
-            {
-                value = run.Session.ReadValue(query, valueType);
-                return true;
-            }
-            catch (Exception ex) when (!(ex is OutOfMemoryException))
-            {
-                value = null;
-                return false;
-            }
-        }
-
-        private static T Call<T>(Func<T> operation)
-        {
-            try
-            {
-                return operation();
-            }
-            catch (Exception ex) when (!(ex is CommandFailure) && !(ex is OutOfMemoryException))
-            {
-                throw new CommandFailure(HostActionDispatchErrorCodes.RuntimeOperationFailed, ex.Message, "runtime", "retry");
-            }
-        }
-
-        private static void Call(Action operation)
-        {
-            Call(() =>
-            {
-                operation();
-                return true;
-            });
         }
 
         private static HostActionPlanExecutionOutcome Failed(CommandFailure failure, List<RuntimeCommandResultDefinition> results)
@@ -569,9 +550,13 @@ namespace ZalleBex.Native.TrainerHost
             private readonly Stopwatch elapsed = Stopwatch.StartNew();
             private readonly CancellationToken cancellationToken;
 
-            public CommandRun(IProductRuntimeSession session, HostActionExecutionRequestDto request, HostActionDispatchContext context, HostDynamicCatalogItemDto selectedRecord, RuntimeCommandLimitsDefinition limits, CancellationToken cancellationToken)
+            private readonly IProductRuntimeSession session;
+            private readonly Dictionary<string, object> state;
+
+            public CommandRun(IProductRuntimeSession session, Dictionary<string, object> state, HostActionExecutionRequestDto request, HostActionDispatchContext context, HostDynamicCatalogItemDto selectedRecord, RuntimeCommandLimitsDefinition limits, CancellationToken cancellationToken)
             {
-                Session = session;
+                this.session = session;
+                this.state = state;
                 Request = request;
                 Context = context;
                 SelectedRecord = selectedRecord;
@@ -579,13 +564,69 @@ namespace ZalleBex.Native.TrainerHost
                 this.cancellationToken = cancellationToken;
             }
 
-            public IProductRuntimeSession Session { get; }
             public HostActionExecutionRequestDto Request { get; }
             public HostActionDispatchContext Context { get; }
             public HostDynamicCatalogItemDto SelectedRecord { get; }
             public RuntimeCommandLimitsDefinition Limits { get; }
             public bool Disabling => string.Equals(Request.RequestKind, "toggle", StringComparison.OrdinalIgnoreCase) && Request.Enabled == false;
             public List<RuntimeCommandResultDefinition> Results { get; } = new List<RuntimeCommandResultDefinition>();
+
+            public object Read(string query, string valueType) => Call(() => session.ReadValue(Expand(query), valueType));
+
+            public void Write(string query, string valueType, object value) => Call(() =>
+            {
+                session.WriteValue(Expand(query), valueType, value);
+                return value;
+            });
+
+            public void Freeze(string query, string valueType, object value, bool enabled) => Call(() =>
+            {
+                session.SetFreeze(Expand(query), valueType, value, enabled);
+                return value;
+            });
+
+            public object Invoke(string query, IReadOnlyList<object> arguments) => Call(() => session.Invoke(Expand(query), arguments));
+
+            public bool TryRead(string query, string valueType, out object value)
+            {
+                try
+                {
+                    value = Read(query, valueType);
+                    return true;
+                }
+                catch (CommandFailure)
+                {
+                    value = null;
+                    return false;
+                }
+            }
+
+            /// <summary>
+            /// Fills ${state.key} and ${selectedRecord.field} markers of a query from the state map
+            /// and the selected record.
+            /// </summary>
+            private string Expand(string query)
+            {
+                return Regex.Replace(query ?? string.Empty, @"\$\{(state|selectedRecord)\.([^}]+)\}", match =>
+                {
+                    object value = string.Equals(match.Groups[1].Value, "state", StringComparison.Ordinal)
+                        ? (state.TryGetValue(match.Groups[2].Value, out object saved) ? saved : null)
+                        : SelectedRecordValue(SelectedRecord, match.Groups[2].Value);
+                    return Convert.ToString(value ?? throw new CommandFailure(HostActionDispatchErrorCodes.RuntimeTargetUnavailable, "query 引用的值不可用: " + match.Value, "game-state", "change-game-state"), CultureInfo.InvariantCulture);
+                });
+            }
+
+            private static T Call<T>(Func<T> operation)
+            {
+                try
+                {
+                    return operation();
+                }
+                catch (Exception ex) when (!(ex is CommandFailure) && !(ex is OutOfMemoryException))
+                {
+                    throw new CommandFailure(HostActionDispatchErrorCodes.RuntimeOperationFailed, ex.Message, "runtime", "retry");
+                }
+            }
 
             public void CheckTime()
             {

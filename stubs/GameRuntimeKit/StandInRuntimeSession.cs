@@ -1,10 +1,11 @@
 /*
  * Stand-in for a product's runtime kit and the game process it reaches (the real kit is the native
- * TrainerRuntime.dll with the CE core, which reads and writes game memory). Each attached process
- * gets its own copy of the values in game-state.json beside this assembly: "values" maps a query to
- * its value, "records" maps a list query to catalog records. Values are stored as the bytes
- * ProductCeSymbolValueCodec gives for the valueType, frozen values win over writes, and each
- * invoke adds one to the "<query>#calls" counter.
+ * TrainerRuntime.dll with the CE core, which reads and writes game memory). A query
+ * "scheme://operation/path" addresses the value named by its path, whatever the operation. Each
+ * attached process gets its own copy of the values in game-state.json beside this assembly:
+ * "values" maps a path to its value, "records" maps a path to catalog records. Values are stored as
+ * the bytes ProductCeSymbolValueCodec gives for the valueType, frozen values win over writes, and
+ * each invoke adds one to the "<path>#calls" counter.
  */
 using System;
 using System.Collections.Generic;
@@ -48,6 +49,7 @@ namespace ZalleBex.Stubs.GameRuntimeKit
 
         public object ReadValue(string query, string valueType)
         {
+            query = PathOf(query);
             lock (Attached)
             {
                 byte[] bytes;
@@ -68,6 +70,7 @@ namespace ZalleBex.Stubs.GameRuntimeKit
 
         public void WriteValue(string query, string valueType, object value)
         {
+            query = PathOf(query);
             lock (Attached)
             {
                 ReadValue(query, valueType);
@@ -77,6 +80,7 @@ namespace ZalleBex.Stubs.GameRuntimeKit
 
         public void SetFreeze(string query, string valueType, object value, bool enabled)
         {
+            query = PathOf(query);
             lock (Attached)
             {
                 ReadValue(query, valueType);
@@ -95,7 +99,7 @@ namespace ZalleBex.Stubs.GameRuntimeKit
         {
             lock (Attached)
             {
-                string counter = query + "#calls";
+                string counter = PathOf(query) + "#calls";
                 long calls = state.Memory.TryGetValue(counter, out byte[] bytes) ? BitConverter.ToInt64(bytes, 0) + 1 : 1;
                 state.Memory[counter] = BitConverter.GetBytes(calls);
                 return calls;
@@ -106,7 +110,7 @@ namespace ZalleBex.Stubs.GameRuntimeKit
         {
             lock (Attached)
             {
-                if (!state.Records.TryGetValue(query, out JsonElement records) || records.ValueKind != JsonValueKind.Array)
+                if (!state.Records.TryGetValue(PathOf(query), out JsonElement records) || records.ValueKind != JsonValueKind.Array)
                 {
                     throw new InvalidOperationException("runtime_symbol_not_found: " + query);
                 }
@@ -122,6 +126,19 @@ namespace ZalleBex.Stubs.GameRuntimeKit
         }
 
         private ProcessState Attached => state ?? throw new InvalidOperationException("runtime_attach_failed: 尚未附加到进程。");
+
+        private static string PathOf(string query)
+        {
+            string path = query ?? string.Empty;
+            int scheme = path.IndexOf("://", StringComparison.Ordinal);
+            if (scheme < 0)
+            {
+                return path;
+            }
+
+            path = path.Substring(scheme + 3);
+            return path.Substring(path.IndexOf('/') + 1);
+        }
 
         private static object ToPlain(JsonElement value)
         {

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Threading;
@@ -70,7 +71,7 @@ public sealed class TrainerHostPipelineTests
     }
 
     [Fact]
-    public async Task FreeFeaturesStageApplyAndToggleThroughTheirHandlers()
+    public async Task ApplyWritesTheInputValueAndToggleFreezesThenRestoresTheNeutralValue()
     {
         using TrainerHostTestProduct product = new();
         using TrainerHostSessionClient client = product.CreateClient();
@@ -79,14 +80,71 @@ public sealed class TrainerHostPipelineTests
 
         HostActionDispatchResultDto staged = Dispatch(await client.SetInputValuesAsync("player.gold", new HostArgumentMap { ["gold"] = 500 }, None));
         HostActionDispatchResultDto applied = Dispatch(await client.ApplyFeatureAsync("player.gold", new HostArgumentMap { ["gold"] = 500 }, None));
-        HostActionDispatchResultDto toggled = Dispatch(await client.ToggleFeatureAsync("player.hp", true, new HostArgumentMap(), None));
+        HostActionDispatchResultDto enabled = Dispatch(await client.ToggleFeatureAsync("player.hp", true, new HostArgumentMap(), None));
+        HostActionDispatchResultDto disabled = Dispatch(await client.ToggleFeatureAsync("player.hp", false, new HostArgumentMap(), None));
 
         Assert.Equal("staged", staged.Status);
-        Assert.True(applied.Handled);
-        Assert.Equal("player.gold.apply", applied.HandlerId);
-        Assert.Equal(string.Empty, applied.ErrorCode);
-        Assert.Equal("toggle", toggled.RequestKind);
-        Assert.True(toggled.DesiredEnabled);
+        Assert.True(applied.Executed, applied.Message);
+        Assert.Equal(new[] { "500", "500" }, Observed(applied));
+        Assert.Equal("applied", enabled.RuntimeApplicationState);
+        Assert.Equal(new[] { "999", "999" }, Observed(enabled));
+        Assert.Equal("disabled", disabled.RuntimeApplicationState);
+        Assert.Equal("50", Observed(disabled).Last());
+    }
+
+    [Fact]
+    public async Task FailedGuardsAndMissingInputsAreNotExecuted()
+    {
+        using TrainerHostTestProduct product = new();
+        using TrainerHostSessionClient client = product.CreateClient();
+        product.StartGame();
+        await client.AttachAsync(product.TargetProcess, None);
+
+        HostActionDispatchResultDto guarded = Dispatch(await client.ApplyFeatureAsync("player.heal", new HostArgumentMap(), None));
+        HostActionDispatchResultDto missing = Dispatch(await client.ApplyFeatureAsync("player.gold", new HostArgumentMap(), None));
+
+        Assert.False(guarded.Executed);
+        Assert.Equal(HostActionDispatchErrorCodes.BusinessRuleFailed, guarded.ErrorCode);
+        Assert.Equal("transient", guarded.FailureSeverity);
+        Assert.Equal("rejected", missing.Status);
+        Assert.Equal(new[] { "gold" }, missing.MissingInputIds);
+    }
+
+    [Fact]
+    public async Task CatalogEditorRowAppliesToTheSelectedRecord()
+    {
+        using TrainerHostTestProduct product = new();
+        using TrainerHostSessionClient client = product.CreateClient();
+        product.StartGame();
+        await client.AttachAsync(product.TargetProcess, None);
+        HostDynamicCatalogItemDto potion = ((JsonElement)(await client.ResolveCatalogItemAsync("inventory", "potion", None)).Result["item"]).Deserialize<HostDynamicCatalogItemDto>();
+
+        HostActionDispatchResultDto applied = Dispatch(await client.ApplyFeatureAsync(potion.EditorRows[0].FeatureId, new HostArgumentMap { ["count"] = 9 }, None, potion));
+
+        Assert.True(applied.Executed, applied.Message);
+        Assert.Equal(new[] { "9", "9" }, Observed(applied));
+    }
+
+    [Fact]
+    public async Task MissingRuntimeKitOrBrokenAdapterIsReportedWithLoadDiagnostics()
+    {
+        using TrainerHostTestProduct withoutKit = new(withRuntimeKit: false);
+        using TrainerHostTestProduct brokenAdapter = new();
+        File.WriteAllText(Path.Combine(brokenAdapter.Root, "runtime-kit", "ZalleBex.Stubs.GameRuntimeKit.dll"), "not an assembly");
+        using TrainerHostSessionClient first = withoutKit.CreateClient();
+        using TrainerHostSessionClient second = brokenAdapter.CreateClient();
+        withoutKit.StartGame();
+        brokenAdapter.StartGame();
+
+        HostResponseDto noKit = await first.AttachAsync(withoutKit.TargetProcess, None);
+        HostResponseDto badAdapter = await second.AttachAsync(brokenAdapter.TargetProcess, None);
+
+        Assert.False(noKit.Success);
+        Assert.Contains("未找到产品运行库", noKit.Error.Message);
+        Assert.Contains("Win32错误码: 2 ", noKit.Error.Message);
+        Assert.False(badAdapter.Success);
+        Assert.Contains("Win32错误码: 193 ", badAdapter.Error.Message);
+        Assert.Equal("detected", (await second.GetConnectionStateAsync(None)).Status);
     }
 
     [Fact]
@@ -125,7 +183,10 @@ public sealed class TrainerHostPipelineTests
 
         Assert.True(prewarm.Success, prewarm.Error?.Message);
         HostInitializationWarmupSummaryDto summary = ((JsonElement)prewarm.Result["warmupSummary"]).Deserialize<HostInitializationWarmupSummaryDto>();
-        Assert.Contains(summary.State, new[] { "completed", "partial" });
+        List<HostFeatureWarmupResultDto> features = ((JsonElement)prewarm.Result["featureResults"]).Deserialize<List<HostFeatureWarmupResultDto>>();
+        Assert.Equal("completed", summary.State);
+        Assert.Equal(new[] { "gold.read" }, features.Single(feature => feature.FeatureId == "player.gold").CheckLabels);
+        Assert.All(features, feature => Assert.Equal("ready", feature.Status));
         Assert.True(invalidate.Success);
     }
 
@@ -145,6 +206,11 @@ public sealed class TrainerHostPipelineTests
     private static HostRequestDto Request(string method, Dictionary<string, object> arguments)
     {
         return new HostRequestDto { RequestId = method, Method = method, Arguments = arguments };
+    }
+
+    private static string[] Observed(HostActionDispatchResultDto result)
+    {
+        return result.CommandResults.Select(command => command.Observed?.ToString()).ToArray();
     }
 
     private static HostActionDispatchResultDto Dispatch(HostResponseDto response)

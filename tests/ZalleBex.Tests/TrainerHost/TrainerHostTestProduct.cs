@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.Json;
+using ZalleBex.Contracts.Packs;
 using ZalleBex.Contracts.Host;
 using ZalleBex.HostClient;
 
@@ -20,8 +22,13 @@ internal sealed class TrainerHostTestProduct : IDisposable
         Root = Path.Combine(Path.GetTempPath(), "zallebex-host-test-" + Guid.NewGuid().ToString("N"));
         TargetProcess = "zbg" + Guid.NewGuid().ToString("N").Substring(0, 9);
         Directory.CreateDirectory(Root);
-        string sample = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "TrainerHost", "SampleProduct", "exec.pack"));
-        File.WriteAllText(Path.Combine(Root, "exec.pack"), sample.Replace("TARGET_PROCESS", TargetProcess));
+        // The free actions' executions are sealed into the pack's local execution section, as the
+        // pack build does.
+        string sample = Path.Combine(AppContext.BaseDirectory, "TrainerHost", "SampleProduct");
+        JsonSerializerOptions options = new() { PropertyNameCaseInsensitive = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
+        ExecPackDocument pack = JsonSerializer.Deserialize<ExecPackDocument>(File.ReadAllText(Path.Combine(sample, "exec.pack")).Replace("TARGET_PROCESS", TargetProcess), options);
+        pack.LocalExecutionEnvelope = ExecPackLocalExecutionProtector.Protect(pack, JsonSerializer.Deserialize<ExecPackLocalExecutionSection>(File.ReadAllText(Path.Combine(sample, "local-execution.json")), options));
+        File.WriteAllText(Path.Combine(Root, "exec.pack"), JsonSerializer.Serialize(pack, options));
         if (withRuntimeKit)
         {
             string kit = Path.Combine(Root, "runtime-kit");
