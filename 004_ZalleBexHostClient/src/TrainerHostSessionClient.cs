@@ -405,17 +405,25 @@ namespace ZalleBex.HostClient
 
             string pipeName = "ZalleBex.TrainerHost." + Guid.NewGuid().ToString("N");
             tokenPath = TrainerHostSessionTokenFile.Create(AppContext.BaseDirectory, out string token);
-            string hostArguments = "--pipe " + pipeName + " --session-token-file " + Quote(tokenPath) + " --exec-pack " + Quote(options.ExecPackPath);
             // TrainerHost.exe is a .NET Framework program; off Windows it runs under Mono.
             bool windows = RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
             ProcessStartInfo startInfo = new ProcessStartInfo
             {
                 FileName = windows ? options.TrainerHostExecutablePath : "mono",
-                Arguments = windows ? hostArguments : Quote(options.TrainerHostExecutablePath) + " " + hostArguments,
                 UseShellExecute = false,
                 CreateNoWindow = true,
                 RedirectStandardError = true
             };
+            if (!windows)
+            {
+                startInfo.ArgumentList.Add(options.TrainerHostExecutablePath);
+            }
+
+            foreach (string argument in new[] { "--pipe", pipeName, "--session-token-file", tokenPath, "--exec-pack", options.ExecPackPath })
+            {
+                startInfo.ArgumentList.Add(argument ?? string.Empty);
+            }
+
             lock (standardError)
             {
                 standardError.Clear();
@@ -509,11 +517,6 @@ namespace ZalleBex.HostClient
 
             TrainerHostSessionTokenFile.Cleanup(tokenPath);
             tokenPath = string.Empty;
-        }
-
-        private static string Quote(string value)
-        {
-            return "\"" + (value ?? string.Empty) + "\"";
         }
     }
 }
