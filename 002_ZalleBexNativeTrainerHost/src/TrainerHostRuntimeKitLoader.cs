@@ -34,7 +34,7 @@ namespace ZalleBex.Native.TrainerHost
                 : LoadFactory(binding.RootDirectory, manifest.Adapter);
             return factory.Create(
                 services.RuntimeContextDescriptor,
-                new ProductRuntimeBundleDescriptor(binding.RootDirectory, binding.ManifestPath, ProductCeRuntimeLocator.Resolve(binding.RootDirectory)),
+                new ProductRuntimeBundleDescriptor(binding.RootDirectory, ProductCeRuntimeLocator.Resolve(binding.RootDirectory)),
                 new ProductRuntimeTraceContext("RuntimeKit." + manifest.RuntimeKitId));
         }
 

@@ -14,12 +14,7 @@ namespace ZalleBex.Native.TrainerHost
         {
             LoadResult = loadResult;
             RouteProjection = ExecPackHostRouteProjector.Project(loadResult.Document);
-            RuntimeContextDescriptor = new ProductRuntimeContextDescriptor(
-                ExecPack?.ProductId,
-                ExecPack?.VariantId,
-                ExecPack?.ProductBuildVersion ?? ExecPack?.ProductVersion,
-                ExecPack?.RuntimeFamily,
-                ExecPack?.TargetProcess);
+            RuntimeContextDescriptor = new ProductRuntimeContextDescriptor(ExecPack?.TargetProcess);
             SessionManager = new RuntimeSessionManager(RuntimeContextDescriptor.TargetProcess, () => TrainerHostRuntimeKitLoader.CreateSession(this));
         }
 

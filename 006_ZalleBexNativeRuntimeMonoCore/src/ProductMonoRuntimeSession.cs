@@ -1,6 +1,7 @@
 /*
- * A runtime session over the kit's native TrainerRuntime.dll, loaded from the kit folder when the
- * session is created. A failed load reports NativeRuntimeLoadDiagnostics' text. The native entry
+ * A runtime session over the kit's native TrainerRuntime.dll, loaded from the kit folder (after the
+ * CE core it depends on, when one was found) when the session is created. A failed load reports
+ * NativeRuntimeLoadDiagnostics' text. The native entry
  * points the session would call are not described anywhere in this code, so the session members
  * that need them report that the native runtime is unavailable.
  */
@@ -16,17 +17,18 @@ namespace ZalleBex.Native.Runtime.Mono.Core
     {
         private const string RuntimeLibraryName = "TrainerRuntime.dll";
         private readonly ProductRuntimeContextDescriptor runtimeContext;
+        private IntPtr ceRuntimeLibrary;
         private IntPtr runtimeLibrary;
 
         public ProductMonoRuntimeSession(ProductRuntimeContextDescriptor runtimeContext, ProductRuntimeBundleDescriptor runtimeBundle)
         {
             this.runtimeContext = runtimeContext ?? throw new ArgumentNullException(nameof(runtimeContext));
-            string libraryPath = Path.Combine(runtimeBundle?.RootDirectory ?? string.Empty, RuntimeLibraryName);
-            runtimeLibrary = LoadLibrary(libraryPath);
-            if (runtimeLibrary == IntPtr.Zero)
+            if (!string.IsNullOrWhiteSpace(runtimeBundle?.CeRuntimePath))
             {
-                throw NativeRuntimeLoadDiagnostics.CreateLoadLibraryException(RuntimeLibraryName, libraryPath, Marshal.GetLastWin32Error());
+                ceRuntimeLibrary = Load("TrainerCeCore.dll", runtimeBundle.CeRuntimePath);
             }
+
+            runtimeLibrary = Load(RuntimeLibraryName, Path.Combine(runtimeBundle?.RootDirectory ?? string.Empty, RuntimeLibraryName));
         }
 
         /// <summary>
@@ -52,11 +54,24 @@ namespace ZalleBex.Native.Runtime.Mono.Core
 
         public void Dispose()
         {
-            if (runtimeLibrary != IntPtr.Zero)
+            foreach (IntPtr library in new[] { runtimeLibrary, ceRuntimeLibrary })
             {
-                FreeLibrary(runtimeLibrary);
-                runtimeLibrary = IntPtr.Zero;
+                if (library != IntPtr.Zero)
+                {
+                    FreeLibrary(library);
+                }
             }
+
+            runtimeLibrary = IntPtr.Zero;
+            ceRuntimeLibrary = IntPtr.Zero;
+        }
+
+        private static IntPtr Load(string libraryName, string libraryPath)
+        {
+            IntPtr library = LoadLibrary(libraryPath);
+            return library != IntPtr.Zero
+                ? library
+                : throw NativeRuntimeLoadDiagnostics.CreateLoadLibraryException(libraryName, libraryPath, Marshal.GetLastWin32Error());
         }
 
         private NotSupportedException NativeEntryPointUnavailable()

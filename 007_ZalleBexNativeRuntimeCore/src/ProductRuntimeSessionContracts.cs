@@ -36,40 +36,30 @@ namespace ZalleBex.Native.RuntimeCore
     }
 
     /// <summary>
-    /// The product a runtime session serves and the process it targets.
+    /// The product runtime a session serves: the process it targets.
     /// </summary>
     public sealed class ProductRuntimeContextDescriptor
     {
-        public ProductRuntimeContextDescriptor(string productId, string variantId, string productVersion, string runtimeFamily, string targetProcess)
+        public ProductRuntimeContextDescriptor(string targetProcess)
         {
-            ProductId = productId ?? string.Empty;
-            VariantId = variantId ?? string.Empty;
-            ProductVersion = productVersion ?? string.Empty;
-            RuntimeFamily = runtimeFamily ?? string.Empty;
             TargetProcess = targetProcess ?? string.Empty;
         }
 
-        public string ProductId { get; }
-        public string VariantId { get; }
-        public string ProductVersion { get; }
-        public string RuntimeFamily { get; }
         public string TargetProcess { get; }
     }
 
     /// <summary>
-    /// An installed runtime kit: its folder, its manifest and the CE core it found (empty if none).
+    /// An installed runtime kit: its folder and the CE core found for it (empty if none).
     /// </summary>
     public sealed class ProductRuntimeBundleDescriptor
     {
-        public ProductRuntimeBundleDescriptor(string rootDirectory, string manifestPath, string ceRuntimePath)
+        public ProductRuntimeBundleDescriptor(string rootDirectory, string ceRuntimePath)
         {
             RootDirectory = rootDirectory ?? string.Empty;
-            ManifestPath = manifestPath ?? string.Empty;
             CeRuntimePath = ceRuntimePath ?? string.Empty;
         }
 
         public string RootDirectory { get; }
-        public string ManifestPath { get; }
         public string CeRuntimePath { get; }
     }
 

@@ -20,7 +20,7 @@ namespace ZalleBex.Stubs.GameRuntimeKit
     {
         public IProductRuntimeSession Create(ProductRuntimeContextDescriptor runtimeContext, ProductRuntimeBundleDescriptor runtimeBundle, ProductRuntimeTraceContext traceContext)
         {
-            return new StandInRuntimeSession(Path.Combine(runtimeBundle.RootDirectory, "game-state.json"));
+            return new StandInRuntimeSession(Path.Combine(runtimeBundle.RootDirectory, "game-state.json"), traceContext);
         }
     }
 
@@ -28,11 +28,13 @@ namespace ZalleBex.Stubs.GameRuntimeKit
     {
         private static readonly Dictionary<int, ProcessState> StatesByProcessId = new Dictionary<int, ProcessState>();
         private readonly string statePath;
+        private readonly ProductRuntimeTraceContext traceContext;
         private ProcessState state;
 
-        public StandInRuntimeSession(string statePath)
+        public StandInRuntimeSession(string statePath, ProductRuntimeTraceContext traceContext)
         {
             this.statePath = statePath;
+            this.traceContext = traceContext;
         }
 
         public void Attach(int processId)
@@ -45,6 +47,8 @@ namespace ZalleBex.Stubs.GameRuntimeKit
                     StatesByProcessId[processId] = state;
                 }
             }
+
+            traceContext?.Write("event=stand-in-attached processId=" + processId);
         }
 
         public object ReadValue(string query, string valueType)

@@ -33,9 +33,9 @@ internal sealed class TrainerHostTestProduct : IDisposable
         {
             string kit = Path.Combine(Root, "runtime-kit");
             Directory.CreateDirectory(kit);
-            foreach (string file in Directory.GetFiles(BuildOutput("stubs/GameRuntimeKit", "net48")))
+            foreach (string file in new[] { "ZalleBex.Stubs.GameRuntimeKit.dll", "runtime-kit.manifest.json", "game-state.json" })
             {
-                File.Copy(file, Path.Combine(kit, Path.GetFileName(file)));
+                File.Copy(Path.Combine(BuildOutput("stubs/GameRuntimeKit", "net48"), file), Path.Combine(kit, file));
             }
         }
     }
