@@ -243,8 +243,13 @@ namespace ZalleBex.Native.TrainerHost
             return Ok(
                 "completed", !string.Equals(result.State, "failed", StringComparison.OrdinalIgnoreCase),
                 "message", result.Message,
-                "warmupSummary", new HostInitializationWarmupSummaryDto { State = result.State, Message = result.Message, RetryRecommended = result.RetryRecommended },
-                "featureResults", result.FeatureResults);
+                "warmupSummary", new HostInitializationWarmupSummaryDto
+                {
+                    State = result.State,
+                    Message = result.Message,
+                    RetryRecommended = result.RetryRecommended,
+                    FeatureResults = result.FeatureResults
+                });
         }
 
         private static HostResponseDto Ok(params object[] keysAndValues)

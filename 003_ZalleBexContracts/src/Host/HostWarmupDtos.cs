@@ -33,6 +33,11 @@ namespace ZalleBex.Contracts.Host
         /// Null when the host gives no advice; the client then decides from State.
         /// </summary>
         public bool? RetryRecommended { get; set; }
+
+        /// <summary>
+        /// Per-feature verdicts; the Shell marks suspect or unavailable features from them.
+        /// </summary>
+        public List<HostFeatureWarmupResultDto> FeatureResults { get; set; } = new List<HostFeatureWarmupResultDto>();
     }
 
     public sealed class HostInitializationWarmupResult

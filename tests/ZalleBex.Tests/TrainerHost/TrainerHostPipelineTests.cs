@@ -183,10 +183,9 @@ public sealed class TrainerHostPipelineTests
 
         Assert.True(prewarm.Success, prewarm.Error?.Message);
         HostInitializationWarmupSummaryDto summary = ((JsonElement)prewarm.Result["warmupSummary"]).Deserialize<HostInitializationWarmupSummaryDto>();
-        List<HostFeatureWarmupResultDto> features = ((JsonElement)prewarm.Result["featureResults"]).Deserialize<List<HostFeatureWarmupResultDto>>();
         Assert.Equal("completed", summary.State);
-        Assert.Equal(new[] { "gold.read" }, features.Single(feature => feature.FeatureId == "player.gold").CheckLabels);
-        Assert.All(features, feature => Assert.Equal("ready", feature.Status));
+        Assert.Equal(new[] { "gold.read" }, summary.FeatureResults.Single(feature => feature.FeatureId == "player.gold").CheckLabels);
+        Assert.All(summary.FeatureResults, feature => Assert.Equal("ready", feature.Status));
         Assert.True(invalidate.Success);
     }
 
