@@ -31,6 +31,7 @@ namespace ZalleBex.Native.TrainerHost
         private readonly TrainerHostRuntimeServices services;
         private readonly Dictionary<string, object> state = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         private readonly object executionLock = new object();
+        private readonly Dictionary<string, string> openFailures = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private Dictionary<string, FeatureActionExecutionDefinition> executionsByActionId;
 
         public TrainerHostRuntimeCommandModule(TrainerHostRuntimeServices services)
@@ -127,15 +128,26 @@ namespace ZalleBex.Native.TrainerHost
         {
             Dictionary<string, FeatureActionExecutionDefinition> executions = new Dictionary<string, FeatureActionExecutionDefinition>(StringComparer.OrdinalIgnoreCase);
             ExecPackDocument pack = services.ExecPack;
+            openFailures.Clear();
             foreach (ExecPackFeatureAction action in pack.FeatureActions.Where(ExecPackLocalExecutionProtector.HasProtectedExecution))
             {
-                FeatureActionExecutionDefinition execution = string.IsNullOrWhiteSpace(action.LocalExecutionReference)
-                    ? ExecPackLocalExecutionProtector.CreatePlaceholderExecution(action, pack.RuntimeFamily)
-                    : ExecPackLocalExecutionProtector.UnprotectAction(pack, action);
-                if (string.Equals(execution.Mode, "sharedTemplate", StringComparison.OrdinalIgnoreCase))
+                FeatureActionExecutionDefinition execution = ExecPackLocalExecutionProtector.CreatePlaceholderExecution(action, pack.RuntimeFamily);
+                try
                 {
-                    execution = RuntimeCommandSharedTemplateCompiler.CompileExecutionOrNull(execution, pack.RuntimeFamily, out IReadOnlyList<string> reasons)
-                        ?? throw new InvalidOperationException(action.ActionId + " shared template 无法编译: " + string.Join("; ", reasons));
+                    if (!string.IsNullOrWhiteSpace(action.LocalExecutionReference))
+                    {
+                        execution = ExecPackLocalExecutionProtector.UnprotectAction(pack, action);
+                    }
+
+                    if (string.Equals(execution.Mode, "sharedTemplate", StringComparison.OrdinalIgnoreCase))
+                    {
+                        execution = RuntimeCommandSharedTemplateCompiler.CompileExecutionOrNull(execution, pack.RuntimeFamily, out IReadOnlyList<string> reasons)
+                            ?? throw new InvalidOperationException("shared template 无法编译: " + string.Join("; ", reasons));
+                    }
+                }
+                catch (Exception ex) when (ex is InvalidOperationException || ex is System.IO.InvalidDataException || ex is ArgumentException || ex is System.Security.Cryptography.CryptographicException)
+                {
+                    openFailures[action.ActionId] = "功能执行内容无法打开: " + ex.Message;
                 }
 
                 executions[action.ActionId] = execution;
@@ -152,7 +164,11 @@ namespace ZalleBex.Native.TrainerHost
         {
             if (ExecPackLocalExecutionProtector.IsPlaceholderExecution(execution))
             {
-                return Failed(new CommandFailure(HostActionDispatchErrorCodes.RuntimeEnvironmentInvalid, "受保护的功能执行内容需要授权执行密钥，当前无法打开。", "environment", string.Empty), null);
+                return Failed(new CommandFailure(
+                    HostActionDispatchErrorCodes.RuntimeEnvironmentInvalid,
+                    openFailures.TryGetValue(request.ActionId, out string openFailure) ? openFailure : "受保护的功能执行内容需要授权执行密钥，当前无法打开。",
+                    "environment",
+                    string.Empty), null);
             }
 
             RuntimeCommandValidationResult validation = RuntimeCommandValidator.ValidateExecution(execution, services.ExecPack.RuntimeFamily);
