@@ -34,6 +34,7 @@ namespace ZalleBex.Native.TrainerHost
         private readonly MonotonicRuntimeLeaseTracker executionKeyEnvelopeLeaseTracker = new MonotonicRuntimeLeaseTracker();
         private readonly HostRuntimeBuildEvidenceDto buildEvidence;
         private readonly TrainerHostRuntimeCommandModule module;
+        private readonly IReadOnlyList<string> runtimeCapabilities;
         private byte[] authorizationProofKey = HostExecutionAuthorizationProof.CreateKey();
 
         public TrainerHostDispatcher(TrainerHostRuntimeServices services)
@@ -64,6 +65,7 @@ namespace ZalleBex.Native.TrainerHost
                     InputIds = route.InputIds.ToList()
                 })
                 .ToList();
+            runtimeCapabilities = TrainerHostRuntimeKitLoader.ReadCapabilities(services);
             module = new TrainerHostRuntimeCommandModule(services);
             HostActionRegistryDto registry = new HostActionRegistryDto
             {
@@ -159,7 +161,7 @@ namespace ZalleBex.Native.TrainerHost
                 pack.ProductBuildVersion ?? pack.ProductVersion,
                 pack.RuntimeFamily,
                 snapshot.AttachedProcessName,
-                Array.Empty<string>(),
+                runtimeCapabilities,
                 LicenseSigningKeyId,
                 LicensePublicKeyPem,
                 pack.RuntimePassSigningKeyId,

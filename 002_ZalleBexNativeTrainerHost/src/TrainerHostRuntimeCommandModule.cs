@@ -219,7 +219,7 @@ namespace ZalleBex.Native.TrainerHost
             if (command.Repeat != null)
             {
                 count = command.Repeat.Count == null ? 1 : Convert.ToInt32(ResolveValue(command.Repeat.Count, run), CultureInfo.InvariantCulture);
-                count = Math.Max(count, command.Repeat.Min ?? 0);
+                count = Math.Max(count, command.Repeat.Min ?? 1);
                 count = Math.Min(count, command.Repeat.Max ?? run.Limits.MaxCommands ?? count);
             }
 

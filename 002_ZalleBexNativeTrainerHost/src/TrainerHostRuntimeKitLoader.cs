@@ -2,9 +2,11 @@
  * Finds the product's runtime kit in the runtime-kit folder beside exec.pack, reads its manifest,
  * loads the adapter assembly the manifest names and creates a session through its session factory
  * (the Mono core's factory when no adapter is named). A missing kit or an adapter that does not
- * load is reported with NativeRuntimeLoadDiagnostics' text.
+ * load is reported with NativeRuntimeLoadDiagnostics' text. The kit's capability report lists the
+ * runtime capabilities that command guards may ask for.
  */
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using ZalleBex.Contracts.Packs;
@@ -18,9 +20,17 @@ namespace ZalleBex.Native.TrainerHost
         private const string KitDirectoryName = "runtime-kit";
         private const string ManifestFileName = "runtime-kit.manifest.json";
 
+        public static IReadOnlyList<string> ReadCapabilities(TrainerHostRuntimeServices services)
+        {
+            string root = ResolveRoot(services);
+            string manifestPath = Path.Combine(root, ManifestFileName);
+            string reportPath = File.Exists(manifestPath) ? Path.Combine(root, new RuntimeKitManifestLoader().Load(manifestPath).CapabilityReport) : string.Empty;
+            return File.Exists(reportPath) ? new RuntimeKitCapabilityReportLoader().Load(reportPath).Capabilities : new List<string>();
+        }
+
         public static IProductRuntimeSession CreateSession(TrainerHostRuntimeServices services)
         {
-            string root = Path.Combine(Path.GetDirectoryName(services.LoadResult.PackPath) ?? string.Empty, KitDirectoryName);
+            string root = ResolveRoot(services);
             string manifestPath = Path.Combine(root, ManifestFileName);
             if (!File.Exists(manifestPath))
             {
@@ -36,6 +46,11 @@ namespace ZalleBex.Native.TrainerHost
                 services.RuntimeContextDescriptor,
                 new ProductRuntimeBundleDescriptor(binding.RootDirectory, ProductCeRuntimeLocator.Resolve(binding.RootDirectory)),
                 new ProductRuntimeTraceContext("RuntimeKit." + manifest.RuntimeKitId));
+        }
+
+        private static string ResolveRoot(TrainerHostRuntimeServices services)
+        {
+            return Path.Combine(Path.GetDirectoryName(services.LoadResult.PackPath) ?? string.Empty, KitDirectoryName);
         }
 
         private static IProductRuntimeSessionFactory LoadFactory(string root, RuntimeKitAdapterDescriptor adapter)

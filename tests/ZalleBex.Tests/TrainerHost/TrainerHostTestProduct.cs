@@ -33,7 +33,7 @@ internal sealed class TrainerHostTestProduct : IDisposable
         {
             string kit = Path.Combine(Root, "runtime-kit");
             Directory.CreateDirectory(kit);
-            foreach (string file in new[] { "ZalleBex.Stubs.GameRuntimeKit.dll", "runtime-kit.manifest.json", "game-state.json" })
+            foreach (string file in new[] { "ZalleBex.Stubs.GameRuntimeKit.dll", "runtime-kit.manifest.json", "capability-report.json", "game-state.json" })
             {
                 File.Copy(Path.Combine(BuildOutput("stubs/GameRuntimeKit", "net48"), file), Path.Combine(kit, file));
             }
