@@ -304,7 +304,7 @@ public                 partial class MainWindow : global::HandyControl.Controls.
         this.Title = ResolveProductWindowTitle(product);
         // One navigation item per layout tab, each with an icon resolved from the layout; the
         // default page is then selected.
-        this.navigationItems = this.currentProduct.Layout.Tabs.Select(tab => new ShellNavigationItem(tab, ShellNavigationIconRegistry.Resolve(this.currentProduct.Layout, tab))).ToList();
+        this.navigationItems = this.currentProduct.Layout.Tabs.Select(this.CreateShellNavigationItem).ToList();
         this.SidebarCard.ItemsSource = this.navigationItems;
         this.SelectPage(this.currentProduct.Layout.DefaultPageId);
         this.ApplyShellStatus(this.shellStatusStore.Current);

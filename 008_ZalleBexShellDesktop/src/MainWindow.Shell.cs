@@ -582,7 +582,7 @@ public partial class MainWindow : HandyControl.Controls.Window
     private void ShowPlatformLibraryWithAccountStateCheck()
     {
         ShowPlatformLibrary();
-        RequestPlatformAccountStateCheck(true);
+        RefreshPlatformAccountState();
     }
 
     /// <summary>
