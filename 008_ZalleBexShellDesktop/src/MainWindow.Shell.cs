@@ -338,10 +338,40 @@ public partial class MainWindow : HandyControl.Controls.Window
         CachedRuntimePage createdPage = cachedPage;
         createdPage.RebuildHandler = scope => HandleRuntimePageRebuildRequested(createdPage, scope);
         controller.RequestedRebuild += scope => createdPage.RebuildHandler?.Invoke(scope);
+        createdPage.DrawerHandler = ShowWindowRightDrawer;
+        controller.WindowRightDrawerRequested += request => createdPage.DrawerHandler?.Invoke(request);
         runtimePageCache[pageId] = createdPage;
         RenderRuntimePage(createdPage, UiLayoutRuntimeRefreshScope.FullPage);
         createdPage.MarkInitialRenderCompleted();
         return createdPage;
+    }
+
+    /// <summary>
+    /// Mounts a page's right drawer over the content column; the drawer's own close request or a
+    /// click on the backdrop closes it.
+    /// </summary>
+    private void ShowWindowRightDrawer(UiWindowRightDrawerRequest request)
+    {
+        if (request?.CreateContent == null)
+        {
+            return;
+        }
+
+        request.CloseRequested = CloseWindowRightDrawer;
+        WindowRightDrawerPanel.Width = Math.Min(request.Width, request.MaxWidth);
+        WindowRightDrawerPanel.Child = request.CreateContent();
+        WindowRightDrawerHost.Visibility = Visibility.Visible;
+    }
+
+    private void CloseWindowRightDrawer()
+    {
+        WindowRightDrawerPanel.Child = null;
+        WindowRightDrawerHost.Visibility = Visibility.Collapsed;
+    }
+
+    private void WindowRightDrawerBackdrop_OnMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    {
+        CloseWindowRightDrawer();
     }
 
     private bool IsCurrentRuntimePage(CachedRuntimePage cachedPage)
