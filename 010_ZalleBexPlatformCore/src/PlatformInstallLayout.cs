@@ -6,6 +6,7 @@
  */
 using System;
 using System.IO;
+using System.Linq;
 using ZalleBex.Contracts.Platform;
 
 namespace ZalleBex.PlatformCore;
@@ -52,8 +53,8 @@ public sealed class PlatformInstallLayout
     }
 
     /// <summary>
-    /// A root holding platform.current.json, or the user-data the platform keeps after an uninstall
-    /// (and writes its diagnostics to before the first install).
+    /// A root holding platform.current.json, or nothing but the user-data the platform keeps after an
+    /// uninstall (and writes its diagnostics to before the first install).
     /// </summary>
     public static bool IsManagedInstallRoot(string installRoot)
     {
@@ -61,7 +62,8 @@ public sealed class PlatformInstallLayout
         {
             var root = Path.GetFullPath(installRoot);
             return File.Exists(Path.Combine(root, CurrentStateFileName)) ||
-                   Directory.Exists(Path.Combine(root, UserDataDirectoryName));
+                   (Directory.Exists(Path.Combine(root, UserDataDirectoryName)) &&
+                    Directory.EnumerateFileSystemEntries(root).All(entry => string.Equals(Path.GetFileName(entry), UserDataDirectoryName, StringComparison.OrdinalIgnoreCase)));
         }
         catch
         {

@@ -113,11 +113,14 @@ public sealed class PlatformInstallServiceTests
         using var releases = new PlatformTestReleases();
         Directory.CreateDirectory(releases.InstallRoot);
         File.WriteAllText(Path.Combine(releases.InstallRoot, "notes.txt"), "mine");
+        // The installer's diagnostic log, started on --install-root, adds user-data/diagnostics first.
+        Directory.CreateDirectory(Path.Combine(releases.InstallRoot, "user-data", "diagnostics"));
 
         var refused = Assert.Throws<InvalidOperationException>(() => Install(releases.InstallRoot, releases.Bundle("host v1", 1), "install"));
 
         Assert.Contains("平台只能安装到新的或空的专用文件夹", refused.Message);
-        Assert.Equal(new[] { "notes.txt" }, Directory.GetFileSystemEntries(releases.InstallRoot).Select(Path.GetFileName));
+        Assert.Throws<InvalidOperationException>(() => Service.Uninstall(releases.InstallRoot, true));
+        Assert.Equal(new[] { "notes.txt", "user-data" }, Directory.GetFileSystemEntries(releases.InstallRoot).Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal));
     }
 
     [Fact]
