@@ -76,6 +76,8 @@ internal sealed class DesktopShellStatusSnapshot
 
     public bool TargetProcessDetected { get; private set; }
 
+    public int? AttachedProcessId { get; private set; }
+
     public string StatusMessage { get; private set; } = string.Empty;
 
     public bool AutomaticInitializationEnabled { get; private set; }
@@ -127,6 +129,7 @@ internal sealed class DesktopShellStatusSnapshot
                 : "unavailable",
             IsAttached = connectionState?.IsAttached == true,
             TargetProcessDetected = connectionState?.TargetProcessDetected == true,
+            AttachedProcessId = connectionState?.IsAttached == true ? connectionState.ProcessId : null,
             StatusMessage = statusMessage ?? string.Empty,
             AutomaticInitializationEnabled = IsAutomaticInitializationEnabled(runtimeContext),
             InitializationInProgress = initializationInProgress,

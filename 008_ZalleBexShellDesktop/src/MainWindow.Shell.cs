@@ -581,6 +581,7 @@ public partial class MainWindow : HandyControl.Controls.Window
 
         runtimePageCache.Remove(cachedPage.PageId);
         cachedPage.Dispose();
+        featureRuntimeService?.InvalidateDynamicCatalogCache(null);
         SelectPage(cachedPage.PageId);
     }
 
