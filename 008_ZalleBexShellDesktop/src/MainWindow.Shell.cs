@@ -935,6 +935,7 @@ public partial class MainWindow : HandyControl.Controls.Window
         DesktopShellStatusSnapshot previous = appliedShellStatusSnapshot;
         appliedShellStatusSnapshot = snapshot;
         ApplyShellStatus(snapshot);
+        platformProductSessionCoordinator?.UpdateAttachedProcessId(snapshot.AttachedProcessId);
         if (!string.Equals(appliedInitializationSummarySignature, snapshot.InitializationSummarySignature ?? string.Empty, StringComparison.Ordinal))
         {
             appliedInitializationSummarySignature = snapshot.InitializationSummarySignature ?? string.Empty;
