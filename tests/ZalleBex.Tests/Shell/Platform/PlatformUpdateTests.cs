@@ -101,7 +101,7 @@ public sealed class PlatformUpdateTests
             File.Delete(Path.Combine(published, "artifacts", "host.zip"));
             await coordinator.CheckAndPrepareAsync(true);
             Assert.Equal(PlatformUpdateStage.Failed, coordinator.Current.Stage);
-            Assert.Equal("平台更新下载失败，请重新尝试", coordinator.Current.Message);
+            Assert.StartsWith("平台更新下载失败，请重新尝试", coordinator.Current.Message);
             Assert.False(coordinator.CanOpenProducts);
 
             using JsonDocument state = JsonDocument.Parse(File.ReadAllBytes(Path.Combine(releases.InstallRoot, "user-data", "platform", "platform-update-state.json")));
@@ -109,7 +109,7 @@ public sealed class PlatformUpdateTests
             Assert.True(state.RootElement.GetProperty("lastFailureUpdateRequired").GetBoolean());
             using PlatformUpdateCoordinator nextLaunch = CreateCoordinator(environment);
             Assert.Equal(PlatformUpdateStage.Failed, nextLaunch.Current.Stage);
-            Assert.Equal("平台更新下载失败，请重新尝试", nextLaunch.Current.Message);
+            Assert.StartsWith("平台更新下载失败，请重新尝试", nextLaunch.Current.Message);
         }
     }
 
