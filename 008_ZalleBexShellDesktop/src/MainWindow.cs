@@ -112,7 +112,7 @@ namespace ZalleBex.Shell.Desktop
         /// </summary>
         private bool platformAuthenticationGateActive;
         /// <summary>
-        /// Collection the library view was last filtered to. It starts at All, which matches the
+        /// Collection the library view was last filtered to. It starts at Library, which matches the
         /// default ShowPlatformLibrary overload.
         /// </summary>
         private PlatformLibraryCollectionMode platformLibraryMode = PlatformLibraryCollectionMode.Library;

@@ -489,23 +489,7 @@ namespace ZalleBex.Shell.Desktop.Rendering
                         : FormatCountText(countTextTemplate, selectionController?.CurrentValues.Count ?? 0);
                 }
 
-                var selectAllState = ResolveSelectAllState(currentFilteredItems.Where(item => item.IsSelectable).ToList());
-                suppressSelectAllChange = true;
-                try
-                {
-                    if (selectAllControl is System.Windows.Controls.CheckBox selectAllBox)
-                    {
-                        selectAllBox.IsChecked = selectAllState;
-                    }
-                    else if (selectAllControl is System.Windows.Controls.Primitives.ToggleButton selectAllToggle)
-                    {
-                        selectAllToggle.IsChecked = selectAllState ?? false;
-                    }
-                }
-                finally
-                {
-                    suppressSelectAllChange = false;
-                }
+                SyncSelectAllControl(selectAllControl, currentFilteredItems, ref suppressSelectAllChange);
             }
 
             // Select-all and clear-all act on the visible selectable rows only.

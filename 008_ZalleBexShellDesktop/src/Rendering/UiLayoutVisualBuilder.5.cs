@@ -672,23 +672,7 @@ internal sealed partial class UiLayoutVisualBuilder
                     : FormatCountText(countTextTemplate, selectionController?.CurrentValues.Count ?? 0);
             }
 
-            bool? selectAllState = ResolveSelectAllState(currentFilteredItems.Where(item => item.IsSelectable).ToList());
-            suppressSelectAllChange = true;
-            try
-            {
-                if (selectAllControl is System.Windows.Controls.CheckBox selectAllBox)
-                {
-                    selectAllBox.IsChecked = selectAllState;
-                }
-                else if (selectAllControl is System.Windows.Controls.Primitives.ToggleButton selectAllToggle)
-                {
-                    selectAllToggle.IsChecked = selectAllState ?? false;
-                }
-            }
-            finally
-            {
-                suppressSelectAllChange = false;
-            }
+            SyncSelectAllControl(selectAllControl, currentFilteredItems, ref suppressSelectAllChange);
         }
 
         // The leading header cell: back to catalog order, and with toggleSelection the visible

@@ -504,23 +504,7 @@ internal sealed partial class UiLayoutVisualBuilder
                         : FormatCountText(countTextTemplate, selectionController?.CurrentValues.Count ?? 0);
                 }
 
-                var selectAllState = ResolveSelectAllState(currentFilteredItems.Where(item => item.IsSelectable).ToList());
-                suppressSelectAllChange = true;
-                try
-                {
-                    if (selectAllControl is CheckBox selectAllBox)
-                    {
-                        selectAllBox.IsChecked = selectAllState;
-                    }
-                    else if (selectAllControl is ToggleButton selectAllToggle)
-                    {
-                        selectAllToggle.IsChecked = selectAllState ?? false;
-                    }
-                }
-                finally
-                {
-                    suppressSelectAllChange = false;
-                }
+                SyncSelectAllControl(selectAllControl, currentFilteredItems, ref suppressSelectAllChange);
             }
 
             var contentGrid = new Grid

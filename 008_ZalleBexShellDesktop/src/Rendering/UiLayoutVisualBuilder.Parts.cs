@@ -21,6 +21,31 @@ namespace ZalleBex.Shell.Desktop.Rendering
 {
     internal sealed partial class UiLayoutVisualBuilder
     {
+        /// <summary>
+        /// Sets the select-all control to the state of the visible selectable rows (a plain toggle
+        /// shows a partial selection as unchecked); suppressChange is held while IsChecked is written.
+        /// </summary>
+        private static void SyncSelectAllControl(FrameworkElement? selectAllControl, IEnumerable<CategoryCheckAddItemDefinition> visibleItems, ref bool suppressChange)
+        {
+            bool? state = ResolveSelectAllState(visibleItems.Where(item => item.IsSelectable).ToList());
+            suppressChange = true;
+            try
+            {
+                if (selectAllControl is CheckBox checkBox)
+                {
+                    checkBox.IsChecked = state;
+                }
+                else if (selectAllControl is ToggleButton toggleButton)
+                {
+                    toggleButton.IsChecked = state ?? false;
+                }
+            }
+            finally
+            {
+                suppressChange = false;
+            }
+        }
+
         private static Button CreateSmallTextButton(string label, bool primary = false)
         {
             var button = new Button
