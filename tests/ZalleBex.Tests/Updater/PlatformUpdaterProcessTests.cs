@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
@@ -21,9 +22,14 @@ public sealed class PlatformUpdaterProcessTests
         }
 
         using var process = Process.Start(start)!;
-        process.StandardOutput.ReadToEnd();
-        process.StandardError.ReadToEnd();
-        process.WaitForExit();
+        _ = process.StandardOutput.ReadToEndAsync();
+        _ = process.StandardError.ReadToEndAsync();
+        if (!process.WaitForExit(120_000))
+        {
+            process.Kill(true);
+            throw new TimeoutException("The updater did not finish in time.");
+        }
+
         var statePath = Path.Combine(installRoot, "user-data", "platform", "platform-update-state.json");
         return (process.ExitCode,
             JsonDocument.Parse(File.ReadAllBytes(resultPath)).RootElement,

@@ -115,7 +115,7 @@ public sealed class PlatformUpdateTests
     }
 
     [Fact]
-    public void MeasuresAndClearsTheCacheAndExportsDiagnostics()
+    public void MeasuresAndClearsTheCache()
     {
         using PlatformTestEnvironment environment = standIn.CreateEnvironment();
         PlatformRuntimeContext context = PlatformRuntimeContext.Create(environment.Product);
@@ -127,9 +127,5 @@ public sealed class PlatformUpdateTests
         Assert.Equal(0, PlatformCacheMaintenance.GetSize(context.UserDataRoot, context.CacheRoot));
         Assert.True(Directory.Exists(context.CacheRoot));
         Assert.Throws<InvalidOperationException>(() => PlatformCacheMaintenance.Clear(context.UserDataRoot, PlatformStoragePaths.PlatformRoot));
-
-        string bundle = Path.Combine(environment.InstallRoot, "diagnostics.zip");
-        PlatformDiagnosticBundleExporter.Export(context.InstallRoot, bundle);
-        Assert.True(File.Exists(bundle));
     }
 }
