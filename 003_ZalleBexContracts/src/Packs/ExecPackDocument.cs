@@ -151,40 +151,20 @@ namespace ZalleBex.Contracts.Packs
             {
                 requiresAttach = attach.ValueKind == JsonValueKind.True || attach.ValueKind == JsonValueKind.False
                     ? attach.GetBoolean()
-                    : bool.TryParse(ReadString(values, "routeRequiresAttach"), out var parsed) ? parsed : (bool?)null;
+                    : bool.TryParse(ExecPackHostRouteProjector.ReadString(values, "routeRequiresAttach"), out var parsed) ? parsed : (bool?)null;
             }
 
             return new ExecPackDynamicCatalogRuntimeConfiguration
             {
-                ProviderId = ReadString(values, "providerId"),
-                RouteActionIdPrefix = ReadString(values, "routeActionIdPrefix"),
-                RouteTriggerMode = ReadString(values, "routeTriggerMode"),
+                ProviderId = ExecPackHostRouteProjector.ReadString(values, "providerId"),
+                RouteActionIdPrefix = ExecPackHostRouteProjector.ReadString(values, "routeActionIdPrefix"),
+                RouteTriggerMode = ExecPackHostRouteProjector.ReadString(values, "routeTriggerMode"),
                 RouteRequiresAttach = requiresAttach,
-                RouteLicenseGate = ReadString(values, "routeLicenseGate"),
+                RouteLicenseGate = ExecPackHostRouteProjector.ReadString(values, "routeLicenseGate"),
                 RouteHiddenInputIds = values.TryGetValue("routeHiddenInputIds", out var hidden)
                     ? hidden.Clone()
                     : (JsonElement?)null
             };
-        }
-
-        private static string ReadString(IReadOnlyDictionary<string, JsonElement> values, string name)
-        {
-            if (!values.TryGetValue(name, out var element))
-            {
-                return string.Empty;
-            }
-
-            switch (element.ValueKind)
-            {
-                case JsonValueKind.String:
-                    return element.GetString() ?? string.Empty;
-                case JsonValueKind.Number:
-                case JsonValueKind.True:
-                case JsonValueKind.False:
-                    return element.ToString();
-                default:
-                    return string.Empty;
-            }
         }
     }
 

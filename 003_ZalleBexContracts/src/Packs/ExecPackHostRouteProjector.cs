@@ -436,7 +436,7 @@ public static class ExecPackHostRouteProjector
     /// Never returns null: a missing map, a missing key, null, object or array all give an empty
     /// string.
     /// </summary>
-    private static string ReadString(
+    internal static string ReadString(
         IReadOnlyDictionary<string, JsonElement> additionalData,
         string propertyName)
     {
