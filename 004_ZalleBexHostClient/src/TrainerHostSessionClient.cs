@@ -491,7 +491,15 @@ namespace ZalleBex.HostClient
 
         private void CloseHost()
         {
-            writer?.Dispose();
+            try
+            {
+                // Disposing flushes a line the broken pipe did not take; the pipe is closed anyway.
+                writer?.Dispose();
+            }
+            catch (IOException)
+            {
+            }
+
             reader?.Dispose();
             pipe?.Dispose();
             writer = null;

@@ -71,8 +71,8 @@ namespace ZalleBex.Native.HostCore
             TargetProcessName = targetProcessName ?? string.Empty;
             RuntimeContextFingerprint = runtimeContextFingerprint ?? string.Empty;
             RuntimeBuildEvidence = runtimeBuildEvidence ?? new HostRuntimeBuildEvidenceDto();
-            // The pass is required if either the caller or the licence context asks for it;
-            // neither can switch off what the other demands.
+            // The pass is required if the caller, the licence context or the verified ticket asks for
+            // it; none can switch off what another demands.
             RuntimePassRequired = runtimePassRequired || (licenseContext?.RuntimePassRequired ?? false);
             this.authorizationProofKey = CloneOrCreateAuthorizationProofKey(authorizationProofKey);
             this.executionKeyEnvelopeLeaseTracker = executionKeyEnvelopeLeaseTracker ?? new MonotonicRuntimeLeaseTracker();
@@ -104,6 +104,7 @@ namespace ZalleBex.Native.HostCore
                 RuntimeBuildEvidence,
                 licenseContext,
                 runtimePassLeaseTracker);
+            RuntimePassRequired = RuntimePassRequired || licenseValidation.RuntimePassRequired;
             // With a required pass, only gates granted by both the ticket and the pass are added.
             // If the pass is required but invalid, neither branch runs and only the empty gate
             // stays granted.

@@ -3,7 +3,8 @@
  * "signature" is an ECDSA P-256 (SHA-256) signature, base64, over the same object written compactly
  * without that property. After the signature, the ticket must name this product and variant, this
  * machine, the running client version when one is known, an active status and an unexpired time.
- * Any malformed ticket counts as a bad signature.
+ * A valid ticket requires a runtime pass when the caller asks for one or its own signed
+ * "runtimePassRequired" is true. Any malformed ticket counts as a bad signature.
  */
 using System;
 using System.Collections.Generic;
@@ -18,18 +19,20 @@ namespace ZalleBex.Native.HostCore
 {
     internal sealed class HostSignedLicenseTicketValidationResult
     {
-        private HostSignedLicenseTicketValidationResult(bool signedTicketProvided, bool isValid, string errorCode, IReadOnlyList<string> grantedLicenseGates)
+        private HostSignedLicenseTicketValidationResult(bool signedTicketProvided, bool isValid, string errorCode, IReadOnlyList<string> grantedLicenseGates, bool runtimePassRequired = false)
         {
             SignedTicketProvided = signedTicketProvided;
             IsValid = isValid;
             ErrorCode = errorCode ?? string.Empty;
             GrantedLicenseGates = grantedLicenseGates ?? Array.Empty<string>();
+            RuntimePassRequired = runtimePassRequired;
         }
 
         public bool SignedTicketProvided { get; }
         public bool IsValid { get; }
         public string ErrorCode { get; }
         public IReadOnlyList<string> GrantedLicenseGates { get; }
+        public bool RuntimePassRequired { get; }
 
         public static HostSignedLicenseTicketValidationResult Missing()
         {
@@ -41,9 +44,9 @@ namespace ZalleBex.Native.HostCore
             return new HostSignedLicenseTicketValidationResult(true, false, errorCode, null);
         }
 
-        public static HostSignedLicenseTicketValidationResult Valid(IReadOnlyList<string> grantedLicenseGates)
+        public static HostSignedLicenseTicketValidationResult Valid(IReadOnlyList<string> grantedLicenseGates, bool runtimePassRequired)
         {
-            return new HostSignedLicenseTicketValidationResult(true, true, string.Empty, grantedLicenseGates);
+            return new HostSignedLicenseTicketValidationResult(true, true, string.Empty, grantedLicenseGates, runtimePassRequired);
         }
     }
 
@@ -117,7 +120,8 @@ namespace ZalleBex.Native.HostCore
                         .Distinct(StringComparer.OrdinalIgnoreCase)
                         .ToList()
                     : new List<string>();
-                return HostSignedLicenseTicketValidationResult.Valid(gates);
+                bool ticketRequiresRuntimePass = root.TryGetProperty("runtimePassRequired", out JsonElement required) && required.ValueKind == JsonValueKind.True;
+                return HostSignedLicenseTicketValidationResult.Valid(gates, runtimePassRequired || ticketRequiresRuntimePass);
             }
             catch
             {
@@ -156,6 +160,12 @@ namespace ZalleBex.Native.HostCore
                 writer.WriteEndObject();
             }
 
+#if NET
+            // CNG is Windows-only on .NET; the portable ECDsa takes the same P-256 key.
+            using ECDsa ecdsa = ECDsa.Create();
+            ecdsa.ImportFromPem(publicKeyPem);
+            return ecdsa.KeySize == 256 && ecdsa.VerifyData(payload.ToArray(), Convert.FromBase64String(signature), HashAlgorithmName.SHA256);
+#else
             using CngKey publicKey = HostSignedRuntimePassValidator.ImportP256PublicKey(publicKeyPem);
             using ECDsaCng ecdsa = new ECDsaCng(publicKey)
             {
@@ -163,6 +173,7 @@ namespace ZalleBex.Native.HostCore
             };
 
             return ecdsa.VerifyData(payload.ToArray(), Convert.FromBase64String(signature));
+#endif
         }
 
         private static string GetString(JsonElement element, string propertyName)

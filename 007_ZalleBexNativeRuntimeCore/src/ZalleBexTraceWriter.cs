@@ -1,6 +1,7 @@
 /*
  * The host-side twin of the Shell's trace writer: appends timestamped lines to the file named by
- * ZALLEBEX_TRACE_FILE (inherited from the Shell), does nothing when it is unset, and never throws.
+ * ZALLEBEX_HOST_TRACE_FILE (set by the Shell for the host, runtime-host-yyyyMMdd.log), does nothing
+ * when it is unset, and never throws.
  */
 using System;
 using System.Globalization;
@@ -15,7 +16,7 @@ namespace ZalleBex.Native.RuntimeCore
 
         public static void Write(string scope, string message)
         {
-            string tracePath = Environment.GetEnvironmentVariable("ZALLEBEX_TRACE_FILE");
+            string tracePath = Environment.GetEnvironmentVariable("ZALLEBEX_HOST_TRACE_FILE");
             if (string.IsNullOrWhiteSpace(tracePath))
             {
                 return;

@@ -5,7 +5,8 @@
  * attached process gets its own copy of the values in game-state.json beside this assembly:
  * "values" maps a path to its value, "records" maps a path to catalog records. Values are stored as
  * the bytes ProductCeSymbolValueCodec gives for the valueType, frozen values win over writes, and
- * each invoke adds one to the "<path>#calls" counter.
+ * each invoke adds one to the "<path>#calls" counter. A record's field is the value at
+ * "<folder of the record list>/<record key>/<field>" once that value has been written or frozen.
  */
 using System;
 using System.Collections.Generic;
@@ -79,6 +80,7 @@ namespace ZalleBex.Stubs.GameRuntimeKit
             {
                 ReadValue(query, valueType);
                 state.Memory[query] = ProductCeSymbolValueCodec.Encode(valueType, value);
+                state.Types[query] = valueType;
             }
         }
 
@@ -88,6 +90,7 @@ namespace ZalleBex.Stubs.GameRuntimeKit
             lock (Attached)
             {
                 ReadValue(query, valueType);
+                state.Types[query] = valueType;
                 if (enabled)
                 {
                     state.Frozen[query] = ProductCeSymbolValueCodec.Encode(valueType, value);
@@ -114,13 +117,23 @@ namespace ZalleBex.Stubs.GameRuntimeKit
         {
             lock (Attached)
             {
-                if (!state.Records.TryGetValue(PathOf(query), out JsonElement records) || records.ValueKind != JsonValueKind.Array)
+                string path = PathOf(query);
+                if (!state.Records.TryGetValue(path, out JsonElement records) || records.ValueKind != JsonValueKind.Array)
                 {
                     throw new InvalidOperationException("runtime_symbol_not_found: " + query);
                 }
 
+                string folder = path.Substring(0, path.LastIndexOf('/') + 1);
                 return records.EnumerateArray()
-                    .Select(record => (IReadOnlyDictionary<string, object>)record.EnumerateObject().ToDictionary(property => property.Name, property => ToPlain(property.Value)))
+                    .Select(record =>
+                    {
+                        string key = record.TryGetProperty("key", out JsonElement keyValue) ? keyValue.ToString() : string.Empty;
+                        return (IReadOnlyDictionary<string, object>)record.EnumerateObject().ToDictionary(
+                            property => property.Name,
+                            property => state.Types.TryGetValue(folder + key + "/" + property.Name, out string valueType)
+                                ? ReadValue(folder + key + "/" + property.Name, valueType)
+                                : ToPlain(property.Value));
+                    })
                     .ToList();
             }
         }
@@ -175,6 +188,7 @@ namespace ZalleBex.Stubs.GameRuntimeKit
             public Dictionary<string, JsonElement> Records { get; }
             public Dictionary<string, byte[]> Memory { get; } = new Dictionary<string, byte[]>();
             public Dictionary<string, byte[]> Frozen { get; } = new Dictionary<string, byte[]>();
+            public Dictionary<string, string> Types { get; } = new Dictionary<string, string>();
 
             private static Dictionary<string, JsonElement> Read(JsonElement root, string name)
             {

@@ -1,6 +1,13 @@
+/*
+ * Tests of the host-side cores without a host process: the session gate, licence gates on the
+ * client, the dispatch context's tickets, passes and proofs, the value codec, warm-up, the identity
+ * monitor, native load diagnostics and the CE runtime locator.
+ */
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text.Json;
 using System.Threading;
 using Xunit;
 using ZalleBex.Contracts.Host;
@@ -82,6 +89,38 @@ public sealed class TrainerHostCoreTests
         request.AuthorizationProof.Digest = new string('0', 64);
         Assert.False(HostExecutionAuthorizationProof.TryValidate(request, unlicensed, descriptor, "pro", key, out errorCode));
         Assert.Equal("authorization_proof_invalid", errorCode);
+    }
+
+    [Fact]
+    public void AVerifiedTicketThatRequiresARuntimePassRequiresOneWhateverTheUnsignedField()
+    {
+        using ECDsa key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        // The Shell links its own copy of HostMachineBinding, so the host's is reached by reflection.
+        Type bindingType = typeof(HostActionDispatchContext).Assembly.GetType("ZalleBex.Native.HostCore.HostMachineBinding");
+        object binding = bindingType.GetMethod("Create").Invoke(null, new object[] { "p", "v" });
+        string deviceIdHash = HostSignedRuntimePassValidator.HashDevice((string)bindingType.GetProperty("DeviceId").GetValue(binding), (string)bindingType.GetProperty("Fingerprint").GetValue(binding));
+        HostActionDispatchContext Signed(bool runtimePassRequired)
+        {
+            Dictionary<string, object> ticket = new()
+            {
+                ["productId"] = "p",
+                ["variantId"] = "v",
+                ["clientVersion"] = "1.0",
+                ["deviceIdHash"] = deviceIdHash,
+                ["licenseStatus"] = "active",
+                ["grantedLicenseGates"] = new[] { "pro" },
+                ["runtimePassRequired"] = runtimePassRequired
+            };
+            ticket["signature"] = Convert.ToBase64String(key.SignData(JsonSerializer.SerializeToUtf8Bytes(ticket), HashAlgorithmName.SHA256));
+            HostLicenseContextDto licenseContext = new() { SignedTicketJson = JsonSerializer.Serialize(ticket), RuntimePassRequired = false };
+            return new HostActionDispatchContext("p", "v", "1.0", "mono", "game", null, string.Empty, key.ExportSubjectPublicKeyInfoPem(), string.Empty, false, null, null, licenseContext, attachedProcessId: 42);
+        }
+
+        HostActionDispatchContext required = Signed(true);
+
+        Assert.Equal(string.Empty, Signed(false).ResolveAccessErrorCode("pro"));
+        Assert.True(required.RuntimePassRequired);
+        Assert.Equal("runtime_pass_required", required.ResolveAccessErrorCode("pro"));
     }
 
     [Fact]

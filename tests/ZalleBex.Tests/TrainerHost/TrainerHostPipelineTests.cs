@@ -1,4 +1,10 @@
+/*
+ * Tests of the Shell's client driving TrainerHost.exe under Mono: app info, attach and connection
+ * state, catalogs and record editing, apply, toggle and guards, the runtime kit's load errors,
+ * licence refusal, prewarm, host loss and the host's end on dispose.
+ */
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -123,6 +129,8 @@ public sealed class TrainerHostPipelineTests
 
         Assert.True(applied.Executed, applied.Message);
         Assert.Equal(new[] { "9", "9" }, Observed(applied));
+        HostDynamicCatalogItemDto written = ((JsonElement)(await client.ResolveCatalogItemAsync("inventory", "potion", None)).Result["item"]).Deserialize<HostDynamicCatalogItemDto>();
+        Assert.Equal("9", written.EditorRows[0].InputValues["count"].ToString());
     }
 
     [Fact]
@@ -200,6 +208,28 @@ public sealed class TrainerHostPipelineTests
         client.Dispose();
 
         Assert.Empty(product.HostProcessIds());
+    }
+
+    [Fact]
+    public async Task AHostLostBetweenCallsAnswersHostUnavailableAndTheNextCallStartsANewHost()
+    {
+        using TrainerHostTestProduct product = new();
+        using TrainerHostSessionClient client = product.CreateClient();
+        await client.GetAppInfoAsync(None);
+        using (Process host = Process.GetProcessById(Assert.Single(product.HostProcessIds())))
+        {
+            host.Kill();
+            host.WaitForExit();
+        }
+
+        HostResponseDto lost = await client.ApplyFeatureAsync("player.gold", new HostArgumentMap { ["gold"] = 500 }, None);
+        HostResponseDto next = await client.GetAppInfoAsync(None);
+
+        Assert.False(lost.Success);
+        Assert.Equal("host_unavailable", lost.Error.Code);
+        Assert.Contains("exitCode=", lost.Error.Message);
+        Assert.True(next.Success, next.Error?.Message);
+        Assert.Single(product.HostProcessIds());
     }
 
     private static HostRequestDto Request(string method, Dictionary<string, object> arguments)

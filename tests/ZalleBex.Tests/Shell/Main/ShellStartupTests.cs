@@ -1,12 +1,22 @@
+/*
+ * Tests of the Shell's start jobs that run without WPF: the single-instance identity (from the
+ * install manifest, else the folder path), trace log placement and cleanup of old logs, the host's
+ * trace going to the host log, and the error presentation profile, read from the environment before
+ * the product source.
+ */
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 using ZalleBex.Contracts.Products;
+using ZalleBex.HostClient;
 using ZalleBex.Shell.Desktop.AppRuntime;
 using ZalleBex.Shell.Desktop.Startup;
 using ZalleBex.Tests.Shell.Platform;
+using ZalleBex.Tests.TrainerHost;
 
 namespace ZalleBex.Tests.Shell.Main;
 
@@ -98,6 +108,22 @@ public sealed class ShellStartupTests : IDisposable
         Assert.False(File.Exists(staleLog));
         Assert.True(File.Exists(recentLog));
         Assert.True(File.Exists(otherFile));
+    }
+
+    [Fact]
+    public async Task TheHostWritesItsTraceToTheHostLogTheShellSets()
+    {
+        // The names DesktopRuntimeTraceLogConfigurator gives (checked above); the host inherits them.
+        SetVariable("ZALLEBEX_TRACE_FILE", Path.Combine(root, "runtime-shell.log"));
+        SetVariable("ZALLEBEX_HOST_TRACE_FILE", Path.Combine(root, "runtime-host.log"));
+        using TrainerHostTestProduct product = new();
+        using (TrainerHostSessionClient client = product.CreateClient())
+        {
+            product.StartGame();
+            await client.AttachAsync(product.TargetProcess, CancellationToken.None);
+        }
+
+        Assert.Contains("event=stand-in-attached", File.ReadAllText(Path.Combine(root, "runtime-host.log")));
     }
 
     [Fact]
