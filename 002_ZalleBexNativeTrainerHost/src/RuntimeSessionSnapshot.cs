@@ -1,3 +1,9 @@
+/*
+ * Plain data for the trainer host's runtime session: a process found by name, the session's state
+ * at one moment as TrainerHostConnectionStateMapper reports it, and one target identity read by
+ * RuntimeTargetIdentityMonitor. The two immutable types store null strings as empty ones; the
+ * snapshot is mutable and starts out "disconnected".
+ */
 using System;
 
 namespace ZalleBex.Native.TrainerHost

@@ -1,3 +1,9 @@
+/*
+ * What an execution handler reports back to PlannedHostActionHandler. Status, the executed flag and
+ * the message are fixed at construction, with nulls stored as empty strings. The error code,
+ * failure texts, per-command results, rollback evidence and maintenance data are settable; the
+ * texts default to empty strings and the command results to an empty list.
+ */
 using System.Collections.Generic;
 using ZalleBex.Contracts.Host;
 using ZalleBex.Contracts.Products;

@@ -1,3 +1,8 @@
+/*
+ * Immutable outcome of checking a signed runtime pass. Its factories build the three cases: no
+ * pass given (error code runtime_pass_required), a pass refused with an error code, or a valid
+ * pass with the licence gates it grants. Only a valid result carries gates.
+ */
 using System;
 using System.Collections.Generic;
 

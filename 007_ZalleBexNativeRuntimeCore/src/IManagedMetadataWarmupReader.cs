@@ -1,3 +1,7 @@
+/*
+ * The reader the metadata warmup uses to probe a plan's queries: it reads a query's value as an
+ * Int32 or a UInt64, and a failed read throws.
+ */
 using System.Threading;
 
 namespace ZalleBex.Native.RuntimeCore

@@ -1,3 +1,7 @@
+/*
+ * SHA-256 helpers that return lowercase hex, the form every platform manifest uses. A null byte
+ * array hashes as empty, and a file is hashed by streaming it with shared read access.
+ */
 using System;
 using System.IO;
 using System.Security.Cryptography;

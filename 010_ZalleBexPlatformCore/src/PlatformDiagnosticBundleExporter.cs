@@ -1,3 +1,9 @@
+/*
+ * Exports a support bundle: one zip holding every file under the install root's
+ * user-data/diagnostics folder, plus platform.current.json, each only when present. The logs are
+ * already redacted when written, so they are copied as they are, and a log still open for
+ * appending can be read. The result carries the diagnostic log's support reference.
+ */
 using System.IO;
 using System.IO.Compression;
 

@@ -1,3 +1,9 @@
+/*
+ * Strips personal data and secrets from text before it is logged or stored. The current user's
+ * profile path becomes %USERPROFILE%, bearer tokens and token, password, secret, API key and
+ * authorization values become [redacted], and e-mail addresses become [email]. Null or empty
+ * input gives an empty string.
+ */
 using System;
 using System.Text.RegularExpressions;
 

@@ -1,3 +1,8 @@
+/*
+ * The release-signing trust anchors built into this build. Only the development public key is
+ * embedded, under the id zallebex-platform-dev-1; its private half is held by the stub signing
+ * tool in stubs/PlatformReleaseSigner, and production release keys are not in the repository.
+ */
 using System;
 using System.Collections.Generic;
 

@@ -1,3 +1,8 @@
+/*
+ * The one set of JSON serializer options shared by the platform's manifests, state files and
+ * command results: camelCase names, case-insensitive reads, indented output and non-ASCII text
+ * written without escapes.
+ */
 using System.Text.Encodings.Web;
 using System.Text.Json;
 

@@ -1,3 +1,9 @@
+/*
+ * Downloads one artifact named by a signed manifest into a folder as <artifactId>.zip. Only https
+ * URLs, or http to the loopback host, are accepted. The bytes go to a .partial file while their
+ * size and SHA-256 are checked, and the file takes its final name only when both match the
+ * manifest. The HttpClient belongs to the caller, so Dispose does nothing.
+ */
 using System;
 using System.IO;
 using System.Net.Http;

@@ -1,3 +1,8 @@
+/*
+ * Holds the release-signing public keys the platform trusts, by signing key id. VerifySignature
+ * checks a base64 RSA-SHA256 signature with PKCS#1 v1.5 padding and throws CryptographicException
+ * for an unknown key id, malformed base64 or a signature that does not match.
+ */
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;

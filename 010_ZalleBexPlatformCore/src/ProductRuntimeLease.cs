@@ -1,3 +1,8 @@
+/*
+ * Keeps a product's product-install.manifest open while the product runs, shared for reading
+ * only, so an update or uninstall cannot replace or delete it meanwhile. The manifest is looked
+ * for in the product folder, then under app/product; when neither has one there is no lease.
+ */
 using System;
 using System.IO;
 

@@ -1,3 +1,9 @@
+/*
+ * Checks whether the process's .NET runtime was told to load outside code: startup hooks in
+ * DOTNET_STARTUP_HOOKS, or CORECLR_ENABLE_PROFILING or COR_ENABLE_PROFILING set to 1. The result
+ * passes, or fails with a message asking the user to close such tools and restart; the Shell
+ * refuses to start on a failure.
+ */
 using System;
 
 namespace ZalleBex.PlatformCore;

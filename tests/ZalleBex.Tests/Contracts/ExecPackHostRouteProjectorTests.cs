@@ -1,3 +1,9 @@
+/*
+ * Tests of projecting an exec pack's host routes: feature actions and dynamic catalog editor rows
+ * become feature routes with their input ids, a route without its own licence gate takes the
+ * manifest's default gate, catalog rows get the catalog's action id prefix and hidden inputs, and
+ * lookups by id ignore case.
+ */
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,8 @@
+/*
+ * Tests of the exec pack's protected local execution section: compatibility queries and dynamic
+ * catalog configurations read back after protection, while a tampered envelope, or one moved to a
+ * pack of another product, is refused.
+ */
 using System.IO;
 using System.Text.Json;
 using Xunit;

@@ -1,3 +1,8 @@
+/*
+ * Tests of the host action dispatch factories: a descriptor drops blank and duplicate input ids
+ * and request kinds and sorts its issue codes, a failed result that did not execute is marked not
+ * applied with a failure severity, and the severity resolver and licence error check are probed.
+ */
 using System.Collections.Generic;
 using Xunit;
 using ZalleBex.Contracts.Host;

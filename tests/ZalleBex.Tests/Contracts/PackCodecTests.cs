@@ -1,3 +1,8 @@
+/*
+ * Tests of the pack codecs and loaders: a sealed pack round-trips and refuses a changed product
+ * id or payload, a runtime context pack reads back from its file or from the codec's envelope,
+ * and the loaders find packs from the file, its folder or a root holding app/product.
+ */
 using System;
 using System.Collections.Generic;
 using System.IO;

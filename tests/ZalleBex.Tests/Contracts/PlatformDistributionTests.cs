@@ -1,3 +1,8 @@
+/*
+ * Tests of the platform distribution contracts: the validator passes a good update manifest and
+ * current state and reports broken fields with their paths, the manifest payload hash ignores list
+ * order and the signature, and the directory content hash depends only on paths and file bytes.
+ */
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,3 +1,8 @@
+/*
+ * Tests of the install manifest integrity verifier: a manifest signed by the trusted key passes
+ * while the listed file matches, a changed file fails with a SHA mismatch, and a manifest signed
+ * by another key is refused as untrusted.
+ */
 using System;
 using System.IO;
 using System.Security.Cryptography;

@@ -1,3 +1,8 @@
+/*
+ * Tests of the runtime command contracts: the validator accepts a valid write and reports each
+ * fault of a bad execution, the shared template compiler builds commands that validate or lists
+ * what is missing, and the rollback evidence summary counts covered and uncovered commands.
+ */
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;

@@ -1,3 +1,7 @@
+/*
+ * Tests of the UI recipe validator: a valid recipe passes with no issues, and a blank page id, an
+ * unknown template and an unknown execution tier are each reported as errors with their paths.
+ */
 using System.Linq;
 using System.Text.Json;
 using Xunit;

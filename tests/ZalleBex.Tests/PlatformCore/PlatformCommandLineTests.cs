@@ -1,3 +1,8 @@
+/*
+ * Tests of the platform command-line parser: values given as "--name value" or "--name=value",
+ * bare flags, names that ignore case, bool and int reads, defaults for missing names, and the
+ * install root taken from --install-root.
+ */
 using System;
 using Xunit;
 using ZalleBex.PlatformCore;

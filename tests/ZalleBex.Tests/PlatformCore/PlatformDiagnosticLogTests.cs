@@ -1,3 +1,8 @@
+/*
+ * Tests of the platform diagnostic log: entries are written redacted with the support reference,
+ * an unclean shutdown is reported at the next start, a clean shutdown removes the running marker,
+ * and the logs export into a support zip. The log is process-wide, so this runs unparallelized.
+ */
 using System.IO;
 using System.IO.Compression;
 using System.Linq;

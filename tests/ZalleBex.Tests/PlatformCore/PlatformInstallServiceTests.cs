@@ -1,3 +1,9 @@
+/*
+ * Tests of the platform install service: install, update, repair and uninstall, keeping or purging
+ * user data; refused packages (tampered, badly signed, expired, older or conflicting releases)
+ * leave the install root as it was; a foreign non-empty folder is refused; and prepared updates
+ * and bundles carried at the end of an executable install.
+ */
 using System;
 using System.IO;
 using System.Linq;

@@ -1,3 +1,9 @@
+/*
+ * Test helper that builds signed platform releases in a TEMP folder: two components, "platform"
+ * (the launcher, copied to the root) and "host", signed by the stub release signer with the
+ * development key. It can also rewrite a bundle entry or a manifest's signature, and deletes its
+ * folder on Dispose.
+ */
 using System;
 using System.IO;
 using System.IO.Compression;

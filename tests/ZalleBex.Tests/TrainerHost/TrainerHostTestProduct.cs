@@ -1,3 +1,9 @@
+/*
+ * Test helper: a product folder in TEMP with the sample exec.pack, its local execution section
+ * sealed in, and the stand-in runtime kit, plus on request a stand-in game process, a copy of sleep
+ * started under the pack's target process name. It creates host clients for the product and finds
+ * the TrainerHost processes serving it.
+ */
 using System;
 using System.Diagnostics;
 using System.IO;

@@ -1,3 +1,7 @@
+/*
+ * Tests of the built platform updater run as a process: a broken bundle fails with exit code 1 and
+ * its failure is recorded in the update state, and a valid bundle installs with exit code 0.
+ */
 using System;
 using System.Diagnostics;
 using System.IO;

@@ -1,3 +1,8 @@
+/*
+ * Tests of the product catalog loader's item lists: a page's own catalog file is read instead of
+ * the product-wide file, a missing page file gives no items rather than falling back, and items
+ * without a feature are dropped.
+ */
 using System.IO;
 using System.Linq;
 using Xunit;

@@ -1,3 +1,9 @@
+/*
+ * Tests of the Shell's licensing against the platform services stand-in: paid gates stay closed
+ * without a verified ticket, activation codes are normalized and then refused by the service, a
+ * membership sign-in reports the refused start, the clock guard catches a clock set back, and
+ * cached tickets lose their execution key envelope.
+ */
 using System;
 using System.IO;
 using System.Text.Json;

@@ -1,3 +1,8 @@
+/*
+ * Tests of the platform account against the services stand-in: register, log in, renew the access
+ * token at the next start and sign out; pick up favourites changed on another device and show
+ * cached data offline; and refuse a paid product ticket with the licence message.
+ */
 using System;
 using System.IO;
 using System.Net.Http;

@@ -1,3 +1,8 @@
+/*
+ * Tests of the game library against the services stand-in: the public catalog loads, guest
+ * favourites move to the account at sign-in, and announcements load for the platform and for
+ * owned or favourite products.
+ */
 using System.IO;
 using System.Linq;
 using System.Net.Http;

@@ -1,3 +1,8 @@
+/*
+ * Tests of preparing a product offer against the services stand-in: a signed sample release is
+ * downloaded and installed, changed content fails its integrity check and is reinstalled, and a
+ * session marker left by an exited Shell is recovered while one naming a running Shell stays.
+ */
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,3 +1,9 @@
+/*
+ * Runs stubs/PlatformServices on free loopback ports with its own data, platform-update and
+ * product-release folders, and reads the verification codes it prints; one instance serves an
+ * unparallelized test collection. PlatformTestEnvironment points the Shell's platform classes at
+ * it and at a fresh install root through environment variables, and restores them afterwards.
+ */
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

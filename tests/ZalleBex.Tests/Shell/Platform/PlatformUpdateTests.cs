@@ -1,3 +1,9 @@
+/*
+ * Tests of the Shell's platform update coordinator against the services stand-in: a newer signed
+ * release is prepared with only its changed artifacts, an older one is refused, a failed download
+ * is recorded and shown again at the next launch, the rollout bucket rule holds, and the cache is
+ * measured and cleared.
+ */
 using System;
 using System.IO;
 using System.IO.Compression;

@@ -1,3 +1,8 @@
+/*
+ * Tests of UI layout binding: the binding catalog offers bound features, visible inputs and select
+ * options in source order, a page layout resolves case-insensitively as an independent copy, and a
+ * component's effective feature comes from the innermost scope container.
+ */
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;

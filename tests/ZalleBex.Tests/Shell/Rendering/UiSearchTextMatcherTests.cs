@@ -1,3 +1,7 @@
+/*
+ * Tests of the UI search text matcher: the index is lower-cased with whitespace collapsed, every
+ * query word must occur in it in any order, and a blank query matches and counts as a clear.
+ */
 using Xunit;
 using ZalleBex.Shell.Desktop.Search;
 

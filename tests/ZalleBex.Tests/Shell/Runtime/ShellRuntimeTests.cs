@@ -1,3 +1,9 @@
+/*
+ * Tests of the Shell's host interaction and feature runtime services as MainWindow creates them,
+ * with the 004 client against TrainerHost.exe under Mono, the stand-in runtime kit and a stand-in
+ * game: attach and warm-up, latched attach failures, free and gated features, on-demand attach,
+ * error messages and the dynamic catalog cache.
+ */
 using System;
 using System.Diagnostics;
 using System.Linq;

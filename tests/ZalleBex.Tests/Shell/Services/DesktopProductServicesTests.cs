@@ -1,3 +1,8 @@
+/*
+ * Tests of the Shell's product services against the services stand-in: the update check, the
+ * announcements and activation guide, the donation and contact pages, the user request unread
+ * poll, and the remote text cache's revalidation, size cap and refusal of plain http elsewhere.
+ */
 using System;
 using System.IO;
 using System.Linq;
