@@ -112,10 +112,10 @@ namespace ZalleBex.Shell.Desktop
         /// </summary>
         private bool platformAuthenticationGateActive;
         /// <summary>
-        /// Collection the library view was last filtered to. It starts at Library, which matches the
+        /// Collection the library view was last filtered to. It starts at All, which matches the
         /// default ShowPlatformLibrary overload.
         /// </summary>
-        private PlatformLibraryCollectionMode platformLibraryMode = PlatformLibraryCollectionMode.Library;
+        private PlatformLibraryCollectionMode platformLibraryMode = PlatformLibraryCollectionMode.All;
         private Button platformLibrarySelectedButton;
         private System.Windows.Threading.DispatcherTimer platformAccountStateTimer;
         /// <summary>
@@ -474,7 +474,7 @@ namespace ZalleBex.Shell.Desktop
         /// </summary>
         private void ShowPlatformLibrary()
         {
-            ShowPlatformLibrary(PlatformLibraryCollectionMode.Library, "游戏库", PlatformLibraryButton);
+            ShowPlatformLibrary(PlatformLibraryCollectionMode.All, "游戏库", PlatformLibraryButton);
         }
 
         /// <summary>

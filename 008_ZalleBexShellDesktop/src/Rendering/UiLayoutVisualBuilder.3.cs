@@ -223,7 +223,7 @@ namespace ZalleBex.Shell.Desktop.Rendering
             itemList.VerticalAlignment = fillAvailableHeight ? VerticalAlignment.Stretch : VerticalAlignment.Top;
             // The per-row checkbox callback. It acts only when interaction is allowed and
             // suppressItemCheckedChange is false, and the sender must be a CheckBox whose Tag
-            // holds a non-blank string item key.
+            // holds the row's CategoryCheckAddItemDefinition with a non-blank Id, the item key.
             itemList.ItemTemplate = BuildCategoryCheckAddItemTemplate(options?.AllowInteraction == true, singleSelection, (sender, e) =>
             {
                 if (options?.AllowInteraction != true || suppressItemCheckedChange)
