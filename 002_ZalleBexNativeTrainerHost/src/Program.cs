@@ -1,11 +1,14 @@
 /*
  * TrainerHost.exe --pipe NAME --session-token-file PATH --exec-pack PATH
- * Loads the exec pack, takes the product's session gate and serves the pipe until the client
- * leaves. Start failures go to stderr with a non-zero exit code: 2 bad arguments, 3 exec pack not
- * loaded, 4 another host holds the product, 5 handshake refused.
+ * Loads the exec pack, checks an installed copy (a v1 product-install.manifest beside the pack)
+ * against its signed manifest, takes the product's session gate and serves the pipe until the
+ * client leaves. Start failures go to stderr with a non-zero exit code: 2 bad arguments, 3 exec
+ * pack not loaded, 4 another host holds the product, 5 handshake refused, 6 integrity check failed.
  */
 using System;
 using System.IO;
+using System.Linq;
+using ZalleBex.Contracts.Packs;
 
 namespace ZalleBex.Native.TrainerHost
 {
@@ -26,6 +29,21 @@ namespace ZalleBex.Native.TrainerHost
             {
                 Console.Error.WriteLine(string.Join(Environment.NewLine, services.LoadResult.Errors));
                 return 3;
+            }
+
+            if (ProductInstallManifestIntegrityVerifier.HasV1Manifest(services.LoadResult.PackPath))
+            {
+                ProductInstallIntegrityVerificationResult integrity = ProductInstallManifestIntegrityVerifier.VerifyHostStartup(
+                    services.LoadResult.PackPath,
+                    AppDomain.CurrentDomain.BaseDirectory,
+                    string.Empty,
+                    services.ExecPackBytes);
+                if (!integrity.Passed)
+                {
+                    Console.Error.WriteLine(integrity.Message);
+                    Console.Error.WriteLine(string.Join(Environment.NewLine, integrity.Issues.Select(issue => issue.Code + " " + issue.RelativePath + ": " + issue.Message)));
+                    return 6;
+                }
             }
 
             using (TrainerHostSessionGate gate = TrainerHostSessionGate.TryAcquire(services))

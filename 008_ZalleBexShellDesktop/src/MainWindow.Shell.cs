@@ -21,6 +21,7 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using ZalleBex.Contracts.Host;
+using ZalleBex.Contracts.Packs;
 using ZalleBex.Contracts.Products;
 using ZalleBex.PlatformCore;
 using ZalleBex.Shell.Desktop.AppRuntime;
@@ -103,6 +104,15 @@ public partial class MainWindow : HandyControl.Controls.Window
 
     private async Task ApplyProductAsync(ProductDefinition product)
     {
+        // An installed single-product copy (a v1 product-install.manifest beside its packs) must
+        // match its signed manifest before it is applied; a failure stops the load.
+        string execPackPath = product?.ExecPackPath ?? string.Empty;
+        if (ProductInstallManifestIntegrityVerifier.HasV1Manifest(execPackPath))
+        {
+            string hostExecutablePath = DesktopTrainerHostExecutableResolver.ResolveCandidatePaths(execPackPath).FirstOrDefault() ?? string.Empty;
+            (await Task.Run(() => ProductInstallManifestIntegrityVerifier.VerifyShellStartup(execPackPath, hostExecutablePath, string.Empty)).ConfigureAwait(true)).ThrowIfFailed();
+        }
+
         await ConfigureAsync(product).ConfigureAwait(true);
         if (!platformMode && userRequestService != null)
         {

@@ -153,6 +153,33 @@ public static class ProductInstallManifestIntegrityVerifier
         });
     }
 
+    /// <summary>
+    /// True when the manifest found for the source (beside the exec pack, or under app/product) has
+    /// this verifier's v1 schema, as an installed single-product copy has; a platform product's v2
+    /// manifest, an unreadable one or none gives false, and the startup checks do not apply.
+    /// </summary>
+    public static bool HasV1Manifest(string sourcePath)
+    {
+        var manifestPath = ResolveManifestPath(string.Empty, sourcePath);
+        if (string.IsNullOrWhiteSpace(manifestPath))
+        {
+            return false;
+        }
+
+        try
+        {
+            using var document = JsonDocument.Parse(
+                File.ReadAllText(manifestPath),
+                new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip });
+            return document.RootElement.TryGetProperty("schemaVersion", out var schemaVersion)
+                && string.Equals(schemaVersion.GetString(), ManifestSchemaVersion, StringComparison.OrdinalIgnoreCase);
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
     public static ProductInstallIntegrityVerificationResult Verify(
         ProductInstallIntegrityVerificationRequest request)
     {

@@ -63,7 +63,7 @@ public sealed class ProductInstallManifestIntegrityVerifierTests : IDisposable
         };
     }
 
-    private static void WriteSignedManifest(string productDirectory, string packPath, RSA signingKey)
+    internal static void WriteSignedManifest(string productDirectory, string packPath, RSA signingKey)
     {
         byte[] packBytes = File.ReadAllBytes(packPath);
         var manifest = new ProductInstallManifestDocument

@@ -1,18 +1,22 @@
 /*
  * Tests of the Shell's client driving TrainerHost.exe under Mono: app info, attach and connection
  * state, catalogs and record editing, apply, toggle and guards, the runtime kit's load errors,
- * licence refusal, prewarm, host loss and the host's end on dispose.
+ * licence refusal, prewarm, host loss, the installed copy's integrity check and the host's end on
+ * dispose.
  */
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 using ZalleBex.Contracts.Host;
+using ZalleBex.Contracts.Packs;
 using ZalleBex.HostClient;
+using ZalleBex.Tests.Contracts;
 
 namespace ZalleBex.Tests.TrainerHost;
 
@@ -230,6 +234,25 @@ public sealed class TrainerHostPipelineTests
         Assert.Contains("exitCode=", lost.Error.Message);
         Assert.True(next.Success, next.Error?.Message);
         Assert.Single(product.HostProcessIds());
+    }
+
+    [Fact]
+    public async Task AnInstalledCopyWhoseManifestIsSignedByAnUntrustedKeyIsRefusedAtStart()
+    {
+        using TrainerHostTestProduct product = new(withRuntimeKit: false);
+        using RSA ownKey = RSA.Create(2048);
+        string packPath = Path.Combine(product.Root, "exec.pack");
+        // An installed copy holds its packs sealed, beside its signed manifest.
+        SealedProductPackCodec codec = new();
+        codec.Write(packPath, codec.Read<ExecPackDocument>(packPath, "exec-pack", "zallebex.exec-pack.v1"), "exec-pack", "zallebex.exec-pack.v1", "sample-game", "standard", "1.0.0");
+        ProductInstallManifestIntegrityVerifierTests.WriteSignedManifest(product.Root, packPath, ownKey);
+        using TrainerHostSessionClient client = product.CreateClient();
+
+        HostResponseDto refused = await client.GetAppInfoAsync(None);
+
+        Assert.Equal("host_unavailable", refused.Error.Code);
+        Assert.Contains("exitCode=6", refused.Error.Message);
+        Assert.Contains("integrity_manifest_signature_untrusted", refused.Error.Message);
     }
 
     private static HostRequestDto Request(string method, Dictionary<string, object> arguments)
