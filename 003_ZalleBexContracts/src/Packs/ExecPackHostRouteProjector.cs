@@ -65,7 +65,7 @@ public static class ExecPackHostRouteProjector
                 action.RequiresAttach,
                 action.LicenseGate,
                 (action.Inputs ?? new List<ExecPackInputBinding>())
-                    .Where(input => (input?.ExecutionInput ?? true) && !string.IsNullOrWhiteSpace(input.ProductInputId))
+                    .Where(input => input != null && (input.ExecutionInput ?? true) && !string.IsNullOrWhiteSpace(input.ProductInputId))
                     .Select(input => input.ProductInputId)
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToList()))
@@ -162,7 +162,7 @@ public static class ExecPackHostRouteProjector
                 action.RequiresAttach,
                 action.LicenseGate,
                 (action.InputBindings ?? new List<FeatureInputBindingDefinition>())
-                    .Where(input => (input?.ExecutionInput ?? true) && !string.IsNullOrWhiteSpace(input.ProductInputId))
+                    .Where(input => input != null && (input.ExecutionInput ?? true) && !string.IsNullOrWhiteSpace(input.ProductInputId))
                     .Select(input => input.ProductInputId)
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToList()))
