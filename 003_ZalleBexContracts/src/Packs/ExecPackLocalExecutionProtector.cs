@@ -4,7 +4,7 @@
  * HKDF from a fixed root secret and a random salt, and the pack's identity fields serve as
  * associated data. On load, the Unprotect methods go through GetSection, which decrypts once per
  * document instance through a weak-keyed cache and checks every field and reference; each method
- * then looks a single entry up by its trimmed reference. The class also builds placeholder
+ * then looks a single entry up by its reference as stored. The class also builds placeholder
  * execution definitions for protected actions, taking hint flags from any bridgeRoute data.
  */
 using System;
@@ -609,7 +609,8 @@ namespace ZalleBex.Contracts.Packs
         }
 
         /// <summary>
-        /// The trimmed value is what the Unprotect methods use as the lookup key.
+        /// The value is returned as stored, matching ValidateReferences, and the Unprotect methods
+        /// use it as the lookup key.
         /// </summary>
         private static string RequireReference(string value, string label)
         {
@@ -618,7 +619,7 @@ namespace ZalleBex.Contracts.Packs
                 throw new InvalidDataException("本地执行 " + label + " 引用为空。");
             }
 
-            return value.Trim();
+            return value;
         }
 
         /// <summary>
