@@ -261,7 +261,7 @@ namespace ZalleBex.Contracts.Packs
                 using (JsonDocument document = JsonDocument.Parse(json))
                 {
                     JsonElement root = document.RootElement;
-                    if (!root.TryGetProperty("packVersion", out JsonElement version))
+                    if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("packVersion", out JsonElement version) || version.ValueKind != JsonValueKind.String)
                     {
                         return false;
                     }
