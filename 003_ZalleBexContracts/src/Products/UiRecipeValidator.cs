@@ -627,6 +627,7 @@ namespace ZalleBex.Contracts.Products
                     continue;
                 }
 
+                RequireStableId(issues, column.ColumnId, columnPath + ".columnId", "ui-recipe-catalog-column-id-invalid", "columnId must be a stable ASCII id.");
                 RequireLocalizedValue(issues, column.Label, column.LabelKey, columnPath, "ui-recipe-label-required", "Catalog column label or labelKey is required.");
                 RequireValue(issues, column.Source, columnPath + ".source", "ui-recipe-catalog-column-source-required", "Catalog column source is required.");
             }
