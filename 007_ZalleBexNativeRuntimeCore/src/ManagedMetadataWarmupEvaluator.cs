@@ -99,7 +99,7 @@ namespace ZalleBex.Native.RuntimeCore
                         ValidateMetadataQuery(metadataQuery, reader, cancellationToken);
                         probedQueryCount++;
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (!(ex is OperationCanceledException && cancellationToken.IsCancellationRequested))
                     {
                         failedQuery = metadataQuery;
                         failureDetail = ex.Message;
