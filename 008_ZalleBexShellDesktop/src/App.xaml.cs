@@ -100,7 +100,8 @@ public partial class App : Application
 
     private static void OnPreviewKeyUp(object sender, KeyEventArgs e)
     {
-        if (e.Key is Key.LeftAlt or Key.RightAlt)
+        Key key = e.Key == Key.System ? e.SystemKey : e.Key;
+        if (key is Key.LeftAlt or Key.RightAlt)
         {
             e.Handled = true;
         }
@@ -341,7 +342,7 @@ public partial class App : Application
             // skipped in that case and only WPF Activate runs.
             if (handle != IntPtr.Zero)
             {
-                ShowWindow(handle, 9);
+                ShowWindow(handle, 5);
                 SetForegroundWindow(handle);
             }
 
