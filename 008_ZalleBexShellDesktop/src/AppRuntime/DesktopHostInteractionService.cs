@@ -327,7 +327,6 @@ internal sealed class DesktopHostInteractionService : IDisposable
                 return await RefreshStatusCoreAsync(failureMessage).ConfigureAwait(true);
             }
 
-            hasAttached = true;
             // Resetting the throttle timestamp lets a later automatic attach run immediately if
             // the connection drops.
             lastAutomaticAttachAttemptAtUtc = DateTime.MinValue;
