@@ -4,8 +4,8 @@
  * clears every running animation, applies one shared brush and then shows either the spinner, a
  * static icon or the connected dot with its looping glow and pulse ring. SetSuppressed hides the
  * badge but keeps recording the latest status in appliedStatus, so showing it again replays that
- * status. Animations run only when SystemParameters.ClientAreaAnimation is on, and unloading stops
- * them along with the spinner.
+ * status. Animations run only when SystemParameters.ClientAreaAnimation is on; unloading stops
+ * them along with the spinner, and loading again replays the status.
  */
 using System;
 using System.Windows;
@@ -41,6 +41,20 @@ public partial class ConnectionStatusIndicator : UserControl
         // Every presence animation repeats forever, so the clocks and the spinner are stopped when
         // the control leaves the tree.
         Unloaded += ConnectionStatusIndicator_OnUnloaded;
+        // Loading again replays the stored status so the spinner and animations come back.
+        Loaded += ConnectionStatusIndicator_OnLoaded;
+    }
+
+    private void ConnectionStatusIndicator_OnLoaded(object sender, RoutedEventArgs e)
+    {
+        if (isSuppressed || appliedStatus.Length == 0)
+        {
+            return;
+        }
+
+        var restoredStatus = appliedStatus;
+        appliedStatus = string.Empty;
+        SetStatus(restoredStatus);
     }
 
     public void SetStatus(string status)
