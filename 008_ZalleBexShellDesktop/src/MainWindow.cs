@@ -555,7 +555,7 @@ namespace ZalleBex.Shell.Desktop
             // The account is checked again after a forced account-change check, because that check
             // can sign the user out between the click and the open.
             await platformDataCoordinator.CheckForAccountChangesAsync(true);
-            if (!EnsurePlatformAccountForNavigation())
+            if (platformProductOpenInProgress || !EnsurePlatformAccountForNavigation())
             {
                 return;
             }
