@@ -709,7 +709,7 @@ namespace ZalleBex.Shell.Desktop.Platform
         {
             return string.Equals(host, "localhost", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(host, "127.0.0.1", StringComparison.OrdinalIgnoreCase)
-                || string.Equals(host, "::1", StringComparison.OrdinalIgnoreCase);
+                || string.Equals(host, "[::1]", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
