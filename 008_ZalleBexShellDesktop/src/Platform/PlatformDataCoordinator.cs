@@ -1242,6 +1242,9 @@ namespace ZalleBex.Shell.Desktop.Platform
                     // A failed login keeps any existing session and shows its data as Cached
                     // instead of signing it out.
                     accountAvailability = session is null ? PlatformAccountAvailability.SignedOut : PlatformAccountAvailability.Cached;
+                    accountLibraryAvailability = session is null ? PlatformAccountSectionAvailability.SignedOut : PlatformAccountSectionAvailability.Cached;
+                    entitlementsAvailability = accountLibraryAvailability;
+                    favoritesAvailability = accountLibraryAvailability;
                     accountMessage = PlatformAccountErrorText.Resolve(result.ErrorCode, result.Message);
                     Publish();
                     return PlatformOperationResult.Failed(accountMessage);

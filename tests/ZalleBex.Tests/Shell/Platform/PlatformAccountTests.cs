@@ -62,6 +62,7 @@ public sealed class PlatformAccountTests
         Assert.False(wrong.Success);
         Assert.Equal("邮箱或密码错误。", wrong.Message);
         Assert.False(coordinator.Current.IsSignedIn);
+        Assert.Equal(PlatformAccountSectionAvailability.SignedOut, coordinator.Current.AccountLibraryAvailability);
         Assert.True((await coordinator.LoginAsync(email, Password)).Success);
         string accessToken = coordinator.Current.Session.AccessToken;
 
