@@ -190,8 +190,11 @@ internal sealed class PlatformProductSessionCoordinator : IDisposable
         {
             session = activeSession;
             activeSession = null;
-            // The marker is deleted even when no session was held.
-            DeleteMarker();
+            // The marker is deleted only when this instance held a session.
+            if (session != null)
+            {
+                DeleteMarker();
+            }
         }
 
         session?.Dispose();

@@ -58,7 +58,7 @@ public sealed class PlatformProductTests
         Assert.True((await installer.PrepareAsync(sample, coordinator.Current, progress.Add)).Success);
         Assert.Equal("示例产品内容\n", File.ReadAllText(Path.Combine(prepared.ContentRoot, "product", "README.txt")));
 
-        // A marker left by a Shell that is gone is removed at boot; one naming a running Shell stays.
+        // A marker left by a Shell that is gone is removed at boot; one naming a running Shell stays, also when a Shell that held no session exits.
         PlatformProductSessionCoordinator sessions = new PlatformProductSessionCoordinator(context.UserDataRoot);
         using Process exited = Process.Start(new ProcessStartInfo("dotnet", "--version") { RedirectStandardOutput = true })!;
         exited.WaitForExit();
@@ -70,6 +70,8 @@ public sealed class PlatformProductTests
         Assert.False(File.Exists(sessions.MarkerPath));
         File.WriteAllText(sessions.MarkerPath, "{\"ProductId\":\"sample_game\",\"ShellProcessId\":" + Environment.ProcessId + "}");
         Assert.False(sessions.RecoverStaleSession().Recovered);
+        sessions.Dispose();
+        Assert.True(File.Exists(sessions.MarkerPath));
     }
 
     /// <summary>
