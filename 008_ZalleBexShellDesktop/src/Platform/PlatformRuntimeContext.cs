@@ -301,7 +301,7 @@ internal sealed class PlatformRuntimeContext
     {
         return string.Equals(host, "localhost", StringComparison.OrdinalIgnoreCase)
             || string.Equals(host, "127.0.0.1", StringComparison.OrdinalIgnoreCase)
-            || string.Equals(host, "::1", StringComparison.OrdinalIgnoreCase);
+            || string.Equals(host, "[::1]", StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
