@@ -150,8 +150,8 @@ namespace ZalleBex.Shell.Desktop.Platform
 
         /// <summary>
         /// Runs one full check. Any failure becomes a Failed snapshot plus a persisted failure
-        /// record and is not rethrown; only cancellation requested through cancellationToken
-        /// propagates to the caller. Throws ObjectDisposedException after Dispose.
+        /// record and is not rethrown; only cancellation requested through cancellationToken or
+        /// by Dispose propagates to the caller. Throws ObjectDisposedException after Dispose.
         /// </summary>
         public async Task CheckAndPrepareAsync(bool manual, CancellationToken cancellationToken = default)
         {
@@ -312,7 +312,8 @@ namespace ZalleBex.Shell.Desktop.Platform
                 SetSnapshot(PlatformUpdateSnapshot.UpToDate(currentVersion, string.Empty, checkedAtUtc, "当前已是最新版本"));
                 PersistLastCheckedAtUtc(checkedAtUtc);
             }
-            catch (OperationCanceledException ex) when (cancellationToken.IsCancellationRequested == false)
+            catch (OperationCanceledException ex) when (cancellationToken.IsCancellationRequested == false
+                && lifetimeCancellation.Token.IsCancellationRequested == false)
             {
                 PlatformDiagnosticLog.WriteException(
                     "update.timeout",
