@@ -577,7 +577,7 @@ internal sealed partial class UiLayoutVisualBuilder
                 observerAttached = true;
                 scrollViewer.ScrollChanged += (_, args) =>
                 {
-                    // Scroll events raised before the first restore, such as the initial layout at
+                    // Scroll events raised before a pending restore, such as the initial layout at
                     // offset 0, are ignored so they cannot overwrite the saved offset.
                     if (!restoreCompleted)
                     {
@@ -590,6 +590,7 @@ internal sealed partial class UiLayoutVisualBuilder
 
             // Restores on every Loaded, so a list that is shown again returns to where it was
             // left.
+            restoreCompleted = false;
             RestoreSearchScrollOffset(scrollViewer, stateKey, () => restoreCompleted = true);
         };
     }
@@ -766,9 +767,9 @@ internal sealed partial class UiLayoutVisualBuilder
 
             content.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             var childElement = BuildNode(childNode, childOptions);
-            // Every item but the first gets a 10-unit left gap, so the items are spaced evenly
-            // whether or not a search box comes first.
-            childElement.Margin = content.Children.Count > 0
+            // Every item but the first gets a 10-unit left gap; the first item after a search box
+            // takes its gap from the box's right margin, so the items are spaced evenly.
+            childElement.Margin = content.Children.Count > (searchNode is not null ? 1 : 0)
                 ? new Thickness(10, 0, 0, 0)
                 : new Thickness(0);
             childElement.VerticalAlignment = VerticalAlignment.Center;
