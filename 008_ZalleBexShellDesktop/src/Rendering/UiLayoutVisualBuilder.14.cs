@@ -384,9 +384,9 @@ internal sealed partial class UiLayoutVisualBuilder
         Grid.SetRow(scrollViewer, 1);
         outerGrid.Children.Add(scrollViewer);
         // Registered with handledEventsToo set to true, so it runs even after another handler
-        // marked the event handled. PreviewMouseWheel tunnels from the outside in, so an outer
-        // panel with room to scroll consumes the wheel before nested scrollers. Handling the
-        // preview event also marks the bubbling MouseWheel as handled.
+        // marked the event handled. PreviewMouseWheel tunnels from the outside in, so the wheel is
+        // left unhandled for a nested scroller that can scroll, and when this panel is at its end.
+        // Handling the preview event also marks the bubbling MouseWheel as handled.
         scrollViewer.AddHandler(
             UIElement.PreviewMouseWheelEvent,
             new MouseWheelEventHandler((_, args) =>
@@ -394,6 +394,22 @@ internal sealed partial class UiLayoutVisualBuilder
                 // With nothing to scroll, the event is left unhandled so an enclosing scroller or
                 // an inner control can still use it.
                 if (args == null || scrollViewer.ScrollableHeight <= 0d)
+                {
+                    return;
+                }
+
+                var nestedScrollViewer = args.OriginalSource is Visual originalVisual
+                    ? FindAncestor<ScrollViewer>(originalVisual)
+                    : null;
+                if (nestedScrollViewer != null &&
+                    !ReferenceEquals(nestedScrollViewer, scrollViewer) &&
+                    nestedScrollViewer.ScrollableHeight > 0d)
+                {
+                    return;
+                }
+
+                if ((args.Delta > 0 && scrollViewer.VerticalOffset <= 0d) ||
+                    (args.Delta < 0 && scrollViewer.VerticalOffset >= scrollViewer.ScrollableHeight))
                 {
                     return;
                 }
