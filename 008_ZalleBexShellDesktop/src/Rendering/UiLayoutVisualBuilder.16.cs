@@ -101,9 +101,9 @@ namespace ZalleBex.Shell.Desktop.Rendering
                 Margin = new Thickness(0, CatalogOptionDrawerColumnGap, 0, CatalogOptionDrawerColumnGap)
             });
 
-            // Extra rows take the default showDelete of true.
+            // Extra rows show a delete button only when an extra count selector exists.
             var extraRows = extraDefinitions
-                .Select(definition => CreateStaticComposerAffixRowState(definition, options))
+                .Select(definition => CreateStaticComposerAffixRowState(definition, options, extraCountSelector != null))
                 .Where(state => state != null)
                 .ToList();
             // The extra add button is always created; when extraCountSelector is null,
