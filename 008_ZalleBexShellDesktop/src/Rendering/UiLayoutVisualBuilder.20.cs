@@ -288,12 +288,14 @@ namespace ZalleBex.Shell.Desktop.Rendering
                 RefreshCategoryCheckAddVisibleItems();
             }
 
-            // Drops the pending deferred search when the HandyControl SearchBar raises its search event.
+            // Applies the pending deferred search at once when the HandyControl SearchBar raises its search event.
             internal void OnCategoryCheckAddSearchChanged(object sender, System.Windows.RoutedEventArgs e)
             {
-                // This does not apply the typed keyword at once; it discards any text waiting on
-                // the timer.
-                CancelPendingSearchRefresh();
+                // This applies the typed keyword at once instead of waiting on the timer.
+                searchDebounceTimer?.Stop();
+                searchQuery = pendingSearchQuery ?? searchQuery;
+                RestoreDefaultCategoryAfterClearedSearch();
+                RefreshCategoryCheckAddVisibleItems();
             }
 
             // Refreshes candidates as the user types into the HandyControl SearchBar.
