@@ -602,7 +602,7 @@ namespace ZalleBex.Shell.Desktop.Rendering
             Grid.SetColumn(rightCard, 2);
             splitGrid.Children.Add(rightCard);
 
-            options.OnElementBuilt?.Invoke(component, splitGrid);
+            options?.OnElementBuilt?.Invoke(component, splitGrid);
             return splitGrid;
         }
 
