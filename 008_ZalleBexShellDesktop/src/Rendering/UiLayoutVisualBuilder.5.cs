@@ -136,7 +136,7 @@ internal sealed partial class UiLayoutVisualBuilder
         }
 
         return template.IndexOf("{count}", StringComparison.OrdinalIgnoreCase) >= 0
-            ? template.Replace("{count}", count.ToString())
+            ? template.Replace("{count}", count.ToString(), StringComparison.OrdinalIgnoreCase)
             : template + " " + count;
     }
 
