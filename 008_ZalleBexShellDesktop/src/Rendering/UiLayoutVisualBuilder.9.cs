@@ -89,15 +89,14 @@ namespace ZalleBex.Shell.Desktop.Rendering
                     string.Equals(category.Id, "CheckAddCategory_All", StringComparison.OrdinalIgnoreCase));
                 if (ungroupedCategory is null)
                 {
-                    // A new ungrouped category goes at the end of the list as it stands at that
-                    // moment, after any groups seen before it.
-                    groups.Add(new CategoryCheckAddCategoryDefinition("CheckAddCategory_All", "全部", component, new[] { item }));
+                    // A new ungrouped category goes in front of any groups seen before it, where
+                    // it stays as later loose items are added.
+                    groups.Insert(0, new CategoryCheckAddCategoryDefinition("CheckAddCategory_All", "全部", component, new[] { item }));
                 }
                 else
                 {
                     // Categories hold their items read-only, so a new category is built with the
-                    // item added. It replaces the old one at the front of the list. From the
-                    // second loose item on, the ungrouped category therefore sits first.
+                    // item added. It replaces the old one at the front of the list.
                     var items = ungroupedCategory.Items.ToList();
                     items.Add(item);
                     groups.Remove(ungroupedCategory);
