@@ -296,7 +296,7 @@ internal sealed partial class UiLayoutVisualBuilder
 
                     // A click that lands on a checkbox is left to that checkbox's own click
                     // handler so the toggle is not applied twice.
-                    var clickedCheckBox = FindFirstVisualDescendant<CheckBox>(e.OriginalSource as DependencyObject);
+                    var clickedCheckBox = e.OriginalSource is DependencyObject clickSource ? FindVisualAncestor<CheckBox>(clickSource) : null;
                     if (clickedCheckBox is not null)
                     {
                         return;
