@@ -462,11 +462,14 @@ internal sealed partial class UiLayoutVisualBuilder
         }
 
         /// <summary>
-        /// Cancels the pending debounce without rebuilding the list.
+        /// Cancels the pending debounce, applies the pending query at once and rebuilds the list.
         /// </summary>
         internal void SearchRefreshButton_OnClick(object sender, RoutedEventArgs e)
         {
-            FlushPendingSearch();
+            searchDebounceTimer?.Stop();
+            searchQuery = pendingSearchQuery ?? searchQuery;
+            ClearCurrentScopeSearch();
+            RefreshDisplayedItems();
         }
 
         internal void SearchBarRefresh_OnSearchStarted(object sender, FunctionEventArgs<string> args)
