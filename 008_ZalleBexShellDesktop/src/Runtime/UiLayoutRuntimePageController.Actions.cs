@@ -218,7 +218,7 @@ internal sealed partial class UiLayoutRuntimePageController
                         .ConfigureAwait(true);
                 };
 
-                toggleButton.KeyDown += async (_, e) =>
+                toggleButton.PreviewKeyDown += async (_, e) =>
                 {
                     // While a toggle request is in flight the button is not hit-test visible, and
                     // this check stops the keyboard from sending a second request.
