@@ -357,7 +357,7 @@ internal sealed partial class UiLayoutRuntimePageController
             catalogEntries = await loadTask.ConfigureAwait(true)
                 ?? new Dictionary<string, ProductCatalogEntry>(StringComparer.OrdinalIgnoreCase);
         }
-        catch (OperationCanceledException) when (effectiveCancellationToken.IsCancellationRequested)
+        catch (OperationCanceledException) when (effectiveCancellationToken.IsCancellationRequested || loadTask.IsCanceled)
         {
             // A cancelled load leaves the current entries untouched, and the shared task is
             // cleared only if it is still this one, so a newer load started meanwhile is kept.
