@@ -175,7 +175,7 @@ internal sealed class DesktopUpdateCheckResult
     /// <summary>
     /// Compares the numeric parts one position at a time, treating missing positions as 0. For
     /// example, "v1.10" against "1.9" gives [1,10] against [1,9], so the result is positive. When
-    /// every number is equal, the raw strings are compared case-insensitively.
+    /// every number is equal, the versions count as equal and the result is 0.
     /// </summary>
     private static int CompareVersions(string left, string right)
     {
@@ -192,7 +192,7 @@ internal sealed class DesktopUpdateCheckResult
             }
         }
 
-        return string.Compare(left ?? string.Empty, right ?? string.Empty, StringComparison.OrdinalIgnoreCase);
+        return 0;
     }
 
     /// <summary>
