@@ -704,10 +704,9 @@ internal sealed class DesktopUpdateService
             }
         }
 
-        // When all numeric parts match, as for "1.2" and "1.2.0" (both reduce to [1, 2]), ordinal
-        // case-insensitive text comparison decides, so the result is zero only for texts equal
-        // apart from case.
-        return string.Compare(left ?? string.Empty, right ?? string.Empty, StringComparison.OrdinalIgnoreCase);
+        // When all numeric parts match, as for "1.2" and "1.2.0" (both reduce to [1, 2]), the
+        // versions are treated as equal.
+        return 0;
     }
 
     /// <summary>

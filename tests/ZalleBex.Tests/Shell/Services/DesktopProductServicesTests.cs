@@ -71,6 +71,10 @@ public sealed class DesktopProductServicesTests
         // Another variant's manifest is ignored, and without built-in update data the check fails.
         Assert.False((await new DesktopUpdateService(SampleProduct("0.9.0", "sample_game.other")).CheckAsync()).Success);
 
+        // The same release written with one more zero part is no update.
+        environment.Set("ZALLEBEX_UPDATE_MANIFEST_URL", Publish(ownService, "same.json", new { productId = "sample_game", latestVersion = "1.0.1.0" }));
+        Assert.False((await new DesktopUpdateService(SampleProduct("1.0.1")).CheckAsync()).UpdateAvailable);
+
         environment.Set("ZALLEBEX_UPDATE_MANIFEST_URL", Publish(ownService, "forced.json", new { productId = "sample_game", latestVersion = "1.0.1", forceUpdate = true, recommendedUpdate = true }));
         DesktopUpdateCheckResult forced = await service.CheckAsync();
         Assert.True(forced.ForceUpdate && forced.RecommendedUpdate);
