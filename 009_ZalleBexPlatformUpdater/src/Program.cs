@@ -19,6 +19,7 @@ namespace ZalleBex.PlatformUpdater
                 ["preparedManifest"] = commandLine.Has("prepared-manifest"),
                 ["bundleMode"] = commandLine.Has("bundle") || commandLine.Has("bundle-executable")
             });
+            var failureStage = commandLine.GetBool("update-staged", false) ? "apply" : "stage";
             try
             {
                 // Only the unstaged copy running from inside the install root relaunches itself
@@ -33,6 +34,7 @@ namespace ZalleBex.PlatformUpdater
                     return 0;
                 }
 
+                failureStage = "apply";
                 var waitPid = commandLine.GetInt("wait-pid", 0);
                 PlatformDiagnosticLog.WriteInfo("updater.waiting_for_processes", "The updater is waiting for platform processes to exit.", new System.Collections.Generic.Dictionary<string, object>
                 {
@@ -112,7 +114,7 @@ namespace ZalleBex.PlatformUpdater
                 PersistUpdateState(installRoot, clearFailure: false, failure: new PlatformUpdateFailureState
                 {
                     LastFailureAtUtc = DateTime.UtcNow,
-                    LastFailureStage = commandLine.GetBool("update-staged", false) ? "apply" : "stage",
+                    LastFailureStage = failureStage,
                     LastFailureCode = exception.GetType().Name,
                     LastFailureMessage = ResolveUpdateFailureMessage(exception),
                     LastFailureUpdateRequired = true,

@@ -52,6 +52,7 @@ public sealed class PlatformUpdaterProcessTests
         Assert.Equal(1, failed.ExitCode);
         Assert.False(failed.Result.GetProperty("success").GetBoolean());
         Assert.Equal("InvalidDataException", failed.State.GetProperty("lastFailureCode").GetString());
+        Assert.Equal("apply", failed.State.GetProperty("lastFailureStage").GetString());
 
         var installed = RunUpdater(root, releases.Bundle("host v1", 1), Path.Combine(releases.Root, "installed.json"));
         Assert.Equal(0, installed.ExitCode);
