@@ -382,7 +382,7 @@ namespace ZalleBex.Shell.Desktop.AppRuntime
                     (uri.Scheme == Uri.UriSchemeHttp &&
                      (string.Equals(uri.Host, "localhost", StringComparison.OrdinalIgnoreCase) ||
                       string.Equals(uri.Host, "127.0.0.1", StringComparison.OrdinalIgnoreCase) ||
-                      string.Equals(uri.Host, "::1", StringComparison.OrdinalIgnoreCase))));
+                      string.Equals(uri.Host, "[::1]", StringComparison.OrdinalIgnoreCase))));
         }
 
         private static string TryReadAllText(string path)
