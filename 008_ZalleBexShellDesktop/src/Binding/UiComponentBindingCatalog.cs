@@ -182,7 +182,7 @@ namespace ZalleBex.Shell.Desktop.Binding
             }
 
             var inputOptions = (action.InputBindings ?? new List<FeatureInputBindingDefinition>())
-                .Where(binding => !binding.Hidden)
+                .Where(binding => binding != null && !binding.Hidden)
                 .Select(binding => new UiInputBindingOption(
                     binding.ProductInputId,
                     ResolveInputDisplayName(binding),
@@ -212,8 +212,8 @@ namespace ZalleBex.Shell.Desktop.Binding
             }
 
             return (action.InputBindings ?? new List<FeatureInputBindingDefinition>())
-                .FirstOrDefault(binding => string.Equals(binding.ProductInputId, inputId, StringComparison.OrdinalIgnoreCase)
-                                           || string.Equals(binding.SourceInputId, inputId, StringComparison.OrdinalIgnoreCase));
+                .FirstOrDefault(binding => binding != null && (string.Equals(binding.ProductInputId, inputId, StringComparison.OrdinalIgnoreCase)
+                                           || string.Equals(binding.SourceInputId, inputId, StringComparison.OrdinalIgnoreCase)));
         }
 
         public bool HasInputBindingOrEditorField(string featureId, string inputId)
