@@ -19,7 +19,8 @@ namespace ZalleBex.PlatformUpdater
                 ["preparedManifest"] = commandLine.Has("prepared-manifest"),
                 ["bundleMode"] = commandLine.Has("bundle") || commandLine.Has("bundle-executable")
             });
-            var failureStage = commandLine.GetBool("update-staged", false) ? "apply" : "stage";
+            // Only staging can fail before the stage below is set to apply.
+            var failureStage = "stage";
             try
             {
                 // Only the unstaged copy running from inside the install root relaunches itself
